@@ -1,0 +1,4 @@
+namespace NorroBex.Modules.DrawPress
+{
+    internal enum DpSourceKind { Active, ActiveWithComponents, Folder, Files }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.Drawing;
+using System.Windows;
+using NorroBex.Host;
+using Sofa.Core.Localization;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+
+namespace NorroBex.Modules.PropertyStudio
+{
+    internal sealed class PropertyStudioModule : SwModule
+    {
+        private CardPanel _card;
+
+        public override string ProductCode { get { return "PROPSTUDIO"; } }
+        public override string Title { get { return "PropertyStudio"; } }
+        public override int GroupId { get { return 9100; } }
+        public override Color Color { get { return Color.FromArgb(37, 99, 235); } }
+        public override string PanelTitle { get { return L.T("PS.Card.Tab"); } }
+
+        protected override void Register()
+        {
+            L.Register(typeof(PropertyStudioModule).Assembly, "NorroBex.i18n.PropertyStudio");
+
+            // mảng các cây lệnh con, đi theo: 1 2 3 4 5 6
+            Cmd(1, "PS.Cmd.Studio", "PS", DocMask.Always,           () => Open(PsSource.ActiveWithComponents), null);
+            Cmd(2, "PS.Cmd.Card",   "K",  DocMask.AnyDoc,           () => Host.ShowTaskPane(PanelTitle), null);
+            Cmd(3, "PS.Cmd.Batch",  "TB", DocMask.Always,           () => PsTools.Batch(PsProfile.Load()), null);
+            Cmd(4, "PS.Cmd.CleanQty", "TA", DocMask.Models,         () => PsTools.CleanAndQuantity(PsProfile.Load()), null);
+            Cmd(5, "PS.Cmd.Mapping", "KT", DocMask.Always,          () => PsTools.Mapping(PsProfile.Load()), null);
+            Cmd(6, "PS.Cmd.Settings", "⚙", DocMask.Always,          () => new ProfileWindow(PsProfile.Load()).ShowDialogOwned(IntPtr.Zero), null);
+        }
+
+        private void Open(PsSource source)
+        {
+            // Không có tài liệu: mở theo thư mục; Part/Drawing: chỉ tài liệu đang mở.
+            IModelDoc2 active = Host.ActiveDoc;
+            if (active == null) source = PsSource.Folder;
+            else if (active.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY) source = PsSource.Active;
+            var w = new PropertyStudioWindow(Host.App, PsProfile.Load(), source);
+            w.ShowDialogOwned(IntPtr.Zero);
+            _card?.Reload();                 // lưu thuộc tính xong, thẻ bên phải tự cập nhật
+        }
+
+        // Thẻ PropertyStudio trên task pane.
+        public override UIElement CreatePanel()
+        {
+            return _card = new CardPanel(PsProfile.Load, () => Open(PsSource.Active));
+        }
+
+        public override void OnActiveDocChanged() => _card?.Reload();
+    }
+}
