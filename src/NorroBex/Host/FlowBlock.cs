@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using Sofa.Interfaces;
 
 namespace NorroBex.Host
 {

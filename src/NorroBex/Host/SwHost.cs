@@ -36,6 +36,60 @@ namespace NorroBex.Host
 
         public SwHost(SwAddin addin) { _addin = addin; }
 
+        // ---------------------------------------------------------------- bağlan / ayrıl
+
+        public bool Connect(object thisSW, int cookie)
+        {
+            App = (ISldWorks)thisSW;
+            _cookie = cookie;
+            Current = this;
+            Sofa.Sw.SwDocs.App = App;
+            App.SetAddinCallbackInfo2(0, _addin, cookie);
+            License = new LicenseManager();
+
+            var modules = new SwModule[]
+            {
+            };
+            foreach (var m in modules)
+            {
+                try { _modules.Add(m); m.Attach(this); }
+                catch (Exception ex) { Log.Error("Module " + m.Title, ex); }
+            }
+
+            _cmdMgr = App.GetCommandManager(cookie);
+            BuildCommands();
+
+            try { _taskPane = new TaskPaneHost(this); }
+            catch (Exception ex) { Log.Error("TaskPane", ex); }
+
+            _events = (SldWorks)App;
+            _events.ActiveDocChangeNotify += OnActiveDocChanged;
+            _events.FileCloseNotify += OnFileClose;
+            Log.Info("SW+ " + Version);
+            return true;
+        }
+
+        public void Disconnect()
+        {
+            if (_events != null)
+            {
+                _events.ActiveDocChangeNotify -= OnActiveDocChanged;
+                _events.FileCloseNotify -= OnFileClose;
+                _events = null;
+            }
+            foreach (var m in _modules) { try { m.Detach(); } catch (Exception ex) { Log.Error("Detach " + m.Title, ex); } }
+            _taskPane?.Dispose();
+            _taskPane = null;
+            RemoveCommands();
+            if (_cmdMgr != null && Marshal.IsComObject(_cmdMgr)) Marshal.ReleaseComObject(_cmdMgr);
+            _cmdMgr = null;
+            _commands.Clear();
+            _modules.Clear();
+            License = null;
+            Sofa.Sw.SwDocs.App = null;
+            Current = null;
+        }
+
         // ---------------------------------------------------------------- SolidWorks olayları
 
         private int OnActiveDocChanged()
@@ -86,7 +140,7 @@ namespace NorroBex.Host
                 group.HasToolbar = true;
                 group.HasMenu = true;
                 group.Activate();
-                groupCmds[m] = list.Select(x => (group[x.Item], x.Cmd)).ToList();
+                groupCmds[m] = list.Select(x => (group.CommandID[x.Item], x.Cmd)).ToList();
             }
 
             foreach (int set in tabSets)

@@ -139,7 +139,7 @@ namespace NorroBex.Host
         public void Dispose()
         {
             try { _view?.DeleteView(); } catch { }
-            if (_view != null) Marshal.ReleaseComObject(_view);
+            if (_view != null && Marshal.IsComObject(_view)) Marshal.ReleaseComObject(_view);
             _view = null;
             _container?.Dispose();
         }
