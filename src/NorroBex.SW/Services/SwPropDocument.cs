@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
-using Sofa.Pdm;
 
 namespace Sofa.Sw
 {

@@ -59,7 +59,7 @@ namespace NorroBex.Host
             _cmdMgr = App.GetCommandManager(cookie);
             BuildCommands();
 
-            try { _taskPane = new TaskPaneHost(this); }
+            try { CreateTaskPane(); }
             catch (Exception ex) { Log.Error("TaskPane", ex); }
 
             _events = (SldWorks)App;
@@ -68,6 +68,10 @@ namespace NorroBex.Host
             Log.Info("SW+ " + Version);
             return true;
         }
+
+        // Görev bölmesi ayrı yöntemlerde: WPF yüklenemezse yalnız bölme düşer, eklenti çalışır.
+        private void CreateTaskPane() { _taskPane = new TaskPaneHost(this); }
+        private void DisposeTaskPane() { _taskPane?.Dispose(); _taskPane = null; }
 
         public void Disconnect()
         {
@@ -78,8 +82,8 @@ namespace NorroBex.Host
                 _events = null;
             }
             foreach (var m in _modules) { try { m.Detach(); } catch (Exception ex) { Log.Error("Detach " + m.Title, ex); } }
-            _taskPane?.Dispose();
-            _taskPane = null;
+            try { DisposeTaskPane(); }
+            catch (Exception ex) { Log.Error("TaskPane", ex); }
             RemoveCommands();
             if (_cmdMgr != null && Marshal.IsComObject(_cmdMgr)) Marshal.ReleaseComObject(_cmdMgr);
             _cmdMgr = null;

@@ -33,8 +33,6 @@ namespace Sofa.Sw {
         bool Save(out string error);
     }
 
-    internal enum PropScopeKind { File, Config, CutList }
-
     internal enum SwExportFormat {
         Pdf, Dxf, Dwg, Step, Iges, ParasolidText, ParasolidBinary,
         Stl, ThreeMf, Pdf3D, EDrawings, Jpg, Png, Tif
