@@ -10,30 +10,28 @@ namespace Sofa.Core.UI
     {
         private const string Caption = "SW+";
 
-        public static void Info(string text) => MessageBox.Show(text, Caption, MessageBoxButton.OK, MessageBoxImage.Information);
+        public static void Info(string text) => Show(text, 0, 64);
 
-        public static void Warn(string text) => MessageBox.Show(text, Caption, MessageBoxButton.OK, MessageBoxImage.Warning);
+        public static void Warn(string text) => Show(text, 0, 48);
 
         /// <summary>Shows the text and the cause of <paramref name="ex"/> (may be null) and logs the exception.</summary>
         public static void Error(string text, Exception ex)
         {
             if (ex != null) Log.Error(text, ex);
             string cause = ex?.GetBaseException().Message;
-            MessageBox.Show(string.IsNullOrEmpty(cause) ? text : text + Environment.NewLine + Environment.NewLine + cause,
-                Caption, MessageBoxButton.OK, MessageBoxImage.Error);
+            Show(string.IsNullOrEmpty(cause) ? text : text + Environment.NewLine + Environment.NewLine + cause, 0, 16);
         }
 
         /// <summary>Yes/No.</summary>
-        public static bool Confirm(string text)
-            => MessageBox.Show(text, Caption, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        public static bool Confirm(string text) => Show(text, 4, 32) == 6;
 
         /// <summary>Yes/No/Cancel; null is Cancel.</summary>
         public static bool? Ask(string text)
         {
-            switch (MessageBox.Show(text, Caption, MessageBoxButton.YesNoCancel, MessageBoxImage.Question))
+            switch (Show(text, 3, 32))
             {
-                case MessageBoxResult.Yes: return true;
-                case MessageBoxResult.No: return false;
+                case 6: return true;
+                case 7: return false;
                 default: return null;
             }
         }
@@ -46,5 +44,20 @@ namespace Sofa.Core.UI
             catch (OperationCanceledException) { }
             catch (Exception ex) { Error(context ?? L.T("Common.UnexpectedError"), ex); }
         }
+
+        /// <summary>MessageBoxButton/MessageBoxImage values in, MessageBoxResult value out. Where WPF can't be
+        /// loaded (no desktop, e.g. under Mono) the text goes to the log and the answer is None (0).</summary>
+        private static int Show(string text, int buttons, int image)
+        {
+            try { return ShowBox(text, buttons, image); }
+            catch (Exception ex) when (ex is System.IO.FileNotFoundException || ex is TypeLoadException)
+            {
+                Log.Warn(text);
+                return 0;
+            }
+        }
+
+        private static int ShowBox(string text, int buttons, int image)
+            => (int)MessageBox.Show(text, Caption, (MessageBoxButton)buttons, (MessageBoxImage)image);
     }
 }

@@ -1,0 +1,65 @@
+using System.Linq;
+using NorroBex.Host;
+using SolidWorks.InMemory;
+using Sofa.Core.Licensing;
+using Xunit;
+
+namespace NorroBex.Tests
+{
+    /// <summary>The add-in's start on the in-memory SolidWorks, as SolidWorks loads it.</summary>
+    [Collection("SolidWorks")]
+    public class StartTests
+    {
+        [Fact]
+        public void Connect_RegistersEveryModulesCommands_AndDisconnectRemovesThem()
+        {
+            var app = new SwApp();
+            var addin = new SwAddin();
+            Assert.True(addin.ConnectToSW(app, 7));
+            var host = SwHost.Current;
+            Assert.Same(addin, app.AddinCallbacks);
+            Assert.Same(app, Sofa.Sw.SwDocs.App);
+
+            var cm = app.CommandManager;
+            Assert.Equal(host.Modules.Select(m => m.GroupId), cm.Groups.Select(g => g.UserID));
+            foreach (var m in host.Modules)
+            {
+                var g = cm.Group(m.GroupId);
+                Assert.Equal("SW+\\" + m.Title, g.Title);
+                Assert.Equal(m.Commands.Select(c => "OnCmd(" + (m.GroupId * 100 + c.Id) + ")"), g.Items.Select(i => i.CallbackFunction));
+                Assert.DoesNotContain(g.Items, i => i.Name.Contains(".Cmd."));   // the texts are registered
+            }
+            Assert.Equal(new[] { 1, 2, 3 }, cm.Tabs.Select(t => t.DocumentType));
+            Assert.All(cm.Tabs, t => Assert.Equal("SW+", t.Name));
+
+            Assert.True(addin.DisconnectFromSW());
+            Assert.Empty(cm.Groups);
+            Assert.Empty(cm.Tabs);
+            Assert.Null(SwHost.Current);
+            Assert.Null(Sofa.Sw.SwDocs.App);
+        }
+
+        [Fact]
+        public void LicenceGate_RefusesEveryProductCommand_WhileNoLicenceIsPresent()
+        {
+            var app = new SwApp();
+            var addin = new SwAddin();
+            addin.ConnectToSW(app, 7);
+            try
+            {
+                var lic = SwHost.Current.License;
+                foreach (var m in SwHost.Current.Modules.Where(x => x.ProductCode != null))
+                {
+                    Assert.False(lic.IsEnabled(m.ProductCode));
+                    Assert.False(LicenseGate.Require(lic, m.ProductCode, null));
+                    bool ran = false;
+                    var cmd = m.Commands[0];
+                    cmd.Execute = () => ran = true;
+                    app.InvokeCallback("OnCmd(" + (m.GroupId * 100 + cmd.Id) + ")");
+                    Assert.False(ran);
+                }
+            }
+            finally { addin.DisconnectFromSW(); }
+        }
+    }
+}
