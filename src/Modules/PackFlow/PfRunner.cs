@@ -62,14 +62,14 @@ namespace NorroBex.Modules.PackFlow
 		}
 
 		/// <summary>Run a flow on a model — serially in one JobRunner, separately report per step.</summary>
-		public static List<PfBlockResult> Run(ISldWorks app, IModelDoc2 model, PfFlow flow, double multiplier, IList<PfStep> steps = null)
+		public static List<PfBlockResult> Run(ISldWorks app, IModelDoc2 model, PfFlow flow, double multiplier, IList<PfStep> steps = null, JobContext job = null)
 		{
 			List<IFlowBlock> catalog = FlowBlockCatalog.All();
 			string output = ResolveOutputFolder(flow, model);
 			List<PfBlockResult> results = new List<PfBlockResult>();
 			List<PfStep> run = (steps ?? flow.Steps.Where(s => s.Enabled)).ToList();
 
-			JobRunner.Run(L.F("PF.Run.Title", flow.Name), (JobContext ctx) =>
+			Action<JobContext> work = (JobContext ctx) =>
 			{
 				Directory.CreateDirectory(output);
 				FlowContext fctx = new FlowContext { App = app, Model = model, Job = ctx, Multiplier = multiplier <= 0 ? 1 : multiplier, OutputFolder = output };
@@ -130,7 +130,8 @@ namespace NorroBex.Modules.PackFlow
 					}
 					catch (Exception ex) { ctx.Warn(L.T("PF.Run.Report"), ex.GetBaseException().Message); }
 				}
-			});
+			};
+			if (job != null) work(job); else JobRunner.Run(L.F("PF.Run.Title", flow.Name), work);
 
 			if (flow.OpenFolderAtEnd && Directory.Exists(output)) UiKit.OpenFolder(output);
 			return results;

@@ -10,6 +10,7 @@ using Sofa.Core.Licensing;
 using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
+using NorroBex.Modules.PackFlow;
 
 namespace NorroBex.Host
 {
@@ -49,6 +50,7 @@ namespace NorroBex.Host
 
             var modules = new SwModule[]
             {
+                new PackFlowModule(),
             };
             foreach (var m in modules)
             {
