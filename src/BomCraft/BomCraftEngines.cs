@@ -155,7 +155,7 @@ namespace NorroBex.Modules.BomCraft
             {
                 ctx.Check();
                 string path = group.First().Path;
-                bool isTop = group.First().IsVirtual;
+                bool isTop = group.First().IsTop;
                 ctx.SetCurrent(Path.GetFileName(path));
 
                 List<LevelAssignment> writes = group.Where(a => NeedsWrite(plan, a)).ToList();

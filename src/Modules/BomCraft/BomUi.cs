@@ -188,7 +188,7 @@ namespace NorroBex.Modules.BomCraft
             string V(string k) { return UiKit.Value(_c[k] as ComboBox); }
             var s = _s;
             BomType bt;
-            s.DefaultBomType = Enum.TryParse(V("type"), out bt) ? bt : BomType.TopLevelOnly;
+            s.DefaultBomType = Enum.TryParse(V("type"), out bt) ? bt : BomType.TopLevel;
             s.RespectBomChildDisplay = Flag("respect");
             s.IncludeToolbox = Flag("toolbox");
             s.IncludeExcludedFromBom = Flag("excluded");

@@ -26,7 +26,7 @@ namespace NorroBex.Modules.BomCraft
             {
                 double bq = bomQ[k];
                 if (listQ.TryGetValue(k, out var lq))
-                    res.Add(new CompareLine { Key = bomKey[k], BomQty = bq, ListQty = lq, Status = Math.Abs(bq - lq) <= tolerance ? CompareStatus.Match : CompareStatus.Different });
+                    res.Add(new CompareLine { Key = bomKey[k], BomQty = bq, ListQty = lq, Status = Math.Abs(bq - lq) <= tolerance ? CompareStatus.Match : CompareStatus.QtyMismatch });
                 else
                     res.Add(new CompareLine { Key = bomKey[k], BomQty = bq, ListQty = null, Status = CompareStatus.ExtraInAssembly });
             }

@@ -355,7 +355,7 @@ namespace NorroBex.Modules.BomCraft
             if (win == null) return;
 
             var keyCol = bomKeyChoices.First(k => k.label == win["bk"]).col;
-            var bomKeyed = BomLogic.Arrange(_result.Items, win.Checked("po") ? BomType.SummarizedPartsOnly : BomType.Summarized).Select(r =>
+            var bomKeyed = BomLogic.Arrange(_result.Items, win.Checked("po") ? BomType.PartsOnly : BomType.Flat).Select(r =>
             {
                 string key = keyCol.Kind == "FileName" ? r.Item.FileName
                     : r.Item.Values.TryGetValue(keyCol.Id, out var v) ? Convert.ToString(v, CultureInfo.CurrentCulture) : "";
@@ -405,7 +405,7 @@ namespace NorroBex.Modules.BomCraft
 
         private void OpenSettings()
         {
-            var win = new BcSettingsWindow(_app, _s);
+            var win = new BcSettingsWindow(_app, BcSettings.Load());
             if (win.ShowDialogOwned() != true) return;
             _s = BcSettings.Load();
             _suspend = true;
