@@ -49,6 +49,7 @@ namespace NorroBex.Host
 
             var modules = new SwModule[]
             {
+                new NorroBex.Modules.BomCraft.BomCraftModule(),
             };
             foreach (var m in modules)
             {
