@@ -10,7 +10,6 @@ using Sofa.Core.Licensing;
 using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
-using NorroBex.Modules.PackFlow;
 
 namespace NorroBex.Host
 {
@@ -50,7 +49,8 @@ namespace NorroBex.Host
 
             var modules = new SwModule[]
             {
-                new PackFlowModule(),
+                new NorroBex.Modules.BomCraft.BomCraftModule(),
+                new NorroBex.Modules.PackFlow.PackFlowModule(),
             };
             foreach (var m in modules)
             {
