@@ -81,15 +81,15 @@ namespace NorroBex.Tests
         public void Run_FlowOnModel_OutputFolderBlocksInOrderAndReport()
         {
             var top = Top();
-            var flow = Flow(Step("packflow.note"), Step("packflow.collect", new PfCollectOptions { Zip = true }));
+            var flow = Flow(Step("packflow.note"), Step("bomcraft.bomexcel"), Step("packflow.collect", new PfCollectOptions { Zip = true }));
 
             var job = new JobContext();
             var results = PfRunner.Run(_app, top, flow, 2, null, job);
 
             string output = P("Top_Default_P-42");
-            Assert.Equal(new[] { "Ok", "Ok" }, results.Select(r => r.Status));
+            Assert.Equal(new[] { "Ok", "Ok", "Ok" }, results.Select(r => r.Status));
             Assert.Contains("Multiplier: 2", File.ReadAllText(Path.Combine(output, "Top_Info.txt")));
-            Assert.Equal(new[] { "DXF/Plate.dxf", "PDF/Bolt.pdf", "TXT/Top_Info.txt" }, Entries(Path.Combine(output, "Top_Package.zip")));
+            Assert.Equal(new[] { "DXF/Plate.dxf", "PDF/Bolt.pdf", "TXT/Top_Info.txt", "XLSX/Top_BOM.xlsx" }, Entries(Path.Combine(output, "Top_Package.zip")));
             Assert.True(File.Exists(Path.Combine(output, "PackFlow_Report.xlsx")));
             Assert.Equal(0, job.Count(ResultStatus.Error));
         }
