@@ -47,13 +47,15 @@ namespace NorroBex.Host
             App.SetAddinCallbackInfo2(0, _addin, cookie);
             License = new LicenseManager();
 
-            var modules = new SwModule[]
+            // Her modül kendi yapıcısıyla: yüklenemeyen (ör. WPF yoksa paneli olan) modül yalnız kendisi düşer.
+            var modules = new Func<SwModule>[]
             {
             };
-            foreach (var m in modules)
+            foreach (var create in modules)
             {
-                try { _modules.Add(m); m.Attach(this); }
-                catch (Exception ex) { Log.Error("Module " + m.Title, ex); }
+                SwModule m = null;
+                try { m = create(); _modules.Add(m); m.Attach(this); }
+                catch (Exception ex) { Log.Error("Module " + m?.Title, ex); }
             }
 
             _cmdMgr = App.GetCommandManager(cookie);

@@ -38,7 +38,7 @@ namespace NorroBex.Host
         protected SwHost Host { get; private set; }
 
         public virtual string PanelTitle => null;
-        public virtual UIElement CreatePanel() => null;
+        public virtual object CreatePanel() => null;   // UIElement; object so that a module loads where WPF is absent
 
         public void Attach(SwHost host) { Host = host; Register(); }
         protected abstract void Register();
