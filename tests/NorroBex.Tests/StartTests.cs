@@ -4,6 +4,9 @@ using SolidWorks.InMemory;
 using Sofa.Core.Licensing;
 using Xunit;
 
+// The tests share SwDocs.App, SwHost.Current and the settings folder: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NorroBex.Tests
 {
     /// <summary>The add-in's start on the in-memory SolidWorks, as SolidWorks loads it.</summary>
