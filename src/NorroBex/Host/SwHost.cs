@@ -50,8 +50,8 @@ namespace NorroBex.Host
             // Her modül kendi yapıcısıyla: yüklenemeyen (ör. WPF yoksa paneli olan) modül yalnız kendisi düşer.
             var modules = new Func<SwModule>[]
             {
-                new NorroBex.Modules.BomCraft.BomCraftModule(),
-                new NorroBex.Modules.PackFlow.PackFlowModule(),
+                () => new NorroBex.Modules.BomCraft.BomCraftModule(),
+                () => new NorroBex.Modules.PackFlow.PackFlowModule(),
             };
             foreach (var create in modules)
             {
