@@ -70,6 +70,9 @@ namespace NorroBex.Modules.BomCraft
     // Writes ERP rows as csv, xlsx or xml, as the template says.
     internal static class ErpRenderer
     {
+        // Row tokens that not every row has (the top, grouped rows, nothing read).
+        private static readonly HashSet<string> Optional = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Material", "Mass", "QtyPerParent" };
+
         public static List<ErpTemplate> Presets(bool turkish)
         {
             string code = turkish ? "Stok Kodu" : "Code", desc = turkish ? "Açıklama" : "Description", qty = turkish ? "Miktar" : "Qty";
@@ -165,7 +168,8 @@ namespace NorroBex.Modules.BomCraft
                     string s = Math.Round(v, dec).ToString(dec > 0 ? "0." + new string('#', dec) : "0", CultureInfo.InvariantCulture);
                     return string.IsNullOrEmpty(t.DecimalSeparator) ? s : s.Replace(".", t.DecimalSeparator);
                 }
-                return row.Fields.TryGetValue(n, out string f) ? f : null;
+                if (row.Fields.TryGetValue(n, out string f)) return f;
+                return Optional.Contains(n) ? "" : null;
             });
         }
 
