@@ -92,6 +92,8 @@ namespace NorroBex.Tests
             string qty = BcBomEngine.Header(new BomColumn { Kind = BomColumnKinds.QtyTotal });
             Assert.Equal(new[] { ("Bolt", "6"), ("Frame", "2"), ("Plate", "6") }, table.Select(r => (r[name], r[qty])));
             Assert.Equal(new[] { file }, ctx.ProducedFiles);
+            Assert.Equal(new[] { "bomcraft.bomexcel", "bomcraft.erpexport", "bomcraft.levelnumber" },
+                FlowBlockCatalog.All().Select(b => b.Id).Where(id => id.StartsWith("bomcraft.")));
         }
 
         [Fact]
