@@ -298,7 +298,7 @@ namespace NorroBex.Modules.DrawPress
 
         protected static List<DpItem> Drawings(FlowContext ctx)
         {
-            return DpSw.DrawingsOf(ctx.Model, new DpSw.DrawingIndex(true), true, ctx.Job);
+            return DpSw.DrawingsOf(ctx.Model, new DpSw.DrawingIndex(true, null, false, false), true, ctx.Job);
         }
     }
 

@@ -6,6 +6,7 @@ using System.Linq;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 
 namespace NorroBex.Modules.DrawPress
 {
