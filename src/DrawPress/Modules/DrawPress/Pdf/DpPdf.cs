@@ -18,6 +18,9 @@ namespace NorroBex.Modules.DrawPress
         private const double MmToPt = 72.0 / 25.4;   // 72 pt/inç,  1 inç = 25.4 mm
 
         private static readonly XPdfFontOptions Unicode = new XPdfFontOptions(PdfFontEncoding.Unicode);
+
+        // PDFsharp 6 (Core): Windows altında Windows yazı tiplerini kullan
+        static DpPdf() { PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true; }
         #region Birleştirme
 
         /// <summary>
