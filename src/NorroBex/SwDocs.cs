@@ -93,16 +93,19 @@ namespace Sofa.Sw
 
         /// <summary>
         /// The open document, or opens it. <paramref name="silent"/> suppresses SOLIDWORKS' dialogs
-        /// while opening. Dispose closes the document only when it was opened here.
+        /// while opening; <paramref name="visible"/> false opens it without a window.
+        /// Dispose closes the document only when it was opened here.
         /// </summary>
-        public static OpenResult Open(string path, bool readOnly = false, bool silent = false, string config = "")
+        public static OpenResult Open(string path, bool readOnly = false, bool silent = false, string config = "", bool visible = true)
         {
             var res = new OpenResult { Model = App.GetOpenDocumentByName(path) as IModelDoc2 };
             if (res.Model != null) return res;
             int options = 0, errors = 0, warnings = 0;
             if (silent) options |= (int)swOpenDocOptions_e.swOpenDocOptions_Silent;
             if (readOnly) options |= (int)swOpenDocOptions_e.swOpenDocOptions_ReadOnly;
-            res.Model = App.OpenDoc6(path, (int)TypeFromPath(path), options, config ?? "", ref errors, ref warnings);
+            if (!visible) App.DocumentVisible(false, (int)TypeFromPath(path));
+            try { res.Model = App.OpenDoc6(path, (int)TypeFromPath(path), options, config ?? "", ref errors, ref warnings); }
+            finally { if (!visible) App.DocumentVisible(true, (int)TypeFromPath(path)); }
             res.Errors = errors;
             res.OpenedByUs = res.Model != null;
             return res;

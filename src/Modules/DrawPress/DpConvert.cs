@@ -51,7 +51,7 @@ namespace NorroBex.Modules.DrawPress
                     }
 
                     bool needVisible = rs.Any(r => SwExport.TryParse(r.Format, out var f) && SwExport.NeedsVisibleWindow(f));
-                    using (var res = SwDocs.Open(item.Path, true, needVisible, ""))
+                    using (var res = SwDocs.Open(item.Path, true, false, "", needVisible))
                     {
                         var model = res.Model;
                         if (model == null) { job.Error(item.Path, L.F("Sw.OpenFailed", res.Errors)); job.Step(); continue; }

@@ -125,7 +125,7 @@ namespace NorroBex.Modules.DrawPress
         {
             var m = s.Merge;
             if (!File.Exists(d.DrawingPath)) { job.Skip(d.DrawingPath, L.T("Sw.Missing")); return; }
-            using (var res = SwDocs.Open(d.DrawingPath, true, true, ""))
+            using (var res = SwDocs.Open(d.DrawingPath, true, false, "", true))
             {
                 var doc = res.Model;
                 if (doc == null) { job.Error(d.DrawingPath, L.F("Sw.OpenFailed", res.Errors)); return; }

@@ -49,6 +49,7 @@ namespace NorroBex.Host
 
             var modules = new SwModule[]
             {
+                new NorroBex.Modules.DrawPress.DrawPressModule(),
             };
             foreach (var m in modules)
             {

@@ -113,8 +113,8 @@ namespace SolidWorks.InMemory
                 if (doc.ReadOnly) Warnings = 2; // swFileLoadWarning_ReadOnly
             }
             if (!string.IsNullOrEmpty(Configuration) && doc.FindConfiguration(Configuration) != null) doc.ShowConfiguration2(Configuration);
-            doc.Visible = true;
-            Register(doc, true);
+            doc.Visible = doc.Visible || !_hiddenTypes.Contains((int)doc.Type);
+            Register(doc, doc.Visible);
             return doc;
         }
 

@@ -327,7 +327,7 @@ static class DpSw
             }
             if (!unprotected) { job.Skip(path, L.T("Sw.ReadOnly")); return null; }
         }
-        var r = SwDocs.Open(path, false, visible);
+        var r = SwDocs.Open(path, false, false, "", visible);
         if (r.Model == null) { job.Error(path, L.F("Sw.OpenFailed", r.Errors)); return null; }
         if (SwDocs.IsReadOnly(r.Model)) { r.Dispose(); job.Skip(path, L.T("Sw.ReadOnly")); return null; }
         return r;
