@@ -31,8 +31,8 @@ namespace NorroBex.Modules.DrawPress
             var docs = Collect(model, m, asmCtx, job);
             if (docs.Count == 0) { job.Warn(asmPath, L.T("DP.NoDrawings")); return outputs; }
 
-            string outFolder = DpNaming.OutputFolder(Is(m.OutputFolderMode, "Fixed") ? "Fixed" : "Subfolder",
-                m.OutputFolder, asmCtx, null, overrideRoot);
+            string outFolder = !string.IsNullOrWhiteSpace(overrideRoot) ? overrideRoot
+                : DpNaming.OutputFolder(Is(m.OutputFolderMode, "Fixed") ? "Fixed" : "Subfolder", m.OutputFolder, asmCtx, null);
             string pdfFolder = m.KeepIndividualPdfs
                 ? Path.Combine(outFolder, DpNaming.RelativeFolder(m.IndividualSubfolder, asmCtx))
                 : Path.Combine(Path.GetTempPath(), "DrawPress", "merge", Guid.NewGuid().ToString("N"));
