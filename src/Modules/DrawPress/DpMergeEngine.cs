@@ -186,7 +186,7 @@ namespace NorroBex.Modules.DrawPress
                 CoverPage = m.CoverPage, TocPage = m.TocPage, Bookmarks = m.Bookmarks,
                 CoverTitle = DpNaming.Render(m.CoverTitle, ctx).Trim(),
                 CoverSubtitle = DpNaming.Render(m.CoverSubtitle, ctx).Trim(),
-                CoverLines = coverLines,
+                CoverLines = coverLines, TocTitle = L.T("DP.Merge.Toc"),
             };
             o.CoverLines.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
             var r = DpPdf.Merge(entries, path, o);
