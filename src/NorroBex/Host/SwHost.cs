@@ -51,6 +51,7 @@ namespace NorroBex.Host
             var modules = new Func<SwModule>[]
             {
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
+                () => new NorroBex.Modules.DrawPress.DrawPressModule(),
                 () => new NorroBex.Modules.PackFlow.PackFlowModule(),
             };
             foreach (var create in modules)
