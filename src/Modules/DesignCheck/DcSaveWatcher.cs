@@ -97,6 +97,7 @@ namespace NorroBex.Modules.DesignCheck
             string folder = Render(string.IsNullOrWhiteSpace(s.SavePdfFolder) ? "{Folder}" : s.SavePdfFolder, doc, "");
             string name = Sofa.Core.Text.TokenTemplate.SafeFileName(Render(string.IsNullOrWhiteSpace(s.SavePdfName) ? "{FileName}" : s.SavePdfName, doc, ""));
             if (string.IsNullOrWhiteSpace(folder)) folder = Path.GetDirectoryName(path);
+            if (!Path.IsPathRooted(folder)) folder = Path.Combine(Path.GetDirectoryName(path), folder);
             Directory.CreateDirectory(folder);
             string dest = Path.Combine(folder, name + ".pdf");
             object pdfData = null;

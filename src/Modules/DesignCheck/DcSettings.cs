@@ -203,7 +203,7 @@ namespace NorroBex.Modules.DesignCheck
 
         public void Save() { SettingsStore.Save(SettingsLocation.Resolve(SettingsProduct), SettingsName, this); }
 
-        public static DcSettings Ensure(DcSettings s, bool starterIfEmpty)
+        public static DcSettings Ensure(DcSettings s, bool starterIfEmpty = false)
         {
             if (s.Rules == null) s.Rules = new List<DcRule>();
             if (s.SaveFills == null) s.SaveFills = new List<DcFill>();

@@ -368,7 +368,7 @@ namespace NorroBex.Modules.DesignCheck
             var allowed = r.PList("Values");
             foreach (string name in SwDocs.ToObjects(drawing.GetSheetNames()).OfType<string>())
             {
-                var sheet = drawing[name] as ISheet;
+                var sheet = drawing.get_Sheet(name);
                 string format = sheet?.GetTemplateName() ?? "";
                 string file = Path.GetFileName(format);
                 if (file.Length == 0) { add(L.F("DC.Msg.NoSheetFormat", name)); continue; }

@@ -10,6 +10,7 @@ using Sofa.Core.Licensing;
 using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
+using NorroBex.Modules.DesignCheck;
 
 namespace NorroBex.Host
 {
@@ -49,6 +50,7 @@ namespace NorroBex.Host
 
             var modules = new SwModule[]
             {
+                new DesignCheckModule(),
             };
             foreach (var m in modules)
             {
