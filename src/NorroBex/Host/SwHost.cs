@@ -10,7 +10,6 @@ using Sofa.Core.Licensing;
 using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
-using NorroBex.Modules.DesignCheck;
 
 namespace NorroBex.Host
 {
@@ -50,7 +49,8 @@ namespace NorroBex.Host
 
             var modules = new SwModule[]
             {
-                new DesignCheckModule(),
+                new NorroBex.Modules.BomCraft.BomCraftModule(),
+                new NorroBex.Modules.DesignCheck.DesignCheckModule(),
             };
             foreach (var m in modules)
             {
