@@ -132,6 +132,24 @@ namespace NorroBex.Tests
             Assert.Equal(0, watcher.Count);
         }
 
+        [Theory]
+        [InlineData("Off", true)]
+        [InlineData("Report", true)]
+        [InlineData("Ask", false)]      // no desktop: the question is answered "no"
+        [InlineData("Block", false)]
+        public void SaveModes_ErrorsCancelTheSaveOnlyInAskAndBlock(string mode, bool saved)
+        {
+            var s = DcSettings.Ensure(new DcSettings(), true);
+            s.SaveEnabled = true; s.SaveMode = mode;
+            s.Save();
+            var bolt = Part("Bolt.SLDPRT", null, null);                 // no description, no material: 2 errors
+            new DcSaveWatcher(() => _app).Attach(bolt);
+
+            int e = 0, w = 0;
+            Assert.Equal(saved, bolt.Save3(1, ref e, ref w));
+            Assert.Equal(saved, File.Exists(bolt.PathName));
+        }
+
         [Fact]
         public void FlowBlock_IsCatalogued_WritesReportAndStopsTheFlowOnErrors()
         {
