@@ -52,6 +52,7 @@ namespace NorroBex.Host
             {
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
+                () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
                 () => new NorroBex.Modules.PackFlow.PackFlowModule(),
             };
             foreach (var create in modules)
