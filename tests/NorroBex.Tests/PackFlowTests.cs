@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using NorroBex.Host;
+using NorroBex.Modules.DesignCheck;
 using NorroBex.Modules.PackFlow;
 using SolidWorks.InMemory;
 using Sofa.Core.Licensing;
@@ -22,14 +23,22 @@ namespace NorroBex.Tests
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "packflow-" + Guid.NewGuid().ToString("N"));
         private readonly SwApp _app = new SwApp();
+        private readonly string _root = SettingsLocation.LocalRoot;
 
         public PackFlowTests()
         {
             Directory.CreateDirectory(_dir);
             SwDocs.App = _app;
+            SettingsLocation.LocalRoot = Path.Combine(_dir, "settings");
             L.Register(typeof(PfRunner).Assembly, "NorroBex.i18n.PackFlow");   // as PackFlowModule.Register does
         }
-        public void Dispose() { SwDocs.App = null; try { Directory.Delete(_dir, true); } catch { } }
+
+        public void Dispose()
+        {
+            SwDocs.App = null;
+            SettingsLocation.LocalRoot = _root;
+            try { Directory.Delete(_dir, true); } catch { }
+        }
 
         private string P(string name) => Path.Combine(_dir, name);
 
@@ -75,6 +84,21 @@ namespace NorroBex.Tests
             Assert.Equal((true, "*.pdf"), (opts.Zip, opts.Patterns));
             Assert.IsType<PfNoteOptions>(PfRunner.OptionsFor(FlowBlockCatalog.All().Single(b => b.Id == "packflow.note"), back.Steps[1]));   // none saved: the block's defaults
             Assert.Equal("A (3)", PfJson.UniqueName(new[] { "A", "a (2)" }, "A"));
+        }
+
+        [Fact]
+        public void Settings_FlowLibrarySavedAndLoaded()
+        {
+            var s = new PfSettings { LastFlow = "Pack" };
+            s.Flows.Add(new PfFlow { Name = "Pack", Steps = { new PfStep { BlockId = "packflow.collect", Options = new PfCollectOptions { SubFolder = "P" } } } });
+            s.Flows.Add(new PfFlow { Name = "Empty", Steps = null });
+            s.Save();
+
+            var back = PfSettings.Load();
+            Assert.Equal(new[] { "Pack", "Empty" }, back.Flows.Select(f => f.Name));
+            Assert.Empty(back.Find("EMPTY").Steps);
+            var collect = FlowBlockCatalog.All().Single(b => b.Id == "packflow.collect");
+            Assert.Equal("P", ((PfCollectOptions)PfRunner.OptionsFor(collect, back.Find(back.LastFlow).Steps[0])).SubFolder);
         }
 
         [Fact]
@@ -140,7 +164,7 @@ namespace NorroBex.Tests
         }
 
         [Fact]
-        public void Runner_SkipsDisabledAndLocked_StopsOnErrorOrCancel()
+        public void Runner_SkipsDisabledAndLocked_StopsOnErrorStopFlagOrCancel()
         {
             var top = Top();
             var disabled = Step("packflow.note", new PfNoteOptions { FileName = "disabled.txt" }); disabled.Enabled = false;
@@ -151,6 +175,11 @@ namespace NorroBex.Tests
             Assert.Equal(new[] { "Error", "Ok", "Error" }, results.Select(r => r.Status));    // disabled not run; stopped at gone.block
             Assert.False(File.Exists(Path.Combine(P("Top_Default_P-42"), "disabled.txt")));
 
+            var job = new JobContext();                                                    // DesignCheck's errors raise the stop flag
+            var stopped = PfRunner.Run(_app, top, Flow(Step("designcheck.run", new DcBlockOptions { FailOnErrors = true }, false), Step("packflow.note")), 1, null, job);
+            Assert.Equal("Error", stopped.Single().Status);
+            Assert.Contains(job.Lines, l => l.Status == ResultStatus.Warning && l.Message.StartsWith("The flow was stopped: "));
+
             var cancelled = new JobContext(); cancelled.Cancel();
             Assert.Throws<OperationCanceledException>(() => PfRunner.Run(_app, top, flow, 1, null, cancelled));
 
@@ -160,7 +189,7 @@ namespace NorroBex.Tests
             current.SetValue(null, host);
             try
             {
-                var job = new JobContext();
+                job = new JobContext();
                 var locked = PfRunner.Run(_app, top, Flow(Step("packflow.note")), 1, null, job);
                 Assert.Equal("Skipped", locked.Single().Status);
                 Assert.Contains(job.Lines, l => l.Status == ResultStatus.Skipped && l.Message == "PackFlow is not licensed");
@@ -192,32 +221,6 @@ namespace NorroBex.Tests
 
             foreach (var bad in new[] { " ", "{\"Format\":\"Other\",\"Flow\":{}}", "{\"Flow\":null}", "{\"Steps\":[{\"BlockId\":\"\"}]}" })
                 Assert.Throws<FormatException>(() => PfJson.Import(bad));
-        }
-    }
-
-    /// <summary>PackFlow's flow library in the settings store.</summary>
-    [Collection("SettingsLocation")]
-    public class PackFlowSettingsTests : IDisposable
-    {
-        private readonly string _root = SettingsLocation.LocalRoot;
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "pfset-" + Guid.NewGuid().ToString("N"));
-
-        public PackFlowSettingsTests() { SettingsLocation.LocalRoot = _dir; }
-        public void Dispose() { SettingsLocation.LocalRoot = _root; try { Directory.Delete(_dir, true); } catch { } }
-
-        [Fact]
-        public void Settings_FlowLibrarySavedAndLoaded()
-        {
-            var s = new PfSettings { LastFlow = "Pack" };
-            s.Flows.Add(new PfFlow { Name = "Pack", Steps = { new PfStep { BlockId = "packflow.collect", Options = new PfCollectOptions { SubFolder = "P" } } } });
-            s.Flows.Add(new PfFlow { Name = "Empty", Steps = null });
-            s.Save();
-
-            var back = PfSettings.Load();
-            Assert.Equal(new[] { "Pack", "Empty" }, back.Flows.Select(f => f.Name));
-            Assert.Empty(back.Find("EMPTY").Steps);
-            var collect = FlowBlockCatalog.All().Single(b => b.Id == "packflow.collect");
-            Assert.Equal("P", ((PfCollectOptions)PfRunner.OptionsFor(collect, back.Find(back.LastFlow).Steps[0])).SubFolder);
         }
     }
 }
