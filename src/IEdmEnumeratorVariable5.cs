@@ -5,7 +5,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("BDD21F6C-9752-41EB-AFD3-87113315EDC0")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmEnumeratorVariable5 {
     
     [System.Runtime.InteropServices.DispIdAttribute(1)]

@@ -5,7 +5,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("183B3576-3408-401D-946D-ED3A8E8B207D")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmEnumeratorVariable8 : IEdmEnumeratorVariable7 {
     
     [System.Runtime.InteropServices.DispIdAttribute(7)]

@@ -5,7 +5,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("77438162-67E6-418C-8528-3E8C39DAA498")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmEnumeratorVersion5 {
     
     [System.Runtime.InteropServices.DispIdAttribute(11)]

@@ -6,7 +6,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("BDFB0459-491E-4E29-9E86-A726B508766F")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmFile5 : IEdmObject5 {
     
     [System.Runtime.InteropServices.DispIdAttribute(1)]

@@ -6,7 +6,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("050E7719-E0B4-4824-824F-6055B41B52FD")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmFolder5 : IEdmObject5 {
     
     [System.Runtime.InteropServices.DispIdAttribute(1)]

@@ -6,7 +6,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("7D4C9D88-39FC-4788-9C0F-247140BA2690")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmFolder6 : IEdmFolder5 {
     
     [System.Runtime.InteropServices.DispIdAttribute(8)]

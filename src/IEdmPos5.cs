@@ -6,7 +6,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("31732F6B-3B90-44D2-BBC4-4B009A607524")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmPos5 {
     
     [System.Runtime.InteropServices.DispIdAttribute(1)]

@@ -6,7 +6,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("66557918-202B-4CC7-BF69-702E791DC8EA")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmReference10 : IEdmReference9 {
     
     [System.Runtime.InteropServices.DispIdAttribute(23)]

@@ -6,7 +6,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("1CEB77B8-9FDA-45D3-A85A-8E8C0ECA357D")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmReference5 {
     
     [System.Runtime.InteropServices.DispIdAttribute(1)]

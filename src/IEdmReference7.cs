@@ -6,7 +6,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("6AA0FFB5-2A2C-4E31-A68D-9BFC9BAB9D2D")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmReference7 : IEdmReference6 {
     
     [System.Runtime.InteropServices.DispIdAttribute(21)]

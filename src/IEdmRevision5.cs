@@ -6,7 +6,6 @@ namespace EPDM.Interop.epdm {
   
   [System.Runtime.InteropServices.ComImportAttribute()]
   [System.Runtime.InteropServices.GuidAttribute("E291E44B-A7D1-48B6-AD59-02B123056DE7")]
-  [System.Runtime.InteropServices.TypeIdentifierAttribute()]
   public interface IEdmRevision5 {
     
     [System.Runtime.InteropServices.DispIdAttribute(1)]

@@ -12,6 +12,14 @@ namespace Sofa.Pdm
         /// <summary>Parent window handle for PDM dialogs.</summary>
         public static int ParentWindow { get; set; }
 
+        /// <summary>Creates the vault objects in place of the PDM client when set (a stand-in vault).</summary>
+        public static Func<EPDM.Interop.epdm.IEdmVault5> Factory
+        {
+            get { return _factory; }
+            set { _factory = value; _unavailable = false; Vaults.Clear(); }
+        }
+        private static Func<EPDM.Interop.epdm.IEdmVault5> _factory;
+
         /// <summary>The logged-in vault that owns a path, or null when it isn't in a PDM vault / no client.</summary>
         public static EPDM.Interop.epdm.IEdmVault5 VaultFor(string path)
         {
@@ -33,6 +41,7 @@ namespace Sofa.Pdm
 
         public static EPDM.Interop.epdm.IEdmVault5 CreateVault()
         {
+            if (_factory != null) return _factory();
             var t = Type.GetTypeFromProgID("ConisioLib.EdmVault")
                     ?? throw new InvalidOperationException("SOLIDWORKS PDM client not installed");
             return (EPDM.Interop.epdm.IEdmVault5)Activator.CreateInstance(t);

@@ -4,7 +4,7 @@ namespace EPDM.Interop.epdm
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
 
-    [Guid("DF0EDC59-1AD6-401A-B332-70C10318E263"), TypeIdentifier]
+    [Guid("DF0EDC59-1AD6-401A-B332-70C10318E263")]
     [ComImport]
     public interface IEdmSearch5
     {
@@ -30,7 +30,7 @@ namespace EPDM.Interop.epdm
         [return: MarshalAs(UnmanagedType.Interface)]
         IEdmSearchResult5 GetNextResult();
     }
-    [Guid("EFC0A883-C935-4D9D-95BC-D4289BDA0B75"), TypeIdentifier]
+    [Guid("EFC0A883-C935-4D9D-95BC-D4289BDA0B75")]
     [ComImport]
     public interface IEdmSearchResult5 : IEdmObject5
     {
@@ -54,7 +54,7 @@ namespace EPDM.Interop.epdm
 
 
     }
-    [Guid("2A63A9B1-DA96-4E66-B50F-6A279EF9878C"), TypeIdentifier]
+    [Guid("2A63A9B1-DA96-4E66-B50F-6A279EF9878C")]
     [ComImport]
     public interface IEdmState5 : IEdmObject5
     {
@@ -62,7 +62,7 @@ namespace EPDM.Interop.epdm
         string Name { [MethodImpl(MethodImplOptions.InternalCall), DispId(4)] [return: MarshalAs(UnmanagedType.BStr)] get; }
         
     }
-    [Guid("A8D54BE9-1EFE-43FA-BED8-25C45467E2FE"), TypeIdentifier]
+    [Guid("A8D54BE9-1EFE-43FA-BED8-25C45467E2FE")]
     [ComImport]
     public interface IEdmState6 : IEdmState5
     {
@@ -70,7 +70,7 @@ namespace EPDM.Interop.epdm
         new string Name { [MethodImpl(MethodImplOptions.InternalCall), DispId(4)] [return: MarshalAs(UnmanagedType.BStr)] get; }
 
     }
-    [Guid("AAFEA179-C9AE-4032-81C4-2AFCAA67B81A"), TypeIdentifier]
+    [Guid("AAFEA179-C9AE-4032-81C4-2AFCAA67B81A")]
     [ComImport]
     public interface IEdmStrLst5
     {
@@ -81,7 +81,7 @@ namespace EPDM.Interop.epdm
         [return: MarshalAs(UnmanagedType.BStr)]
         string GetNext([In, MarshalAs(UnmanagedType.Interface)] IEdmPos5 poPos);
     }
-    [Guid("9F0EDBAF-8E2E-498A-8C7C-D335F275EDEE"), TypeIdentifier]
+    [Guid("9F0EDBAF-8E2E-498A-8C7C-D335F275EDEE")]
     [ComImport]
     public interface IEdmUser5 : IEdmObject5
     {
@@ -94,7 +94,7 @@ namespace EPDM.Interop.epdm
         [MethodImpl(MethodImplOptions.InternalCall), DispId(9)]
         bool HasSysRight([In] EdmSysRightFlags eRight);
     }
-    [Guid("C9DB8377-6FD2-4FC8-A00D-AACAAFDD27CF"), TypeIdentifier]
+    [Guid("C9DB8377-6FD2-4FC8-A00D-AACAAFDD27CF")]
     [ComImport]
     public interface IEdmUser8 : IEdmUser7
     {
@@ -103,7 +103,7 @@ namespace EPDM.Interop.epdm
 
 
     }
-    [Guid("643D9811-E60C-4B2E-88B6-7C1F6C9ACF83"), TypeIdentifier]
+    [Guid("643D9811-E60C-4B2E-88B6-7C1F6C9ACF83")]
     [ComImport]
     public interface IEdmUserGroup5 : IEdmObject5
     {
@@ -120,7 +120,7 @@ namespace EPDM.Interop.epdm
         [return: MarshalAs(UnmanagedType.Interface)]
         IEdmUser5 GetNextUser([In, MarshalAs(UnmanagedType.Interface)] IEdmPos5 poPos);
     }
-    [Guid("443168F7-D42C-4438-82BF-E22F2B5A1822"), TypeIdentifier]
+    [Guid("443168F7-D42C-4438-82BF-E22F2B5A1822")]
     [ComImport]
     public interface IEdmUserMgr10 : IEdmUserMgr9
     {
@@ -143,7 +143,7 @@ namespace EPDM.Interop.epdm
         [MethodImpl(MethodImplOptions.InternalCall), DispId(12)]
         void SetFolderPermissions([In] EdmFolderPermission[] poPermissions);
     }
-    [Guid("C1838CD4-4DBB-4926-965A-BE5F1ADB2544"), TypeIdentifier]
+    [Guid("C1838CD4-4DBB-4926-965A-BE5F1ADB2544")]
     [ComImport]
     public interface IEdmUserMgr5
     {
@@ -170,7 +170,7 @@ namespace EPDM.Interop.epdm
         [MethodImpl(MethodImplOptions.InternalCall)]
         IEdmUserGroup5 GetNextUserGroup([In, MarshalAs(UnmanagedType.Interface)] IEdmPos5 poPos);
     }
-    [Guid("0A13B4DD-005C-4E78-A674-3CEFBA12A0F6"), TypeIdentifier]
+    [Guid("0A13B4DD-005C-4E78-A674-3CEFBA12A0F6")]
     [ComImport]
     public interface IEdmVariableMgr5
     {
@@ -178,7 +178,7 @@ namespace EPDM.Interop.epdm
         [return: MarshalAs(UnmanagedType.Interface)]
         IEdmVariable5 GetVariable([In, MarshalAs(UnmanagedType.Struct)] ref object poIdOrName);
     }
-    [Guid("11AD8C69-12EA-4C9D-B20B-8C6D43B735AC"), TypeIdentifier]
+    [Guid("11AD8C69-12EA-4C9D-B20B-8C6D43B735AC")]
     [ComImport]
     public interface IEdmVault5
     {
@@ -209,7 +209,7 @@ namespace EPDM.Interop.epdm
 
 
     }
-    [Guid("B5D65607-3FF0-40EB-8086-54A1C9E2F4AD"), TypeIdentifier]
+    [Guid("B5D65607-3FF0-40EB-8086-54A1C9E2F4AD")]
     [ComImport]
     public interface IEdmVault7 : IEdmVault6
     {
@@ -223,21 +223,21 @@ namespace EPDM.Interop.epdm
         [return: MarshalAs(UnmanagedType.IDispatch)]
         new object CreateUtility([In] EdmUtility eType);
     }
-    [Guid("9658BBDE-11F6-46B8-9A0B-06786D63B5C3"), TypeIdentifier]
+    [Guid("9658BBDE-11F6-46B8-9A0B-06786D63B5C3")]
     [ComImport]
     public interface IEdmVault8 : IEdmVault7
     {
         [MethodImpl(MethodImplOptions.InternalCall), DispId(30)]
         void GetVaultViews(out EdmViewInfo[] ppoRetViews, [In] bool bOnlyLoggedIn);
     }
-    [Guid("2896E6F2-2165-40F6-8745-E3BABE0BF758"), TypeIdentifier]
+    [Guid("2896E6F2-2165-40F6-8745-E3BABE0BF758")]
     [ComImport]
     public interface IEdmVersion5
     {
         [DispId(12)]
         object VersionDate { [MethodImpl(MethodImplOptions.InternalCall), DispId(12)] [return: MarshalAs(UnmanagedType.Struct)] get; }
     }
-    [Guid("924D8A94-7FD8-47B5-A9BB-9C54E9FAA09C"), TypeIdentifier]
+    [Guid("924D8A94-7FD8-47B5-A9BB-9C54E9FAA09C")]
     [ComImport]
     public interface IEdmWorkflow6 : IEdmObject5
     {
@@ -249,7 +249,7 @@ namespace EPDM.Interop.epdm
         [return: MarshalAs(UnmanagedType.Interface)]
         IEdmState6 GetNextState([In, MarshalAs(UnmanagedType.Interface)] IEdmPos5 poPos);
     }
-    [Guid("312A1BE2-7863-4591-BF7F-A57CD9167BDB"), TypeIdentifier]
+    [Guid("312A1BE2-7863-4591-BF7F-A57CD9167BDB")]
     [ComImport]
     public interface IEdmWorkflowMgr6
     {
@@ -260,7 +260,7 @@ namespace EPDM.Interop.epdm
         [return: MarshalAs(UnmanagedType.Interface)]
         IEdmWorkflow6 GetNextWorkflow([In, MarshalAs(UnmanagedType.Interface)] IEdmPos5 poPos);
     }
-    [Guid("E0BF2F46-4C4D-498B-92C0-B26EEBD34E64"), TypeIdentifier]
+    [Guid("E0BF2F46-4C4D-498B-92C0-B26EEBD34E64")]
     [ComImport]
     public interface IEdmVariable5 : IEdmObject5
     {

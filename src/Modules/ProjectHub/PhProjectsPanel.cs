@@ -197,7 +197,7 @@ namespace NorroBex.Modules.ProjectHub
 			}
 
 			_locked.Visibility = Visibility.Collapsed;
-			_work.Visibility = Visibility.Visible;
+			_main.Visibility = Visibility.Visible;
 			_ctx = new PhContext(_vault, null, Hwnd);
 			if (!_ctx.Access.CanView)
 			{
@@ -447,7 +447,7 @@ namespace NorroBex.Modules.ProjectHub
 				return;
 			}
 			var kind = PhBomNode.KindOf(it.Path);
-			if (kind != PhFileKind.Part && kind != PhFileKind.Unknown)
+			if (kind != PhFileKind.Part && kind != PhFileKind.Assembly)
 			{
 				Msg.Info(L.T("PH.Sw.NotComponent"));
 				return;

@@ -59,7 +59,7 @@ namespace Sofa.ProjectHub
             node.Quantity = isTop ? 1 : (reference is IEdmReference7 r7 ? Math.Max(1, r7.RefCount) : 1);
             try { node.Configuration = ((IEdmReference10)reference).RefConfiguration; } catch { node.Configuration = ""; }
 
-            if (node.Kind != PhFileKind.Component || !ancestors.Add(node.FileId))
+            if (node.Kind != PhFileKind.Assembly || !ancestors.Add(node.FileId))
                 return node;
 
             List<PhBomNode> children;
@@ -79,7 +79,7 @@ namespace Sofa.ProjectHub
                 }
                 children = children.GroupBy(c => c.FileId + "|" + c.Configuration)
                                    .Select(g => { PhBomNode f = g.First(); if (g.Count() > 1) f.Quantity = g.Sum(x => x.Quantity); return f; })
-                                   .OrderBy(c => c.Kind != PhFileKind.Component ? 1 : 0).ThenBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase)
+                                   .OrderBy(c => c.Kind != PhFileKind.Assembly ? 1 : 0).ThenBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase)
                                    .ToList();
                 _children[node.FileId] = children;
             }

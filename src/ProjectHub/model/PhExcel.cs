@@ -86,7 +86,7 @@ namespace Sofa.ProjectHub
 
         public static string StateText(PhOutputInfo o)
         {
-            if (o == null || o.State == PhOutputState.None) return "";
+            if (o == null || o.State == PhOutputState.NotApplicable) return "";
             return Sofa.Core.Localization.L.T("PH.Out." + o.State) + (o.Linked || o.State == PhOutputState.Missing ? "" : " *");
         }
     }
