@@ -10,6 +10,7 @@ using Sofa.Core.Licensing;
 using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
+using NorroBex.Modules.ProjectHub;
 
 namespace NorroBex.Host
 {
@@ -47,13 +48,17 @@ namespace NorroBex.Host
             App.SetAddinCallbackInfo2(0, _addin, cookie);
             License = new LicenseManager();
 
-            var modules = new SwModule[]
+            // Each module is made inside its own try: a module type that can't load (Mono has no WPF, and
+            // SwModule.CreatePanel returns a WPF type) is logged and left out instead of stopping the start.
+            var modules = new Func<SwModule>[]
             {
+                () => new ProjectHubSwModule(),
             };
-            foreach (var m in modules)
+            foreach (var make in modules)
             {
-                try { _modules.Add(m); m.Attach(this); }
-                catch (Exception ex) { Log.Error("Module " + m.Title, ex); }
+                SwModule m = null;
+                try { m = make(); _modules.Add(m); m.Attach(this); }
+                catch (Exception ex) { Log.Error("Module " + (m?.Title ?? make.Method.Name), ex); }
             }
 
             _cmdMgr = App.GetCommandManager(cookie);
