@@ -48,17 +48,17 @@ namespace NorroBex.Host
             App.SetAddinCallbackInfo2(0, _addin, cookie);
             License = new LicenseManager();
 
-            // Each module is made inside its own try: a module type that can't load (Mono has no WPF, and
-            // SwModule.CreatePanel returns a WPF type) is logged and left out instead of stopping the start.
+            // Her modül kendi yapıcısıyla: yüklenemeyen (ör. WPF yoksa paneli olan) modül yalnız kendisi düşer.
             var modules = new Func<SwModule>[]
             {
+                () => new NorroBex.Modules.BomCraft.BomCraftModule(),
                 () => new ProjectHubSwModule(),
             };
-            foreach (var make in modules)
+            foreach (var create in modules)
             {
                 SwModule m = null;
-                try { m = make(); _modules.Add(m); m.Attach(this); }
-                catch (Exception ex) { Log.Error("Module " + (m?.Title ?? make.Method.Name), ex); }
+                try { m = create(); _modules.Add(m); m.Attach(this); }
+                catch (Exception ex) { Log.Error("Module " + m?.Title, ex); }
             }
 
             _cmdMgr = App.GetCommandManager(cookie);
