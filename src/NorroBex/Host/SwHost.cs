@@ -52,6 +52,7 @@ namespace NorroBex.Host
             var modules = new Func<SwModule>[]
             {
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
+                () => new NorroBex.Modules.DrawPress.DrawPressModule(),
                 () => new ProjectHubSwModule(),
             };
             foreach (var create in modules)
