@@ -53,6 +53,7 @@ namespace NorroBex.Host
             {
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
+                () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
                 () => new ProjectHubSwModule(),
             };
             foreach (var create in modules)
