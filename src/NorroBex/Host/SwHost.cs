@@ -10,6 +10,7 @@ using Sofa.Core.Licensing;
 using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
+using NorroBex.Modules.ProjectHub;
 
 namespace NorroBex.Host
 {
@@ -54,6 +55,7 @@ namespace NorroBex.Host
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
                 () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
                 () => new NorroBex.Modules.PackFlow.PackFlowModule(),
+                () => new ProjectHubSwModule(),
             };
             foreach (var create in modules)
             {
