@@ -180,10 +180,10 @@ namespace NorroBex.Modules.SheetPro
             {
                 if (!string.IsNullOrEmpty(config))
                 {
-                    var pv = Sofa.Sw.SwProps.Get(model.Extension[config], name);
+                    var pv = Sofa.Sw.SwProps.Get(model.Extension.CustomPropertyManager[config], name);
                     if (!string.IsNullOrEmpty(pv?.Display)) return pv.Display;
                 }
-                var v = Sofa.Sw.SwProps.Get(model.Extension[""], name);
+                var v = Sofa.Sw.SwProps.Get(model.Extension.CustomPropertyManager[""], name);
                 if (!string.IsNullOrEmpty(v?.Display)) return v.Display;
                 if (cutList != null)
                 {

@@ -51,6 +51,7 @@ namespace NorroBex.Host
             var modules = new Func<SwModule>[]
             {
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
+                () => new NorroBex.Modules.SheetPro.SheetProModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
             };
             foreach (var create in modules)

@@ -164,7 +164,7 @@ namespace NorroBex.Modules.SheetPro
                 _rows.Add(new NestRow
                 {
                     Name = p.Name, Path = p.Path, Material = p.Material, Thickness = p.Thickness,
-                    Qty = Math.Max(1, p.Qty), Width = p.Width, Height = p.Height, Part = p
+                    Qty = Math.Max(1, p.Qty), Width = Math.Max(p.Width, p.Height), Height = Math.Min(p.Width, p.Height), Part = p
                 });
             }
             _status.Text = L.F("SP.Nest.Loaded", parts.Count, warnings.Count) + (noManifest ? "  ·  " + L.T("SP.Nest.NoManifest") : "");

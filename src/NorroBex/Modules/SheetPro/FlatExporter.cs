@@ -66,7 +66,7 @@ namespace NorroBex.Modules.SheetPro
                     seq++;
                     NorroBex.Modules.SheetPro.Engine.FlatNameData nd = NameData(item, b, bodies.Count, row.Qty, seq, s);
                     string file = NorroBex.Modules.SheetPro.Engine.SpTemplate.FileName(o.FileNameTemplate ?? s.FlatFileNameTemplate, nd, s.Decimals, s.DecimalSeparator);
-                    if (o.AppendSuffix)
+                    if (o.AppendSuffix && !string.IsNullOrWhiteSpace(o.SuffixTemplate ?? s.FlatSuffixTemplate))
                         file += NorroBex.Modules.SheetPro.Engine.SpTemplate.FileName(o.SuffixTemplate ?? s.FlatSuffixTemplate, nd, s.Decimals, s.DecimalSeparator);
                     string folder = NorroBex.Modules.SheetPro.Engine.SpTemplate.Folder(o.FolderTemplate ?? s.FlatFolderTemplate, nd, s.Decimals, s.DecimalSeparator);
                     string outFile = NorroBex.Modules.SheetPro.Engine.SpTemplate.Unique(System.IO.Path.Combine(o.OutputFolder, folder, file + ext), used);
@@ -165,7 +165,8 @@ namespace NorroBex.Modules.SheetPro
                     if (attempt > 1)
                     {
                         model.ClearSelection2(true);
-                        if (b.FlatPattern != null) { try { b.FlatPattern.Select2(false, -1); } catch { } }
+                        bool again = false; if (b.FlatPattern != null) { try { again = b.FlatPattern.Select2(false, -1); } catch { } }
+                        if (!again && b.Body != null) { try { b.Body.Select2(false, null); } catch { } }
                     }
                     ok = part.ExportToDWG2(outPath, model.GetPathName(), 1, true, null, false, false, mask, null) && File.Exists(outPath);
                 }

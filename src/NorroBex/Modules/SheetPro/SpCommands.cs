@@ -74,7 +74,7 @@ namespace NorroBex.Modules.SheetPro
                 SourceField(doc),
                 new FormField { Key = "folder", Label = L.T("SP.Src.Folder"), Kind = FieldKind.Folder, Hint = L.T("SP.Src.FolderHint") },
                 new FormField { Key = "sub",    Label = L.T("Sw.Source.IncludeSubfolders"), Kind = FieldKind.Check, Checked = s.FlatIncludeSubfolders },
-                new FormField { Key = "allcfg", Label = L.T("SP.Flat.AllConfigs"), Kind = FieldKind.Check, Checked = s.FlatAllConfigsForPart, Hint = L.T("SP.Flat.AllConfigsHint") }
+                new FormField { Key = "allcfg", Label = L.T("SP.Flat.AllConfigs"), Kind = FieldKind.Check, Checked = IsModel(doc) ? s.FlatAllConfigsForPart : s.FlatFolderAllConfigs, Hint = L.T("SP.Flat.AllConfigsHint") }
             };
             if (s.FlatMultiplyQty)
                 fields.Add(new FormField { Key = "mult", Label = L.T("SP.Multiplier"), Kind = FieldKind.Money, Value = "1", Hint = L.T("SP.MultiplierHint") });

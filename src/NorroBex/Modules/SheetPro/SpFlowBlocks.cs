@@ -134,7 +134,8 @@ namespace NorroBex.Modules.SheetPro
             ctx.Job.Info(L.F("SP.Opt.Total", plan.BarCount, SpNum.Format(plan.StockLength / 1000d, 2),
                 SpNum.Format(plan.WastePercent, 2), plan.UnplacedCount, SpNum.Format(plan.Cost, 2)));
             if (plan.UnplacedCount > 0) ctx.Job.Warn(Path.GetFileName(pPath),
-                L.F("SP.Opt.UnplacedList", plan.UnplacedCount, ""));
+                L.F("SP.Opt.UnplacedList", plan.UnplacedCount, string.Join(", ", plan.Groups.SelectMany(g => g.Unplaced)
+                    .Select(i => (string.IsNullOrEmpty(i.Piece?.Label) ? "" : i.Piece.Label + " ") + SpNum.Format(i.Length, 1)).Distinct())));
         }
     }
 
