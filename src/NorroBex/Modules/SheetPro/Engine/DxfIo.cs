@@ -123,6 +123,9 @@ namespace NorroBex.Modules.SheetPro.Engine
 
             var layers = d.Layers.Concat(layerColors?.Keys ?? Enumerable.Empty<string>()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             P(0, "SECTION"); P(2, "TABLES");
+            P(0, "TABLE"); P(2, "LTYPE"); P(70, 1);
+            P(0, "LTYPE"); P(2, "CONTINUOUS"); P(70, 0); P(3, "Solid line"); P(72, 65); P(73, 0); P(40, 0);
+            P(0, "ENDTAB");
             P(0, "TABLE"); P(2, "LAYER"); P(70, layers.Count);
             foreach (var l in layers)
             {
