@@ -130,6 +130,12 @@ namespace NorroBex.Tests
             Assert.Equal("300 x 200 x 2", SwProps.Get(SwProps.Manager(part, PropScope.Config("Default")), _s.BBoxSizeProp).Display);
             Assert.False(part.Dirty);
             Assert.Equal(0, ctx.Count(ResultStatus.Error));
+
+            // From the bodies, in cm rounded up, on the file's properties.
+            _s.BBoxUnit = "cm"; _s.BBoxRoundUp = true; _s.BBoxScope = "File"; _s.BBoxTemplate = "{L}x{W}x{T} {Unit}";
+            part.Bodies[0].Box = new[] { 0, 0, 0, 0.30001, 0.002, 0.2 };
+            BoundingBoxTool.Run(SpScan.FromModel(part, _s, 1, false), _s, new BBoxJobOptions { Source = "Body" }, new JobContext());
+            Assert.Equal("30.1x20x0.2 cm", SwProps.Get(SwProps.Manager(part, PropScope.FileScope), _s.BBoxSizeProp).Display);
         }
 
         [Fact]
