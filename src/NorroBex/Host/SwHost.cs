@@ -54,6 +54,7 @@ namespace NorroBex.Host
                 () => new NorroBex.Modules.SheetPro.SheetProModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
                 () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
+                () => new NorroBex.Modules.PackFlow.PackFlowModule(),
             };
             foreach (var create in modules)
             {
