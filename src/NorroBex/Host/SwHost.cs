@@ -52,6 +52,7 @@ namespace NorroBex.Host
             var modules = new Func<SwModule>[]
             {
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
+                () => new NorroBex.Modules.SheetPro.SheetProModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
                 () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
                 () => new NorroBex.Modules.PackFlow.PackFlowModule(),
