@@ -120,7 +120,7 @@ namespace NorroBex.Modules.WorkTools
                 Overwrite = o.Overwrite,
                 OpenResult = false
             };
-            var propLines = (o.PropertyUpdates ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.IndexOf('=') > 0);
+            var propLines = (o.PropertyUpdates ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.IndexOf('=') > 0 && !l.StartsWith("#"));
             opt.PropertyUpdates = propLines.Select(l => new Modules.WorkTools.PropUpdate
             {
                 Name = l.Substring(0, l.IndexOf('=')).Trim(),

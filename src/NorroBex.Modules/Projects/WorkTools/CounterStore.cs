@@ -42,14 +42,14 @@ namespace NorroBex.Modules.WorkTools
                 first = data.TryGetValue(key, out current) ? current : start;
                 data[key] = first + (long)count * step;
                 return Tuple.Create(first, true);
-            }).Item1;
+            });
         }
 
         public long Peek(string key, long start = 1)
         {
             key = NormalizeKey(key);
             if (!File.Exists(FilePath)) return start;
-            return this.WithLock(delegate (Dictionary<string, long> data) { long v; return Tuple.Create(data.TryGetValue(key, out v) ? v : start, false); }).Item1;
+            return this.WithLock(delegate (Dictionary<string, long> data) { long v; return Tuple.Create(data.TryGetValue(key, out v) ? v : start, false); });
         }
 
         /// <summary>Elle atlama ve yeniden sayma için açık set. nextValue bir sonraki verilecek sayıdır.</summary>
@@ -62,13 +62,13 @@ namespace NorroBex.Modules.WorkTools
         public bool Remove(string key)
         {
             key = NormalizeKey(key);
-            return this.WithLock(delegate (Dictionary<string, long> data) { bool r = data.Remove(key); return Tuple.Create(r, r); }).Item1;
+            return this.WithLock(delegate (Dictionary<string, long> data) { bool r = data.Remove(key); return Tuple.Create(r, r); });
         }
 
         public Dictionary<string, long> All()
         {
             if (!File.Exists(FilePath)) return new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-            return this.WithLock(delegate (Dictionary<string, long> d) { return Tuple.Create(new Dictionary<string, long>(d, StringComparer.OrdinalIgnoreCase), false); }).Item1;
+            return this.WithLock(delegate (Dictionary<string, long> d) { return Tuple.Create(new Dictionary<string, long>(d, StringComparer.OrdinalIgnoreCase), false); });
         }
 
         public static string NormalizeKey(string key)

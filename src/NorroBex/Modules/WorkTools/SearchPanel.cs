@@ -186,7 +186,7 @@ namespace NorroBex.Modules.WorkTools
             var hits = _index.Search(q, _s.SearchMaxResults);
             _grid.ItemsSource = hits.Select(e => new SearchRow
             {
-                Entry = e, Name = e.Name, Type = e.Ext.TrimStart('.').Replace("sld", "").ToUpperInvariant(),
+                Entry = e, Path = e.P, Name = e.Name, Type = e.Ext.TrimStart('.').Replace("sld", "").ToUpperInvariant(),
                 Folder = e.Folder, Modified = WtUi.Date(e.ModifiedLocal),
                 V = _s.SearchProperties.Select(p => e.Prop(p)).ToArray()
             }).ToList();
