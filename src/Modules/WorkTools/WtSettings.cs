@@ -71,8 +71,7 @@ namespace NorroBex.Modules.WorkTools
         public int SearchMaxResults { get; set; } = 500;
 
         /// <summary>Ordner des Suchindex (lokal, je Benutzer).</summary>
-        public static string IndexFolder => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), SettingsProduct, SettingsName);
+        public static string IndexFolder => Path.Combine(SettingsLocation.LocalRoot, SettingsProduct, SettingsName);
 
         public static WtSettings Load()
             => Ensure(SettingsStore.Load<WtSettings>(SettingsLocation.Resolve(SettingsProduct), SettingsName));

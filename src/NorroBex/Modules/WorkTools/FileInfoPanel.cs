@@ -36,7 +36,7 @@ namespace NorroBex.Modules.WorkTools
             stack.Children.Add(_kv.Grid);
 
             var btns = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
-            btns.Children.Add(WtUi.Btn(L.T("WT.Info.Refresh"), Refresh, tool: true));
+            btns.Children.Add(WtUi.Btn(L.T("Common.Refresh"), Refresh, tool: true));
             btns.Children.Add(WtUi.Btn(L.T("WT.Info.OpenFolder"), () => WtSw.OpenFolder(_path), tool: true));
             btns.Children.Add(WtUi.Btn(L.T("WT.Info.CopyPath"), () => WtSw.CopyText(_path), tool: true));
             _openDrawing = WtUi.Btn(L.T("WT.Info.OpenDrawing"), () => WtSw.OpenVisible(_drawing), tool: true);
