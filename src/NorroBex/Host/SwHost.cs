@@ -49,6 +49,7 @@ namespace NorroBex.Host
 
             var modules = new SwModule[]
             {
+                new Modules.WorkTools.WorkToolsModule(),
             };
             foreach (var m in modules)
             {
