@@ -50,7 +50,7 @@ namespace NorroBex.Host
             // Her modül kendi yapıcısıyla: yüklenemeyen (ör. WPF yoksa paneli olan) modül yalnız kendisi düşer.
             var modules = new Func<SwModule>[]
             {
-                new Modules.WorkTools.WorkToolsModule(),
+                () => new Modules.WorkTools.WorkToolsModule(),
             };
             foreach (var create in modules)
             {

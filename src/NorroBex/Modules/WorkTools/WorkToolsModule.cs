@@ -15,7 +15,9 @@ namespace NorroBex.Modules.WorkTools
     /// </summary>
     internal sealed class WorkToolsModule : SwModule
     {
-        private WorkToolsPanel _panel;
+        // Panelin kancaları (bölme kurulunca dolar); alan türü WPF değil, modül WPF'siz de yüklenir.
+        private Action<int> _select;
+        private Action _docChanged, _settingsChanged;
 
         public override string ProductCode => "WORKTOOLS";
         public override string Title => "WorkTools";
@@ -40,18 +42,25 @@ namespace NorroBex.Modules.WorkTools
             Cmd(11, "WT.Cmd.Replace", "DE", DocMask.Assembly, Replace);
             Cmd(12, "WT.Cmd.Settings", "⚙", DocMask.Always, () =>
             {
-                if (new WtSettingsWindow(WtSettings.Load()).ShowDialogOwned() == true) _panel?.OnSettingsChanged();
+                if (new WtSettingsWindow(WtSettings.Load()).ShowDialogOwned() == true) _settingsChanged?.Invoke();
             });
         }
 
-        public override System.Windows.UIElement CreatePanel() => _panel = new WorkToolsPanel(WtSettings.Load);
+        public override object CreatePanel()
+        {
+            var p = new WorkToolsPanel(WtSettings.Load);
+            _select = p.Select;
+            _docChanged = p.OnActiveDocChanged;
+            _settingsChanged = p.OnSettingsChanged;
+            return p;
+        }
 
-        public override void OnActiveDocChanged() => _panel?.OnActiveDocChanged();
+        public override void OnActiveDocChanged() => _docChanged?.Invoke();
 
         private void ShowTab(int tab)
         {
             Host.ShowTaskPane(PanelTitle);
-            _panel?.Select(tab);
+            _select?.Invoke(tab);
         }
 
         private void Clone()
