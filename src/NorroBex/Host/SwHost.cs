@@ -50,7 +50,10 @@ namespace NorroBex.Host
             // Her modül kendi yapıcısıyla: yüklenemeyen (ör. WPF yoksa paneli olan) modül yalnız kendisi düşer.
             var modules = new Func<SwModule>[]
             {
-                () => new Modules.WorkTools.WorkToolsModule(),
+                () => new NorroBex.Modules.BomCraft.BomCraftModule(),
+                () => new NorroBex.Modules.DrawPress.DrawPressModule(),
+                () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
+                () => new NorroBex.Modules.WorkTools.WorkToolsModule(),
             };
             foreach (var create in modules)
             {
