@@ -343,7 +343,7 @@ namespace NorroBex.Tests
 
             var store = new CounterStore(P("c"));
             Assert.Equal("P1_01", NamingEngine.Next(store, s, res, null).Item1);
-            Assert.Equal("P1_03", NamingEngine.Next(store, s, res, n => n == "P1_02").Item1);   // a taken number is skipped
+            Assert.Equal(new[] { "Job|P1" }, store.All().Keys);                  // one counter per folder
         }
 
         [Fact]
