@@ -53,6 +53,7 @@ namespace NorroBex.Host
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
                 () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
+                () => new NorroBex.Modules.PackFlow.PackFlowModule(),
                 () => new NorroBex.Modules.WorkTools.WorkToolsModule(),
             };
             foreach (var create in modules)
