@@ -56,6 +56,7 @@ namespace NorroBex.Host
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
                 () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
                 () => new NorroBex.Modules.PackFlow.PackFlowModule(),
+                () => new NorroBex.Modules.WorkTools.WorkToolsModule(),
                 () => new ProjectHubSwModule(),
             };
             foreach (var create in modules)
