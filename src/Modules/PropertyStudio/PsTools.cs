@@ -17,6 +17,9 @@ namespace NorroBex.Modules.PropertyStudio
     /// batch editing and spreadsheet value maps.</summary>
     internal static class PsTools
     {
+        /// <summary>Files this add-in checked out; only these are checked back in.</summary>
+        private static readonly HashSet<string> CheckedOut = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>Opens a model with PDM support (auto check-out for read-only files).</summary>
         private static IPropDocument OpenWritable(string path, PsProfile p, JobContext ctx, IModelDoc2 inMemory = null, bool allowDm = true)
         {
@@ -26,6 +29,7 @@ namespace NorroBex.Modules.PropertyStudio
                 if (p.PdmAutoCheckOut && PdmFiles.IsInVault(path))
                 {
                     string err; if (!PdmFiles.CheckOut(path, out err)) { ctx.Error(path, L.F("PS.CheckOutFailed", err)); return null; }
+                    CheckedOut.Add(path);
                     if (inMemory != null) { try { inMemory.ReloadOrReplace(false, path, true); } catch { } }
                 }
                 else { ctx.Skip(path, L.T("Sw.ReadOnly")); return null; }
@@ -38,7 +42,7 @@ namespace NorroBex.Modules.PropertyStudio
             }
             if (allowDm && p.UseDocumentManager && !string.IsNullOrWhiteSpace(p.DmLicenseKey))
                 return new DmPropDocument(path, p.DmLicenseKey, false);
-            var doc = new SwPropDocument(path);
+            var doc = new SwPropDocument(path, false);
             if (SwDocs.IsToolbox(doc.Model) && p.SkipToolbox) { doc.Dispose(); ctx.Skip(path, L.T("Sw.Toolbox")); return null; }
             return doc;
         }
@@ -48,7 +52,7 @@ namespace NorroBex.Modules.PropertyStudio
         {
             string err;
             if (doc.Save(out err)) ctx.Ok(path, okMessage); else ctx.Error(path, L.F("Sw.SaveFailed", err));
-            if (p.PdmCheckInAfter && PdmFiles.IsCheckedOutByMe(path))
+            if (p.PdmCheckInAfter && CheckedOut.Remove(path))
             {
                 string cerr;
                 if (!PdmFiles.CheckIn(path, p.PdmCheckInComment, out cerr)) ctx.Warn(path, L.F("PS.CheckInFailed", cerr));
@@ -59,7 +63,7 @@ namespace NorroBex.Modules.PropertyStudio
 
         private static IEnumerable<PropScope> TargetScopes(IPropDocument doc, string scope)
         {
-            var all = doc.Scopes(includeTopConfig: true, forceFile: false);
+            var all = doc.Scopes(true, false);
             switch ((scope ?? "File").ToLowerInvariant())
             {
                 case "config": return all.Where(s => s.Kind == PropScopeKind.Config);
@@ -151,15 +155,13 @@ namespace NorroBex.Modules.PropertyStudio
                             using (var doc = OpenWritable(file, p, ctx, inMemory: known, allowDm: false))
                             {
                                 if (doc == null) { ctx.Step(); continue; }
-                                var allScopes = doc.Scopes(includeTopConfig: dlg.Checked("cfg"), forceFile: false);
+                                var allScopes = doc.Scopes(dlg.Checked("cfg"), false);
                                 int deleted = 0;
                                 foreach (var scope in allScopes)
                                     foreach (var v in doc.Read(scope))
                                         if (!keep.Contains(v.Name) && doc.Delete(scope, v.Name)) deleted++;
-                                if (!doQty)
-                                    Finish(doc, file, L.F("PS.Clean.Deleted", deleted), p, ctx);
-                                else
-                                    ctx.Info(Path.GetFileName(file) + ": " + L.F("PS.Clean.Deleted", deleted));
+                                // Saved here even when quantities follow: the quantity pass does not reach every cleaned file.
+                                Finish(doc, file, L.F("PS.Clean.Deleted", deleted), p, ctx);
                                 touched.Add(file);
                             }
                         }
@@ -196,21 +198,21 @@ namespace NorroBex.Modules.PropertyStudio
             {
                 ctx.Check();
                 qty.TryGetValue(file, out var info);
-                string path = info.Node?.Path ?? file;
+                string path = info.node?.Path ?? file;
                 ctx.SetCurrent(Path.GetFileName(path));
                 try
                 {
-                    using (var doc = OpenWritable(path, p, ctx, inMemory: info.Node?.Model(), allowDm: false))
+                    using (var doc = OpenWritable(path, p, ctx, inMemory: info.node?.Model(), allowDm: false))
                     {
                         if (doc == null) { ctx.Step(); continue; }
-                        double total = info.PerConfig == null ? 0 : info.Total;
+                        double total = info.byConfig == null ? 0 : info.total;
                         // The file scope always carries the file-level total.
                         doc.Set(PropScope.FileScope, prop, Fmt(total), (int)swCustomInfoType_e.swCustomInfoText);
-                        if (perConfig && info.PerConfig != null)
-                            foreach (var kv in info.PerConfig)
+                        if (perConfig && info.byConfig != null)
+                            foreach (var kv in info.byConfig)
                                 if (!string.IsNullOrEmpty(kv.Key))
                                     doc.Set(PropScope.Config(kv.Key), prop, Fmt(kv.Value), (int)swCustomInfoType_e.swCustomInfoText);
-                        if (info.Node != null && info.Node.IsVirtual)
+                        if (info.node != null && info.node.IsVirtual)
                         {
                             // Virtual components are saved together with their parent assembly.
                             dirty.Add(asm);

@@ -123,7 +123,7 @@ namespace NorroBex.Modules.PropertyStudio
         private void Load(PsLoadRequest req)
         {
             if (req.Source == PsSource.Folder && !Directory.Exists(req.Folder)) { Msg.Warn(L.T("Sw.SelectFolder")); return; }
-            if ((req.Source == PsSource.ActiveOnly || req.Source == PsSource.ActiveWithComponents ||
+            if ((req.Source == PsSource.Active || req.Source == PsSource.ActiveWithComponents ||
                  req.Source == PsSource.TopLevel || req.Source == PsSource.Selected) && _app?.ActiveDoc == null)
             { Msg.Warn(L.T("Sw.NoActiveDoc")); return; }
 
@@ -481,7 +481,7 @@ namespace NorroBex.Modules.PropertyStudio
                 {
                     string cur = CellValue(dr, prop);
                     if (string.IsNullOrEmpty(cur) || !rx.IsMatch(cur)) continue;
-                    SetCell(dr, prop, rx.Replace(cur, dlg["r"] ?? ""));
+                    SetCell(dr, prop, rx.Replace(cur, dlg.Checked("regex") ? dlg["r"] ?? "" : (dlg["r"] ?? "").Replace("$", "$$")));
                     count++;
                 }
             });
@@ -744,7 +744,8 @@ namespace NorroBex.Modules.PropertyStudio
             int files = changes.Select(c => c.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             if (!Msg.Confirm(L.F("PS.ConfirmApply", changes.Count, files))) return;
             var files2 = _rows.Select(r => r.File).GroupBy(f => f.Path, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-            if (JobRunner.Run(L.T("PS.Applying"), ctx => PsEngine.Apply(changes, files2, _profile, ctx), false).Count(ResultStatus.Failed) > 0 && _lastRequest != null)
+            JobRunner.Run(L.T("PS.Applying"), ctx => PsEngine.Apply(changes, files2, _profile, ctx), false);
+            if (_lastRequest != null)
                 Load(_lastRequest); // reload so nothing looks stuck-edited
         }
 

@@ -224,6 +224,7 @@ namespace NorroBex.Modules.PropertyStudio
             {
                 _status.Foreground = (Brush)Sofa.Core.UI.SofaWindow.Theme["Warning"];
                 _status.Text = L.T("Sw.ReadOnly");
+                return;
             }
             int written = 0;
             foreach (var kv in _editors)
