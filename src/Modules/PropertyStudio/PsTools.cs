@@ -74,7 +74,7 @@ namespace NorroBex.Modules.PropertyStudio
 
         /// <summary>The files a batch run covers: the active document (and its dependencies)
         /// or every SolidWorks document under a folder.</summary>
-        private static List<string> Targets(bool useActive, string folder, bool recursive, bool drawings)
+        internal static List<string> Targets(bool useActive, string folder, bool recursive, bool drawings)
         {
             var files = new List<string>();
             if (useActive)
@@ -133,49 +133,55 @@ namespace NorroBex.Modules.PropertyStudio
             {
                 var touched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 if (doClean)
-                {
-                    ctx.StepName = L.T("PS.Clean.Cleaning");
-                    var files = Targets(true, null, false, dlg.Checked("drw"));
-                    ctx.Total = files.Count;
-                    // Map each file to one representative in-memory model so virtual parts
-                    // are cleaned through SolidWorks.
-                    var models = isAsm ? SwTree.Build(active, new SwTreeOptions
-                    {
-                        IncludeSuppressed = true, IncludeExcludedFromBom = true, IncludeEnvelope = true
-                    }).Descendants().Where(n => n.Component != null)
-                        .GroupBy(n => SwDocs.Key(n.Path)).ToDictionary(g => g.Key, g => g.First().Model()) : null;
-                    foreach (var file in files)
-                    {
-                        ctx.Check(); ctx.SetCurrent(Path.GetFileName(file));
-                        IModelDoc2 known = null; models?.TryGetValue(SwDocs.Key(file), out known);
-                        if (SwDocs.Key(file) == SwDocs.Key(active.GetPathName()))
-                            known = active;
-                        try
-                        {
-                            using (var doc = OpenWritable(file, p, ctx, inMemory: known, allowDm: false))
-                            {
-                                if (doc == null) { ctx.Step(); continue; }
-                                var allScopes = doc.Scopes(dlg.Checked("cfg"), false);
-                                int deleted = 0;
-                                foreach (var scope in allScopes)
-                                    foreach (var v in doc.Read(scope))
-                                        if (!keep.Contains(v.Name) && doc.Delete(scope, v.Name)) deleted++;
-                                // Saved here even when quantities follow: the quantity pass does not reach every cleaned file.
-                                Finish(doc, file, L.F("PS.Clean.Deleted", deleted), p, ctx);
-                                touched.Add(file);
-                            }
-                        }
-                        catch (OperationCanceledException) { throw; }
-                        catch (Exception ex) { ctx.Error(file, ex); }
-                        ctx.Step();
-                    }
-                }
+                    Clean(active, isAsm, keep, dlg.Checked("cfg"), dlg.Checked("drw"), p, touched, ctx);
                 if (doQty)
                     WriteQuantities(active, p, qtyProp, dlg.Number("mult", 1), dlg.Checked("percfg"), dlg.Checked("zero"),
                         dlg.Checked("bom"), touched, ctx);
                 if (dlg.Checked("auto"))
                     ApplyAutoProps(touched.Count > 0 ? touched.ToList() : Targets(true, null, false, false), p, ctx);
             });
+        }
+
+        /// <summary>Deletes every property not in the keep list from the active document, its components
+        /// and (optionally) their drawings; each cleaned file is saved.</summary>
+        internal static void Clean(IModelDoc2 active, bool isAsm, HashSet<string> keep, bool configs, bool drawings,
+            PsProfile p, HashSet<string> touched, JobContext ctx)
+        {
+            ctx.StepName = L.T("PS.Clean.Cleaning");
+            var files = Targets(true, null, false, drawings);
+            ctx.Total = files.Count;
+            // Map each file to one representative in-memory model so virtual parts
+            // are cleaned through SolidWorks.
+            var models = isAsm ? SwTree.Build(active, new SwTreeOptions
+            {
+                IncludeSuppressed = true, IncludeExcludedFromBom = true, IncludeEnvelope = true
+            }).Descendants().Where(n => n.Component != null)
+                .GroupBy(n => SwDocs.Key(n.Path)).ToDictionary(g => g.Key, g => g.First().Model()) : null;
+            foreach (var file in files)
+            {
+                ctx.Check(); ctx.SetCurrent(Path.GetFileName(file));
+                IModelDoc2 known = null; models?.TryGetValue(SwDocs.Key(file), out known);
+                if (SwDocs.Key(file) == SwDocs.Key(active.GetPathName()))
+                    known = active;
+                try
+                {
+                    using (var doc = OpenWritable(file, p, ctx, inMemory: known, allowDm: false))
+                    {
+                        if (doc == null) { ctx.Step(); continue; }
+                        var allScopes = doc.Scopes(configs, false);
+                        int deleted = 0;
+                        foreach (var scope in allScopes)
+                            foreach (var v in doc.Read(scope))
+                                if (!keep.Contains(v.Name) && doc.Delete(scope, v.Name)) deleted++;
+                        // Saved here even when quantities follow: the quantity pass does not reach every cleaned file.
+                        Finish(doc, file, L.F("PS.Clean.Deleted", deleted), p, ctx);
+                        touched.Add(file);
+                    }
+                }
+                catch (OperationCanceledException) { throw; }
+                catch (Exception ex) { ctx.Error(file, ex); }
+                ctx.Step();
+            }
         }
 
         /// <summary>Counts the (BOM-aware) assembly and writes a quantity property into every part.</summary>
@@ -291,7 +297,7 @@ namespace NorroBex.Modules.PropertyStudio
         // ---- batch editing with a small mini-language ---------------------------------
 
         /// <summary>One-line-per-op: SET Name={Template}, SETIFEMPTY Name=…, DELETE Name, RENAME Old>New.</summary>
-        private sealed class Op { public string Kind, Name, Arg; }
+        internal sealed class Op { public string Kind, Name, Arg; }
 
         public static void Batch(PsProfile p)
         {
@@ -314,55 +320,58 @@ namespace NorroBex.Modules.PropertyStudio
             if (files.Count == 0) { Msg.Warn(L.T("PS.Tools.NoFiles")); return; }
             if (!Msg.Confirm(L.F("PS.Batch.Confirm", ops.Count, files.Count))) return;
 
-            JobRunner.Run(L.T("PS.Batch.Title"), ctx =>
-            {
-                ctx.Total = files.Count;
-                foreach (var file in files)
-                {
-                    ctx.Check(); ctx.SetCurrent(Path.GetFileName(file));
-                    try
-                    {
-                        using (var doc = OpenWritable(file, p, ctx))
-                        {
-                            if (doc == null) { ctx.Step(); continue; }
-                            int changed = 0;
-                            var info = new PsFile { Path = file };
-                            foreach (var scope in TargetScopes(doc, dlg["scope"]))
-                            {
-                                var vals = doc.Read(scope).ToDictionary(v => v.Name, v => v.Raw, StringComparer.OrdinalIgnoreCase);
-                                foreach (var op in ops)
-                                {
-                                    if (op.Kind == "SET" || op.Kind == "SETIFEMPTY")
-                                    {
-                                        string cur;
-                                        if (op.Kind == "SETIFEMPTY" && vals.TryGetValue(op.Name, out cur) && !string.IsNullOrWhiteSpace(cur)) continue;
-                                        string value = PsEngine.Render(op.Arg, info, scope, x => vals.TryGetValue(x, out var vv) ? vv : "");
-                                        if (doc.Set(scope, op.Name, value)) { vals[op.Name] = value; changed++; }
-                                    }
-                                    else if (op.Kind == "DELETE")
-                                    {
-                                        if (vals.ContainsKey(op.Name) && doc.Delete(scope, op.Name)) { vals.Remove(op.Name); changed++; }
-                                    }
-                                    else // RENAME
-                                    {
-                                        string value;
-                                        if (vals.TryGetValue(op.Name, out value) && doc.Set(scope, op.Arg, value) && doc.Delete(scope, op.Name))
-                                        { vals.Remove(op.Name); vals[op.Arg] = value; changed++; }
-                                    }
-                                }
-                            }
-                            if (changed > 0) Finish(doc, file, L.F("PS.Written", changed), p, ctx);
-                            else ctx.Skip(file, L.T("PS.Batch.NoChange"));
-                        }
-                    }
-                    catch (OperationCanceledException) { throw; }
-                    catch (Exception ex) { ctx.Error(file, ex); }
-                    ctx.Step();
-                }
-            });
+            JobRunner.Run(L.T("PS.Batch.Title"), ctx => RunBatch(files, ops, dlg["scope"], p, ctx));
         }
 
-        private static List<Op> ParseOps(string text, out string error)
+        /// <summary>The batch job: every operation on every file, in the chosen scopes (File, Config or Both).</summary>
+        internal static void RunBatch(List<string> files, List<Op> ops, string scopes, PsProfile p, JobContext ctx)
+        {
+            ctx.Total = files.Count;
+            foreach (var file in files)
+            {
+                ctx.Check(); ctx.SetCurrent(Path.GetFileName(file));
+                try
+                {
+                    using (var doc = OpenWritable(file, p, ctx))
+                    {
+                        if (doc == null) { ctx.Step(); continue; }
+                        int changed = 0;
+                        var info = new PsFile { Path = file };
+                        foreach (var scope in TargetScopes(doc, scopes))
+                        {
+                            var vals = doc.Read(scope).ToDictionary(v => v.Name, v => v.Raw, StringComparer.OrdinalIgnoreCase);
+                            foreach (var op in ops)
+                            {
+                                if (op.Kind == "SET" || op.Kind == "SETIFEMPTY")
+                                {
+                                    string cur;
+                                    if (op.Kind == "SETIFEMPTY" && vals.TryGetValue(op.Name, out cur) && !string.IsNullOrWhiteSpace(cur)) continue;
+                                    string value = PsEngine.Render(op.Arg, info, scope, x => vals.TryGetValue(x, out var vv) ? vv : "");
+                                    if (doc.Set(scope, op.Name, value)) { vals[op.Name] = value; changed++; }
+                                }
+                                else if (op.Kind == "DELETE")
+                                {
+                                    if (vals.ContainsKey(op.Name) && doc.Delete(scope, op.Name)) { vals.Remove(op.Name); changed++; }
+                                }
+                                else // RENAME
+                                {
+                                    string value;
+                                    if (vals.TryGetValue(op.Name, out value) && doc.Set(scope, op.Arg, value) && doc.Delete(scope, op.Name))
+                                    { vals.Remove(op.Name); vals[op.Arg] = value; changed++; }
+                                }
+                            }
+                        }
+                        if (changed > 0) Finish(doc, file, L.F("PS.Written", changed), p, ctx);
+                        else ctx.Skip(file, L.T("PS.Batch.NoChange"));
+                    }
+                }
+                catch (OperationCanceledException) { throw; }
+                catch (Exception ex) { ctx.Error(file, ex); }
+                ctx.Step();
+            }
+        }
+
+        internal static List<Op> ParseOps(string text, out string error)
         {
             error = null;
             var ops = new List<Op>();
@@ -427,41 +436,44 @@ namespace NorroBex.Modules.PropertyStudio
             var files = Targets(useActive, dlg["folder"], true, false);
             bool dry = dlg.Checked("dry");
             string prop = dlg["prop"];
-            JobRunner.Run(L.T("PS.Map.Title") + (dry ? " (" + L.T("Common.Preview") + ")" : ""), ctx =>
+            JobRunner.Run(L.T("PS.Map.Title") + (dry ? " (" + L.T("Common.Preview") + ")" : ""), ctx => RunMapping(files, map, prop, dlg.Checked("cfg"), dry, p, ctx));
+        }
+
+        /// <summary>The mapping job: each value of <paramref name="prop"/> found in the map is replaced (only listed in a dry run).</summary>
+        internal static void RunMapping(List<string> files, Dictionary<string, string> map, string prop, bool configs, bool dry, PsProfile p, JobContext ctx)
+        {
+            ctx.Total = files.Count;
+            var unmatched = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            foreach (var file in files)
             {
-                ctx.Total = files.Count;
-                var unmatched = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                foreach (var file in files)
+                ctx.Check(); ctx.SetCurrent(Path.GetFileName(file));
+                try
                 {
-                    ctx.Check(); ctx.SetCurrent(Path.GetFileName(file));
-                    try
+                    using (var doc = dry ? ReadOnlyDoc(file, p) : OpenWritable(file, p, ctx))
                     {
-                        using (var doc = dry ? ReadOnlyDoc(file, p) : OpenWritable(file, p, ctx))
+                        if (doc == null) { ctx.Step(); continue; }
+                        int changed = 0;
+                        foreach (var scope in doc.Scopes(configs, false))
                         {
-                            if (doc == null) { ctx.Step(); continue; }
-                            int changed = 0;
-                            foreach (var scope in doc.Scopes(dlg.Checked("cfg"), false))
-                            {
-                                var current = doc.Read(scope).FirstOrDefault(v => string.Equals(v.Name, prop, StringComparison.OrdinalIgnoreCase));
-                                string value = current?.Resolved ?? current?.Raw ?? "";
-                                string key = value.Trim();
-                                if (key.Length == 0) continue;
-                                string newValue;
-                                if (!map.TryGetValue(key, out newValue)) { int n; unmatched[key] = unmatched.TryGetValue(key, out n) ? n + 1 : 1; continue; }
-                                if (string.Equals(key, newValue, StringComparison.Ordinal)) continue;
-                                if (dry) ctx.Ok(file, scope.Key + ": " + key + " → " + newValue);
-                                else if (doc.Set(scope, current.Name, newValue)) { changed++; ctx.Info(Path.GetFileName(file) + " " + scope.Key + ": " + key + " → " + newValue); }
-                            }
-                            if (!dry && changed > 0) Finish(doc, file, L.F("PS.Written", changed), p, ctx);
+                            var current = doc.Read(scope).FirstOrDefault(v => string.Equals(v.Name, prop, StringComparison.OrdinalIgnoreCase));
+                            string value = current?.Resolved ?? current?.Raw ?? "";
+                            string key = value.Trim();
+                            if (key.Length == 0) continue;
+                            string newValue;
+                            if (!map.TryGetValue(key, out newValue)) { int n; unmatched[key] = unmatched.TryGetValue(key, out n) ? n + 1 : 1; continue; }
+                            if (string.Equals(key, newValue, StringComparison.Ordinal)) continue;
+                            if (dry) ctx.Ok(file, scope.Key + ": " + key + " → " + newValue);
+                            else if (doc.Set(scope, current.Name, newValue)) { changed++; ctx.Info(Path.GetFileName(file) + " " + scope.Key + ": " + key + " → " + newValue); }
                         }
+                        if (!dry && changed > 0) Finish(doc, file, L.F("PS.Written", changed), p, ctx);
                     }
-                    catch (OperationCanceledException) { throw; }
-                    catch (Exception ex) { ctx.Error(file, ex); }
-                    ctx.Step();
                 }
-                foreach (var kv in unmatched.OrderByDescending(k => k.Value))
-                    ctx.Warn(kv.Key, L.F("PS.Map.Unmatched", kv.Value));
-            });
+                catch (OperationCanceledException) { throw; }
+                catch (Exception ex) { ctx.Error(file, ex); }
+                ctx.Step();
+            }
+            foreach (var kv in unmatched.OrderByDescending(k => k.Value))
+                ctx.Warn(kv.Key, L.F("PS.Map.Unmatched", kv.Value));
         }
 
         /// <summary>In a dry run prefer the live open document so unsaved virtual subcomponents
