@@ -304,7 +304,7 @@ namespace NorroBex.Modules.PropertyStudio
         private PsProfile Collect()
         {
             string T(string k) => (_opts[k] as TextBox)?.Text ?? "";
-            var p = _p;
+            var p = Sofa.Core.Util.Json.Deserialize<PsProfile>(Sofa.Core.Util.Json.Serialize(_p));   // a copy: Export must not change the caller's profile
             p.Columns = _columns.Where(c => !string.IsNullOrWhiteSpace(c.Name)).ToList();
             p.CardFields = _card.Where(c => !string.IsNullOrWhiteSpace(c.Name)).ToList();
             p.AutoProps = _auto.Where(a => !string.IsNullOrWhiteSpace(a.Name)).ToList();
