@@ -50,6 +50,7 @@ namespace NorroBex.Host
             // Her modül kendi yapıcısıyla: yüklenemeyen (ör. WPF yoksa paneli olan) modül yalnız kendisi düşer.
             var modules = new Func<SwModule>[]
             {
+                () => new NorroBex.Modules.PropertyStudio.PropertyStudioModule(),
             };
             foreach (var create in modules)
             {

@@ -26,7 +26,7 @@ namespace NorroBex.Modules.ProjectHub
             Cmd(3, "PH.Sw.Cmd.Settings", "⚙", DocMask.Always, OpenSettings);
         }
 
-        public override System.Windows.UIElement CreatePanel()
+        public override object CreatePanel()
         {
             return _panel = new PhProjectsPanel(Host.Version);
         }

@@ -10,7 +10,7 @@ namespace NorroBex.Modules.PropertyStudio
 {
     internal sealed class PropertyStudioModule : SwModule
     {
-        private CardPanel _card;
+        private Action _reloadCard;      // CardPanel.Reload; no WPF type in a field, so the module loads where WPF is missing
 
         public override string ProductCode { get { return "PROPSTUDIO"; } }
         public override string Title { get { return "PropertyStudio"; } }
@@ -39,15 +39,17 @@ namespace NorroBex.Modules.PropertyStudio
             else if (active.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY) source = PsSource.Active;
             var w = new PropertyStudioWindow(Host.App, PsProfile.Load(), source);
             w.ShowDialogOwned(IntPtr.Zero);
-            _card?.Reload();                 // lưu thuộc tính xong, thẻ bên phải tự cập nhật
+            _reloadCard?.Invoke();           // lưu thuộc tính xong, thẻ bên phải tự cập nhật
         }
 
         // Thẻ PropertyStudio trên task pane.
-        public override UIElement CreatePanel()
+        public override object CreatePanel()       // UIElement (see SwModule.CreatePanel)
         {
-            return _card = new CardPanel(PsProfile.Load, () => Open(PsSource.Active));
+            var card = new CardPanel(PsProfile.Load, () => Open(PsSource.Active));
+            _reloadCard = card.Reload;
+            return card;
         }
 
-        public override void OnActiveDocChanged() => _card?.Reload();
+        public override void OnActiveDocChanged() => _reloadCard?.Invoke();
     }
 }
