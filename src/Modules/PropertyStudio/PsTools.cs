@@ -61,7 +61,7 @@ namespace NorroBex.Modules.PropertyStudio
 
         // ---- clean + quantity (active assembly) -------------------------------------
 
-        private static IEnumerable<PropScope> TargetScopes(IPropDocument doc, string scope)
+        internal static IEnumerable<PropScope> TargetScopes(IPropDocument doc, string scope)
         {
             var all = doc.Scopes(true, false);
             switch ((scope ?? "File").ToLowerInvariant())
