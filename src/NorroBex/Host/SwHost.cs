@@ -51,6 +51,8 @@ namespace NorroBex.Host
             var modules = new Func<SwModule>[]
             {
                 () => new NorroBex.Modules.PropertyStudio.PropertyStudioModule(),
+                () => new NorroBex.Modules.BomCraft.BomCraftModule(),
+                () => new NorroBex.Modules.DrawPress.DrawPressModule(),
             };
             foreach (var create in modules)
             {
