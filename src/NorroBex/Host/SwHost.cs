@@ -10,6 +10,7 @@ using Sofa.Core.Licensing;
 using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
+using NorroBex.Modules.ProjectHub;
 
 namespace NorroBex.Host
 {
@@ -53,6 +54,7 @@ namespace NorroBex.Host
                 () => new NorroBex.Modules.PropertyStudio.PropertyStudioModule(),
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
+                () => new ProjectHubSwModule(),
             };
             foreach (var create in modules)
             {
