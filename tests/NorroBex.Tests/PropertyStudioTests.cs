@@ -216,6 +216,26 @@ namespace NorroBex.Tests
         // ---------------------------------------------------------------- rules
 
         [Fact]
+        public void Pdm_ReadOnlyVaultFileCheckedOutAndBackIn_TheUsersOwnCheckOutLeftAlone()
+        {
+            var files = SavedParts(("a.sldprt", "A1"), ("b.sldprt", "B1"));
+            var vault = new Pdm.InMemory.PdmStandInVault("Acme", _dir);
+            Sofa.Pdm.PdmFiles.Factory = () => vault;
+            try
+            {
+                vault.FileAt(P("b.sldprt")).LockFile(0, 0);                              // checked out by the user before
+                _p.PdmCheckInAfter = true;
+                var ctx = new JobContext();
+                PsTools.RunBatch(files, PsTools.ParseOps("SET X=1", out _), "File", _p, ctx);
+
+                Assert.Equal(("1", "1"), (OnDisk(P("a.sldprt"), "X"), OnDisk(P("b.sldprt"), "X")));
+                Assert.Equal((false, 2), (vault.FileAt(P("a.sldprt")).IsLocked, vault.FileAt(P("a.sldprt")).CurrentVersion));
+                Assert.True(vault.FileAt(P("b.sldprt")).IsLocked);
+            }
+            finally { Sofa.Pdm.PdmFiles.Factory = null; }
+        }
+
+        [Fact]
         public void BatchParser_ReadsTheFourOperations_AndReportsBadLines()
         {
             var ops = PsTools.ParseOps("# comment\n\nset A = {FileName}\nSETIFEMPTY B=x=y\nDELETE C\nRENAME D > E\n", out string err);
