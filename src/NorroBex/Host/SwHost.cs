@@ -54,6 +54,8 @@ namespace NorroBex.Host
                 () => new NorroBex.Modules.PropertyStudio.PropertyStudioModule(),
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
+                () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
+                () => new NorroBex.Modules.PackFlow.PackFlowModule(),
                 () => new ProjectHubSwModule(),
             };
             foreach (var create in modules)
