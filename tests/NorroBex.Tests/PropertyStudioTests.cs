@@ -156,6 +156,16 @@ namespace NorroBex.Tests
         }
 
         [Fact]
+        public void Card_StarterFieldsFillTheirDefaults()
+        {
+            // the card is a WPF panel: its defaults come from the profile's card fields through PsEngine.Render
+            var file = new PsFile { Path = P("c.sldprt") };
+            var defaults = _p.CardFields.Where(f => f.DefaultTemplate.Length > 0)
+                .ToDictionary(f => f.Name, f => PsEngine.Render(f.DefaultTemplate, file, PropScope.FileScope, n => null, 1));
+            Assert.Equal(new Dictionary<string, string> { ["DrawnBy"] = Environment.UserName, ["Date"] = DateTime.Now.ToString("dd.MM.yyyy") }, defaults);
+        }
+
+        [Fact]
         public void Mapping_DryRunOnlyLists_ThenReplacesMappedValues()
         {
             var files = SavedParts(("a.sldprt", "OLD-1"), ("b.sldprt", "ZZ"));
