@@ -53,6 +53,7 @@ namespace NorroBex.Host
             {
                 () => new NorroBex.Modules.PropertyStudio.PropertyStudioModule(),
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
+                () => new NorroBex.Modules.SheetPro.SheetProModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
                 () => new NorroBex.Modules.DesignCheck.DesignCheckModule(),
                 () => new NorroBex.Modules.PackFlow.PackFlowModule(),
