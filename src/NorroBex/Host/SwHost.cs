@@ -51,6 +51,7 @@ namespace NorroBex.Host
             // Her modül kendi yapıcısıyla: yüklenemeyen (ör. WPF yoksa paneli olan) modül yalnız kendisi düşer.
             var modules = new Func<SwModule>[]
             {
+                () => new NorroBex.Modules.PropertyStudio.PropertyStudioModule(),
                 () => new NorroBex.Modules.BomCraft.BomCraftModule(),
                 () => new NorroBex.Modules.SheetPro.SheetProModule(),
                 () => new NorroBex.Modules.DrawPress.DrawPressModule(),
