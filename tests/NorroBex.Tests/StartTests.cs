@@ -24,6 +24,7 @@ namespace NorroBex.Tests
             Assert.Same(app, Sofa.Sw.SwDocs.App);
 
             var cm = app.CommandManager;
+            Assert.Equal(new[] { 9100, 9200, 9300, 9400, 9500, 9600, 9700, 9800 }, cm.Groups.Select(g => g.UserID));
             Assert.Equal(host.Modules.Select(m => m.GroupId), cm.Groups.Select(g => g.UserID));
             foreach (var m in host.Modules)
             {

@@ -9,7 +9,7 @@ namespace NorroBex.Modules.ProjectHub
 {
     sealed class ProjectHubSwModule : SwModule
     {
-        PhProjectsPanel _panel;
+        Action _dashboard, _settings, _shutdown;   // the panel's OpenDashboard/OpenSettings/Shutdown; no WPF type in a field, so the module loads where WPF is missing
 
         public override string ProductCode => null;              // always visible
         public override string Title => "ProjectHub";
@@ -28,12 +28,14 @@ namespace NorroBex.Modules.ProjectHub
 
         public override object CreatePanel()
         {
-            return _panel = new PhProjectsPanel(Host.Version);
+            var panel = new PhProjectsPanel(Host.Version);
+            _dashboard = panel.OpenDashboard; _settings = panel.OpenSettings; _shutdown = panel.Shutdown;
+            return panel;
         }
 
         void OpenDashboard()
         {
-            if (_panel != null) { _panel.OpenDashboard(); return; }
+            if (_dashboard != null) { _dashboard(); return; }
             if (!PhLauncher.Launch(null, new PhArgs(),
                                    typeof(ProjectHubSwModule).Assembly))
             {
@@ -44,13 +46,13 @@ namespace NorroBex.Modules.ProjectHub
         void OpenSettings()
         {
             // Without a panel yet, showing the task pane constructs it.
-            if (_panel != null) { _panel.OpenSettings(); return; }
+            if (_settings != null) { _settings(); return; }
             Host.ShowTaskPane(PanelTitle);
         }
 
         public override void Detach()
         {
-            _panel?.Shutdown();
+            _shutdown?.Invoke();
         }
     }
 }
