@@ -10,7 +10,6 @@ namespace Sofa.Core.Licensing
         None = 0,
         TrialActive,
         Active,
-        Expired,
     }
 
     /// <summary>

@@ -34,8 +34,6 @@ namespace SolidWorks.Interop.swdocumentmgr
         string LastSavedDate { get; }
         SwDMConfigurationMgr ConfigurationManager { get; }
         object GetAllExternalReferences(SwDMSearchOption SrcOption);
-        object GetCustomPropertyNames();
-        string GetCustomProperty<TInfoType>(string FieldName, out TInfoType Type);
         bool AddCustomProperty<TInfoType>(string FieldName, TInfoType Type, string Value);
         bool SetCustomProperty(string FieldName, string Value);
         bool DeleteCustomProperty(string FieldName);
@@ -55,8 +53,6 @@ namespace SolidWorks.Interop.swdocumentmgr
 
     public partial interface ISwDMConfiguration
     {
-        object GetCustomPropertyNames();
-        string GetCustomProperty<TInfoType>(string FieldName, out TInfoType Type);
         bool AddCustomProperty<TInfoType>(string FieldName, TInfoType Type, string Value);
         bool SetCustomProperty(string FieldName, string Value);
         bool DeleteCustomProperty(string FieldName);
@@ -64,5 +60,4 @@ namespace SolidWorks.Interop.swdocumentmgr
 
     /// <summary>Flattened like ISwDMDocument12.</summary>
     public partial interface ISwDMConfiguration4 : ISwDMConfiguration { }
-    public partial interface SwDMConfiguration : ISwDMConfiguration4 { }
 }

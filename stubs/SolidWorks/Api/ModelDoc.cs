@@ -84,8 +84,6 @@ namespace SolidWorks.Interop.sldworks
         object GetSheetNames();
         object GetCurrentSheet();
         bool ActivateSheet(string Name);
-        /// <summary>Indexed property Sheet(Name).</summary>
-        IndexedProperty<string, ISheet> Sheet { get; }
         ISheet get_Sheet(string Name);
         void EditSheet();
         void EditTemplate();
@@ -148,13 +146,9 @@ namespace SolidWorks.Interop.sldworks
 
     public partial interface ICustomPropertyManager
     {
-        int Count { get; }
-        object GetNames();
         int GetType2(string FieldName);
         int Add3(string FieldName, int FieldType, string FieldValue, int OverwriteExisting);
-        int Get5(string FieldName, bool UseCached, out string ValOut, out string ResolvedValOut, out bool WasResolved);
         int Get6(string FieldName, bool UseCached, out string ValOut, out string ResolvedValOut, out bool WasResolved, out bool LinkToProperty);
-        int Set2(string FieldName, string FieldValue);
         int Delete2(string FieldName);
         int GetAll3(ref object PropNames, ref object PropTypes, ref object PropValues, ref object Resolved, ref object PropLink);
     }

@@ -20,5 +20,5 @@ namespace SolidWorks.Interop.sldworks
 
 namespace SolidWorks.Interop.swconst
 {
-    public enum swGlobalBoundingBoxFitOptions_e { swBoundingBoxType_BestFit = 0, swBoundingBoxType_CustomPlane = 1 }
+    public enum swGlobalBoundingBoxFitOptions_e { swBoundingBoxType_BestFit = 0 }
 }

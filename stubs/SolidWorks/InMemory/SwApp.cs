@@ -21,7 +21,6 @@ namespace SolidWorks.InMemory
 
         /// <summary>Every document of the session (opened, or loaded as a component/view reference), in load order.</summary>
         public IReadOnlyList<SwModelDoc> Documents => _docs;
-        public SwModelDoc ActiveDocument => _active;
         public object ActiveDoc => _active;
 
         public Dictionary<int, bool> TogglePreferences { get; } = new Dictionary<int, bool>();

@@ -49,10 +49,6 @@ namespace SolidWorks.InMemory
 
         // ------------------------------------------------------------ ICustomPropertyManager
 
-        public int Count => Items.Count;
-
-        public object GetNames() => Items.Count == 0 ? null : Items.Select(p => p.Name).ToArray();
-
         public int GetType2(string FieldName) => Find(FieldName)?.Type ?? (int)swCustomInfoType_e.swCustomInfoUnknown;
 
         public int Add3(string FieldName, int FieldType, string FieldValue, int OverwriteExisting)
@@ -81,9 +77,6 @@ namespace SolidWorks.InMemory
             return (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged;
         }
 
-        public int Get5(string FieldName, bool UseCached, out string ValOut, out string ResolvedValOut, out bool WasResolved)
-            => Get6(FieldName, UseCached, out ValOut, out ResolvedValOut, out WasResolved, out _);
-
         public int Get6(string FieldName, bool UseCached, out string ValOut, out string ResolvedValOut, out bool WasResolved, out bool LinkToProperty)
         {
             var p = Find(FieldName);
@@ -97,16 +90,6 @@ namespace SolidWorks.InMemory
             ResolvedValOut = Resolve(p.Value, 0);
             WasResolved = true;
             return (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue;
-        }
-
-        public int Set2(string FieldName, string FieldValue)
-        {
-            var p = Find(FieldName);
-            if (p == null) return (int)swCustomInfoSetResult_e.swCustomInfoSetResult_NotPresent;
-            if (!Fits(p.Type, FieldValue)) return (int)swCustomInfoSetResult_e.swCustomInfoSetResult_TypeMismatch;
-            p.Value = FieldValue ?? "";
-            Changed();
-            return (int)swCustomInfoSetResult_e.swCustomInfoSetResult_OK;
         }
 
         public int Delete2(string FieldName)

@@ -16,7 +16,6 @@ namespace SolidWorks.InMemory
 
         public SwDrawingDoc(SwApp app, string path) : base(app, path, swDocumentTypes_e.swDocDRAWING)
         {
-            Sheet = new IndexedProperty<string, ISheet>(get_Sheet);
         }
 
         public List<SwSheet> Sheets { get; } = new List<SwSheet>();
@@ -81,7 +80,6 @@ namespace SolidWorks.InMemory
             return true;
         }
 
-        public IndexedProperty<string, ISheet> Sheet { get; }
         public ISheet get_Sheet(string Name) => FindSheet(Name);
 
         public void EditSheet() => EditingTemplate = false;

@@ -34,13 +34,6 @@ namespace SolidWorks.InMemory
         public int ErrorCode { get; set; }
         public bool IsWarning { get; set; }
 
-        public SwFeature AddSubFeature(string name, string typeName, object specificFeature = null)
-        {
-            var f = new SwFeature(Doc, this, name, typeName, specificFeature);
-            SubFeatures.Add(f);
-            return f;
-        }
-
         public IEnumerable<SwFeature> SelfAndSubFeatures() => new[] { this }.Concat(SubFeatures.SelectMany(f => f.SelfAndSubFeatures()));
 
         private List<SwFeature> Siblings => Parent?.SubFeatures ?? Doc.Features;
@@ -176,9 +169,6 @@ namespace SolidWorks.InMemory
         public SwBody Body { get; }
         public SwComponent Component { get; set; }
         public SwAppearance Appearance { get; } = new SwAppearance();
-
-        /// <summary>Selects the face (as the user would pick it).</summary>
-        public void Select(bool append) => Body.Doc.Selection.Add(this, append, 0, Component ?? Body.Component);
 
         public object GetBody() => Body;
         public object GetMaterialPropertyValues2(int Config_opt, object Config_names) => Appearance.Get(Body.Doc.ConfigurationsFor(Config_opt, Config_names));
