@@ -11,7 +11,6 @@ namespace SolidWorks.Interop.swconst
     public enum swCustomPropertyAddOption_e { swCustomPropertyOnlyIfNew = 0, swCustomPropertyReplaceValue = 2 }
     public enum swCustomInfoAddResult_e { swCustomInfoAddResult_AddedOrChanged = 0, swCustomInfoAddResult_GenericFail = 1, swCustomInfoAddResult_MismatchAgainstExistingType = 2, swCustomInfoAddResult_MismatchAgainstSpecifiedType = 3 }
     public enum swCustomInfoGetResult_e { swCustomInfoGetResult_ResolvedValue = 1, swCustomInfoGetResult_NotPresent = 2 }
-    public enum swCustomInfoSetResult_e { swCustomInfoSetResult_OK = 0, swCustomInfoSetResult_NotPresent = 1, swCustomInfoSetResult_TypeMismatch = 2 }
     public enum swCustomInfoDeleteResult_e { swCustomInfoDeleteResult_OK = 0, swCustomInfoDeleteResult_NotPresent = 1 }
 
     public enum swOpenDocOptions_e { swOpenDocOptions_Silent = 1, swOpenDocOptions_ReadOnly = 2 }

@@ -167,7 +167,6 @@ namespace SolidWorks.InMemory
         public SwFace(SwBody body) { Body = body; }
 
         public SwBody Body { get; }
-        public SwComponent Component { get; set; }
         public SwAppearance Appearance { get; } = new SwAppearance();
 
         public object GetBody() => Body;
