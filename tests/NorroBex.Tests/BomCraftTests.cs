@@ -121,6 +121,28 @@ namespace NorroBex.Tests
         }
 
         [Fact]
+        public void LevelNumbering_ChecksOutReadOnlyVaultFilesAndChecksThemBackIn()
+        {
+            var top = Assembly();
+            foreach (string f in new[] { "Bolt.SLDPRT", "Plate.SLDPRT", "Frame.SLDASM" }) Assert.True(SwDocs.Save(_app.Find(P(f)), out _));
+            var vault = new Pdm.InMemory.PdmStandInVault("Acme", _dir);                // checked in: read-only on disk
+            Sofa.Pdm.PdmFiles.Factory = () => vault;
+            try
+            {
+                var s = BcSettings.CreateDefault();
+                s.PdmCheckInAfter = true;
+                var ctx = new JobContext();
+                BcLevelEngine.Apply(BcLevelEngine.Plan(top, s.Level.Clone(), ctx), s, ctx);
+
+                Assert.Equal(0, ctx.Lines.Count(l => l.Status == ResultStatus.Error));
+                Assert.Equal("01", BcBomEngine.ReadProp(_app.Find(P("Bolt.SLDPRT")), "", "Part Number", "File"));
+                Assert.Equal((false, 2), (vault.FileAt(P("Bolt.SLDPRT")).IsLocked, vault.FileAt(P("Bolt.SLDPRT")).CurrentVersion));
+                Assert.True(SwDocs.IsFileReadOnly(P("Bolt.SLDPRT")));
+            }
+            finally { Sofa.Pdm.PdmFiles.Factory = null; }
+        }
+
+        [Fact]
         public void ErpExport_BlockRendersTheTemplateToAFile()
         {
             var top = Assembly();
