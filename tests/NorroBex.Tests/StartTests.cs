@@ -44,6 +44,31 @@ namespace NorroBex.Tests
         }
 
         [Fact]
+        public void Commands_EnableAndJoinTheTabs_ByTheirDocumentMask()
+        {
+            var app = new SwApp();
+            var addin = new SwAddin();
+            addin.ConnectToSW(app, 7);
+            try
+            {
+                // DrawPress: 1 Convert (Always), 2 Merge (Models)
+                int Enabled(int id) => (int)app.InvokeCallback("OnCmdEnable(" + (9400 * 100 + id) + ")");
+                Assert.Equal((1, 0), (Enabled(1), Enabled(2)));                     // no document
+                app.NewPart(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "start-mask.SLDPRT"));
+                Assert.Equal((1, 1), (Enabled(1), Enabled(2)));
+                app.NewDrawing(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "start-mask.SLDDRW"));
+                Assert.Equal((1, 0), (Enabled(1), Enabled(2)));
+
+                var g = app.CommandManager.Group(9400);
+                int convert = g.Items[0].CommandID, merge = g.Items[1].CommandID;
+                bool InTab(int doc, int cmd) => app.CommandManager.Tabs.Single(t => t.DocumentType == doc).Boxes.Any(b => b.CommandIDs.Contains(cmd));
+                Assert.Equal((true, true, true), (InTab(1, convert), InTab(2, convert), InTab(3, convert)));
+                Assert.Equal((true, true, false), (InTab(1, merge), InTab(2, merge), InTab(3, merge)));
+            }
+            finally { addin.DisconnectFromSW(); }
+        }
+
+        [Fact]
         public void LicenceGate_RefusesEveryProductCommand_WhileNoLicenceIsPresent()
         {
             var app = new SwApp();
