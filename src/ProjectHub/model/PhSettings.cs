@@ -167,7 +167,6 @@ namespace Sofa.ProjectHub
 
     internal sealed class PhPermissionPreset
     {
-        public string Name { get; set; }
         public List<PhPermissionRule> Rules { get; set; } = new List<PhPermissionRule>();
     }
 
