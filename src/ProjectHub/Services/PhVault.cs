@@ -12,7 +12,6 @@ namespace Sofa.ProjectHub
     internal sealed class PhVaultView
     {
         public string Name { get; set; }
-        public string Path { get; set; }
         public bool LoggedIn { get; set; }
         public override string ToString() { return Name; }
     }
@@ -28,7 +27,7 @@ namespace Sofa.ProjectHub
                 EdmViewInfo[] views;
                 ((IEdmVault8)PdmFiles.CreateVault()).GetVaultViews(out views, false);
                 return (views ?? new EdmViewInfo[0])
-                    .Select(v => new PhVaultView { Name = v.mbsVaultName, Path = v.mbsPath, LoggedIn = v.mbLoggedIn != 0 })
+                    .Select(v => new PhVaultView { Name = v.mbsVaultName, LoggedIn = v.mbLoggedIn != 0 })
                     .OrderBy(v => v.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
             }
             catch (Exception ex)

@@ -25,13 +25,11 @@ namespace Sofa.Core.UI
             Status = status;
             Item = item ?? "";
             Message = message ?? "";
-            Time = DateTime.Now;
         }
 
         public ResultStatus Status { get; }
         public string Item { get; }
         public string Message { get; }
-        public DateTime Time { get; }
 
         /// <summary>"Job.Status.*" text (Failed is Error).</summary>
         public static string StatusText(ResultStatus s)
