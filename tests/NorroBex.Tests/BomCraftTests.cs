@@ -15,16 +15,8 @@ namespace NorroBex.Tests
 {
     /// <summary>BomCraft: its jobs on the in-memory SolidWorks (behind the licence gate), then the rules they rest on.</summary>
     [Collection("SolidWorks")]
-    public class BomCraftTests : IDisposable
+    public class BomCraftTests : InMemorySolidWorksTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "bomcraft-" + Guid.NewGuid().ToString("N"));
-        private readonly SwApp _app = new SwApp();
-
-        public BomCraftTests() { Directory.CreateDirectory(_dir); SwDocs.App = _app; }
-        public void Dispose() { SwDocs.App = null; try { Directory.Delete(_dir, true); } catch { } }
-
-        private string P(string name) => Path.Combine(_dir, name);
-
         private SwPartDoc Part(string name, string desc, string material, double kg)
         {
             var p = _app.NewPart(P(name + ".SLDPRT"));

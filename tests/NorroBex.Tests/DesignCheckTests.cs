@@ -16,28 +16,12 @@ namespace NorroBex.Tests
 {
     /// <summary>DesignCheck: the run, settings, the save watcher and the flow block behind the licence gate, then the rules.</summary>
     [Collection("SolidWorks")]
-    public class DesignCheckTests : IDisposable
+    public class DesignCheckTests : InMemorySolidWorksTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "dc-" + Guid.NewGuid().ToString("N"));
-        private readonly string _oldRoot = SettingsLocation.LocalRoot;
-        private readonly SwApp _app = new SwApp();
-
         public DesignCheckTests()
         {
-            Directory.CreateDirectory(_dir);
-            SwDocs.App = _app;
-            SettingsLocation.LocalRoot = Path.Combine(_dir, "settings");
             L.Register(typeof(DcSettings).Assembly, "NorroBex.i18n.DesignCheck");
         }
-
-        public void Dispose()
-        {
-            SwDocs.App = null;
-            SettingsLocation.LocalRoot = _oldRoot;
-            try { Directory.Delete(_dir, true); } catch { }
-        }
-
-        private string P(string name) => Path.Combine(_dir, name);
 
         private SwPartDoc Part(string name, string description, string material)
         {

@@ -16,10 +16,8 @@ namespace NorroBex.Tests
 {
     /// <summary>DrawPress: each job through its engine (or block) on the in-memory SolidWorks, then the rules under them.</summary>
     [Collection("SolidWorks")]
-    public class DrawPressTests : IDisposable
+    public class DrawPressTests : InMemorySolidWorksTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "drawpress-" + Guid.NewGuid().ToString("N"));
-        private readonly SwApp _app = new SwApp();
         private readonly JobContext _job = new JobContext();
 
         /// <summary>PDFsharp has no system fonts off Windows: every family maps to DejaVu Sans.</summary>
@@ -35,10 +33,6 @@ namespace NorroBex.Tests
             Sofa.Core.Localization.L.Register(typeof(DpPdf).Assembly, "NorroBex.i18n.DrawPress");   // as DrawPressModule.RegisterTexts (a WPF type under Mono)
         }
 
-        public DrawPressTests() { Directory.CreateDirectory(_dir); SwDocs.App = _app; }
-        public void Dispose() { SwDocs.App = null; try { Directory.Delete(_dir, true); } catch { } }
-
-        private string P(string name) => Path.Combine(_dir, name);
         private static DpSettings Settings() => DpSettings.Ensure(new DpSettings());
         private string Errors() => string.Join("; ", _job.Lines.Where(l => l.Status == ResultStatus.Error).Select(l => l.Item + ": " + l.Message));
 

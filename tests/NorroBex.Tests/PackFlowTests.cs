@@ -19,28 +19,12 @@ namespace NorroBex.Tests
 {
     /// <summary>PackFlow: flows, their file, the runner (with a JobContext built directly) and its two blocks.</summary>
     [Collection("SolidWorks")]
-    public class PackFlowTests : IDisposable
+    public class PackFlowTests : InMemorySolidWorksTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "packflow-" + Guid.NewGuid().ToString("N"));
-        private readonly SwApp _app = new SwApp();
-        private readonly string _root = SettingsLocation.LocalRoot;
-
         public PackFlowTests()
         {
-            Directory.CreateDirectory(_dir);
-            SwDocs.App = _app;
-            SettingsLocation.LocalRoot = Path.Combine(_dir, "settings");
             L.Register(typeof(PfRunner).Assembly, "NorroBex.i18n.PackFlow");   // as PackFlowModule.Register does
         }
-
-        public void Dispose()
-        {
-            SwDocs.App = null;
-            SettingsLocation.LocalRoot = _root;
-            try { Directory.Delete(_dir, true); } catch { }
-        }
-
-        private string P(string name) => Path.Combine(_dir, name);
 
         /// <summary>Top (config Default, file property Project=P-42): Bolt, Plate; beside them Bolt.pdf, Plate.dxf, Other.pdf.</summary>
         private SwAssemblyDoc Top()

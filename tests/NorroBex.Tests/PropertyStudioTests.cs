@@ -14,32 +14,17 @@ using Xunit;
 
 namespace NorroBex.Tests
 {
-    /// <summary>PropertyStudio's jobs behind the licence gate, on the in-memory SolidWorks.</summary>
+    /// <summary>PropertyStudio's jobs behind the licence gate, on the in-memory SolidWorks. Lower-case file names:
+    /// the quantity pass reaches uncounted files through SwDocs.Key (lower case).</summary>
     [Collection("SolidWorks")]
-    public class PropertyStudioTests : IDisposable
+    public class PropertyStudioTests : InMemorySolidWorksTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ps-" + Guid.NewGuid().ToString("N"));
-        private readonly string _root = SettingsLocation.LocalRoot;
-        private readonly SwApp _app = new SwApp();
         private readonly PsProfile _p;
 
         public PropertyStudioTests()
         {
-            Directory.CreateDirectory(_dir);
-            SettingsLocation.LocalRoot = _dir;
-            SwDocs.App = _app;
             _p = PsProfile.Load();
         }
-
-        public void Dispose()
-        {
-            SwDocs.App = null;
-            SettingsLocation.LocalRoot = _root;
-            try { Directory.Delete(_dir, true); } catch { }
-        }
-
-        // lower-case names: the quantity pass reaches uncounted files through SwDocs.Key (lower case)
-        private string P(string name) => Path.Combine(_dir, name);
 
         private static ICustomPropertyManager M(IModelDoc2 m, string cfg) => SwProps.Manager(m, cfg == null ? PropScope.FileScope : PropScope.Config(cfg));
         private static void Set(IModelDoc2 m, string name, string value, string cfg = null) => SwProps.Set(M(m, cfg), name, value);

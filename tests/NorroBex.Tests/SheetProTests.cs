@@ -16,17 +16,9 @@ namespace NorroBex.Tests
     /// <summary>SheetPro: each job through the module's engines (as its command or flow block runs them) on the
     /// in-memory SolidWorks, then the rules they rest on: cutting plans, nesting, DXF, flat names and manifest.</summary>
     [Collection("SolidWorks")]
-    public class SheetProTests : IDisposable
+    public class SheetProTests : InMemorySolidWorksTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "sheetpro-" + Guid.NewGuid().ToString("N"));
-        private readonly SwApp _app = new SwApp();
         private readonly SpSettings _s = SpSettings.Ensure(new SpSettings());
-
-        public SheetProTests() { Directory.CreateDirectory(_dir); SwDocs.App = _app; }
-
-        public void Dispose() { SwDocs.App = null; try { Directory.Delete(_dir, true); } catch { } }
-
-        private string P(params string[] parts) => Path.Combine(new[] { _dir }.Concat(parts).ToArray());
 
         // ------------------------------------------------------------------ jobs
 

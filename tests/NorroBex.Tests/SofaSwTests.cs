@@ -12,16 +12,8 @@ namespace NorroBex.Tests
 {
     /// <summary>Shared SolidWorks pieces: SwTree, SwProps, SwDocs, FlowContext and the block catalogue.</summary>
     [Collection("SolidWorks")]
-    public class SofaSwTests : IDisposable
+    public class SofaSwTests : InMemorySolidWorksTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "sofasw-" + Guid.NewGuid().ToString("N"));
-        private readonly SwApp _app = new SwApp();
-
-        public SofaSwTests() { Directory.CreateDirectory(_dir); SwDocs.App = _app; }
-        public void Dispose() { SwDocs.App = null; try { Directory.Delete(_dir, true); } catch { } }
-
-        private string P(string name) => Path.Combine(_dir, name);
-
         /// <summary>Top: 2× Bolt, 1× Frame (sub: 1× Bolt, 3× Plate), 1× suppressed Cover.</summary>
         private SwAssemblyDoc Assembly()
         {

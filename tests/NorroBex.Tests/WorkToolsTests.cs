@@ -15,28 +15,12 @@ namespace NorroBex.Tests
 {
     /// <summary>WorkTools: its jobs on the in-memory SolidWorks (behind the licence gate), then the rules they rest on.</summary>
     [Collection("SolidWorks")]
-    public class WorkToolsTests : IDisposable
+    public class WorkToolsTests : InMemorySolidWorksTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "wt-" + Guid.NewGuid().ToString("N"));
-        private readonly string _root = SettingsLocation.LocalRoot;
-        private readonly SwApp _app = new SwApp();
-
         public WorkToolsTests()
         {
-            Directory.CreateDirectory(_dir);
-            SwDocs.App = _app;
-            SettingsLocation.LocalRoot = Path.Combine(_dir, "local");
             _app.StringPreferences[(int)swUserPreferenceStringValue_e.swFileLocationsToolbox] = P("Toolbox");
         }
-
-        public void Dispose()
-        {
-            SwDocs.App = null;
-            SettingsLocation.LocalRoot = _root;
-            try { Directory.Delete(_dir, true); } catch { }
-        }
-
-        private string P(string name) => Path.Combine(_dir, name);
 
         private SwPartDoc Part(string name, string material = null)
         {
