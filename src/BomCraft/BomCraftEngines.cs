@@ -229,7 +229,7 @@ namespace NorroBex.Modules.BomCraft
                             ctx.Error(path, L.F("Sw.SaveFailed", serr));
                     }
 
-                    if (s.PdmCheckInAfter && Sofa.Pdm.PdmFiles.IsCheckedOutByMe(path))
+                    if (!isTop && s.PdmCheckInAfter && Sofa.Pdm.PdmFiles.IsCheckedOutByMe(path))
                         if (!Sofa.Pdm.PdmFiles.CheckIn(path, s.PdmCheckInComment, out string cierr))
                             ctx.Warn(path, L.F("BC.CheckInFailed", cierr));
                 }
@@ -243,6 +243,10 @@ namespace NorroBex.Modules.BomCraft
             {
                 if (Sofa.Sw.SwDocs.Save(plan.Root, out string err)) ctx.Ok(plan.TopPath, L.T("Sw.Saved"));
                 else ctx.Error(plan.TopPath, err);
+
+                if (s.PdmCheckInAfter && Sofa.Pdm.PdmFiles.IsCheckedOutByMe(plan.TopPath))
+                    if (!Sofa.Pdm.PdmFiles.CheckIn(plan.TopPath, s.PdmCheckInComment, out string topCiErr))
+                        ctx.Warn(plan.TopPath, L.F("BC.CheckInFailed", topCiErr));
             }
         }
 

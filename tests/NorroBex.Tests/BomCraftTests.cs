@@ -116,20 +116,26 @@ namespace NorroBex.Tests
         public void LevelNumbering_ChecksOutReadOnlyVaultFilesAndChecksThemBackIn()
         {
             var top = Assembly();
-            foreach (string f in new[] { "Bolt.SLDPRT", "Plate.SLDPRT", "Frame.SLDASM" }) Assert.True(SwDocs.Save(_app.Find(P(f)), out _));
+            foreach (string f in new[] { "Bolt.SLDPRT", "Plate.SLDPRT", "Frame.SLDASM", "Top.SLDASM" }) Assert.True(SwDocs.Save(_app.Find(P(f)), out _));
             var vault = new Pdm.InMemory.PdmStandInVault("Acme", _dir);                // checked in: read-only on disk
             Sofa.Pdm.PdmFiles.Factory = () => vault;
             try
             {
+                vault.FileAt(P("Top.SLDASM")).LockFile(0, 0);                            // the top checked out by the user
                 var s = BcSettings.CreateDefault();
                 s.PdmCheckInAfter = true;
+                var level = s.Level.Clone();
+                level.TopMode = "Fixed";
                 var ctx = new JobContext();
-                BcLevelEngine.Apply(BcLevelEngine.Plan(top, s.Level.Clone(), ctx), s, ctx);
+                BcLevelEngine.Apply(BcLevelEngine.Plan(top, level, ctx), s, ctx);
 
                 Assert.Equal(0, ctx.Lines.Count(l => l.Status == ResultStatus.Error));
                 Assert.Equal("01", BcBomEngine.ReadProp(_app.Find(P("Bolt.SLDPRT")), "", "Part Number", "File"));
                 Assert.Equal((false, 2), (vault.FileAt(P("Bolt.SLDPRT")).IsLocked, vault.FileAt(P("Bolt.SLDPRT")).CurrentVersion));
                 Assert.True(SwDocs.IsFileReadOnly(P("Bolt.SLDPRT")));
+                var topFile = vault.FileAt(P("Top.SLDASM"));                             // saved first, then checked in
+                Assert.Equal((false, 2), (topFile.IsLocked, topFile.CurrentVersion));
+                Assert.Equal(File.ReadAllBytes(P("Top.SLDASM")), topFile.Versions[1].Content);
             }
             finally { Sofa.Pdm.PdmFiles.Factory = null; }
         }
