@@ -104,7 +104,7 @@ namespace NorroBex.Modules.DesignCheck
             try
             {
                 var ex = app?.GetExportFileData((int)swExportDataFileType_e.swExportPdfData) as IExportPdfData;
-                if (ex != null) { ex.SetSheets(1, null); pdfData = ex; }   // yalnız aktif sayfa
+                if (ex != null) { ex.SetSheets((int)swExportDataSheetsToExport_e.swExportData_ExportCurrentSheet, null); pdfData = ex; }   // yalnız aktif sayfa
             }
             catch { }
             int errs = 0, warns = 0;
