@@ -126,6 +126,10 @@ namespace NorroBex.Tests
             o.Overwrite = false; o.Zip = false;
             new PfCollectBlock().Run(ctx, o);
             Assert.Equal(4, ctx.Job.Count(ResultStatus.Skipped));
+
+            var out2 = P("out2");                                                        // the default rule, {Ext}: one PDF folder
+            new PfCollectBlock().Run(new FlowContext { App = _app, Model = top, Job = new JobContext(), OutputFolder = out2 }, new PfCollectOptions { Patterns = "*.pdf" });
+            Assert.Equal(new[] { "Bolt (2).pdf", "Bolt.pdf" }, Directory.GetFiles(Path.Combine(out2, "Package", "PDF")).Select(Path.GetFileName).OrderBy(n => n));
         }
 
         [Fact]

@@ -150,6 +150,7 @@ namespace NorroBex.Modules.PackFlow
             job.Total = candidates.Count;
             Directory.CreateDirectory(dest);
             int copied = 0;
+            var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var c in candidates)
             {
                 job.Check();
@@ -160,6 +161,9 @@ namespace NorroBex.Modules.PackFlow
                     string target = string.IsNullOrWhiteSpace(rel) ? dest : Path.Combine(dest, rel);
                     Directory.CreateDirectory(target);
                     string dst = Path.Combine(target, Path.GetFileName(c.File));
+                    for (int n = 2; used.Contains(dst); n++)
+                        dst = Path.Combine(target, Path.GetFileNameWithoutExtension(c.File) + " (" + n + ")" + Path.GetExtension(c.File));
+                    used.Add(dst);
                     if (File.Exists(dst) && !o.Overwrite) { job.Skip(c.File, L.T("PF.Collect.Exists")); job.Step(); continue; }
                     File.Copy(c.File, dst, true);
                     try { File.SetAttributes(dst, File.GetAttributes(dst) & ~FileAttributes.ReadOnly); } catch { }
