@@ -226,6 +226,9 @@ namespace NorroBex.Tests
                 Assert.Equal(("1", "1"), (OnDisk(P("a.sldprt"), "X"), OnDisk(P("b.sldprt"), "X")));
                 Assert.Equal((false, 2), (vault.FileAt(P("a.sldprt")).IsLocked, vault.FileAt(P("a.sldprt")).CurrentVersion));
                 Assert.True(vault.FileAt(P("b.sldprt")).IsLocked);
+
+                PsTools.RunBatch(new List<string> { P("a.sldprt") }, PsTools.ParseOps("DELETE Nothing", out _), "File", _p, ctx);
+                Assert.False(vault.FileAt(P("a.sldprt")).IsLocked);                     // checked out, nothing written: back in
             }
             finally { Sofa.Pdm.PdmFiles.Factory = null; }
         }

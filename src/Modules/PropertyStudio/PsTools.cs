@@ -59,6 +59,16 @@ namespace NorroBex.Modules.PropertyStudio
             }
         }
 
+        /// <summary>Checks a file back in to PDM when it was checked out here but never finished.</summary>
+        private static void Release(string path, PsProfile p, JobContext ctx)
+        {
+            if (p.PdmCheckInAfter && CheckedOut.Remove(path))
+            {
+                string cerr;
+                if (!PdmFiles.CheckIn(path, p.PdmCheckInComment, out cerr)) ctx.Warn(path, L.F("PS.CheckInFailed", cerr));
+            }
+        }
+
         // ---- clean + quantity (active assembly) -------------------------------------
 
         internal static IEnumerable<PropScope> TargetScopes(IPropDocument doc, string scope)
@@ -180,6 +190,7 @@ namespace NorroBex.Modules.PropertyStudio
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { ctx.Error(file, ex); }
+                finally { Release(file, p, ctx); }
                 ctx.Step();
             }
         }
@@ -230,6 +241,7 @@ namespace NorroBex.Modules.PropertyStudio
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { ctx.Error(path, ex); }
+                finally { Release(path, p, ctx); }
                 ctx.Step();
             }
             if (p.QtyTopAssemblyOne)
@@ -290,6 +302,7 @@ namespace NorroBex.Modules.PropertyStudio
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { ctx.Error(file, ex); }
+                finally { Release(file, p, ctx); }
                 ctx.Step();
             }
         }
@@ -367,6 +380,7 @@ namespace NorroBex.Modules.PropertyStudio
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { ctx.Error(file, ex); }
+                finally { Release(file, p, ctx); }
                 ctx.Step();
             }
         }
@@ -470,6 +484,7 @@ namespace NorroBex.Modules.PropertyStudio
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { ctx.Error(file, ex); }
+                finally { Release(file, p, ctx); }
                 ctx.Step();
             }
             foreach (var kv in unmatched.OrderByDescending(k => k.Value))
