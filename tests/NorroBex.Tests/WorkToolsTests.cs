@@ -348,6 +348,7 @@ namespace NorroBex.Tests
             index.Update(new[] { f1, f2 }, "s", null);
             var st = index.Update(new[] { f1, new FileStamp("/v/c.sldprt", 1, 1) }, "s", p => throw new IOException());
             Assert.Equal("+1 ~0 -1 =1 !1", st.ToString());
+            Assert.Equal(1, index.Update(new[] { f1, new FileStamp("/v/c.sldprt", 1, 1) }, "s", null).Updated);   // the unread file is read again
             Assert.Equal(1, index.Update(new[] { f1 }, "s2", null).Updated);     // another signature reads again
         }
 

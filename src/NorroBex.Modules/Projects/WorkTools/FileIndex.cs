@@ -81,10 +81,11 @@ namespace NorroBex.Modules.WorkTools
 
                 // Okunamayan dosyanın metaverisi boş geçilir ve sayılır; diğer dosyalar yürür.
                 Dictionary<string, string> props = null;
+                bool failed = false;
                 if (readProps != null)
                 {
                     try { props = readProps(f.Path); }
-                    catch { st.Failed++; }
+                    catch { st.Failed++; failed = true; }
                 }
 
                 var e = new IndexEntry
@@ -95,6 +96,7 @@ namespace NorroBex.Modules.WorkTools
                     // büyük/küçük duyarsız property sözlüğü (bkz. Rebuild).
                     X = props != null && props.Count > 0 ? new Dictionary<string, string>(props, StringComparer.OrdinalIgnoreCase) : null
                 };
+                if (failed) e = new IndexEntry { P = f.Path };
                 if (old == null) st.Added++; else st.Updated++;
                 _byPath[f.Path] = e;
             }
