@@ -47,6 +47,7 @@ namespace NorroBex.Modules.BomCraft
                 UiKit.Tool(L.T("Common.Copy"), () =>
                 {
                     if (!(_list.SelectedItem is BomTemplate t)) return;
+                    CommitColumns();
                     var copy = t.Clone();
                     copy.Name = UniqueName(t.Name);
                     AddTemplate(copy);
