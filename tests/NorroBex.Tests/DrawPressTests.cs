@@ -140,6 +140,9 @@ namespace NorroBex.Tests
             Assert.Equal(P("old.slddrt"), drw.Sheets[1].TemplateName);
             Assert.Contains("Sheet2: No sheet format for size A4", Errors());
             Assert.False(drw.Dirty);
+
+            Assembly((SwPartDoc)_app.Find(P("Plate.SLDPRT")));                          // active, without a drawing of its own
+            Assert.Empty(DpSw.TargetDrawings("", null, false, _job));
         }
 
         [Fact]

@@ -207,7 +207,8 @@ static class DpSw
                 var d = ActiveDoc;
                 if (d == null) return new List<DpItem>();
                 if (IsDrawing(d)) return new List<DpItem> { new DpItem { Path = d.GetPathName() } };
-                return DrawingsOf(d, new DrawingIndex(true, null, false, false), true, job).Take(1).ToList();
+                var own = new DrawingIndex(true, null, false, false).Find(d.GetPathName());
+                return own != null ? new List<DpItem> { new DpItem { Path = own } } : new List<DpItem>();
             }
         }
     }
