@@ -25,7 +25,7 @@ namespace NorroBex.Modules.SheetPro
     internal sealed class FlatJobOptions
     {
         public string OutputFolder = "";
-        public string Format = "DXF";
+        public string Format;
         public string FileNameTemplate, FolderTemplate;
         public bool AppendSuffix;
         public string SuffixTemplate;
