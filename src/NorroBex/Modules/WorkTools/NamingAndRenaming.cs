@@ -227,9 +227,11 @@ namespace NorroBex.Modules.WorkTools
             try { SwDocs.App.CloseDoc(oldPath); if (drw != null && drawing) SwDocs.App.CloseDoc(drw); } catch { /* yok say */ }
             WtSw.OpenVisible(newTop, "");
 
+            string newDrw = drw != null ? src.Items.FirstOrDefault(i => string.Equals(i.SourcePath, drw, StringComparison.OrdinalIgnoreCase))?.TargetPath : null;
+            bool drwMade = newDrw != null && produced.Any(p => string.Equals(p, newDrw, StringComparison.OrdinalIgnoreCase));
             if (delete)
             {
-                foreach (string p in new[] { oldPath, drawing ? drw : null }.Where(x => x != null))
+                foreach (string p in new[] { oldPath, drawing && drwMade ? drw : null }.Where(x => x != null))
                 {
                     try { System.IO.File.Delete(p); }
                     catch (Exception ex) { Msg.Warn(L.F("WT.Ren.DeleteFailed", p, ex.Message)); }
