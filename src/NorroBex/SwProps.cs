@@ -132,6 +132,9 @@ namespace Sofa.Sw
         {
             PropValue v = Get(cpm, oldName);
             if (v == null) return false;
+            if (oldName == newName) return true;
+            if (string.Equals(oldName, newName, StringComparison.OrdinalIgnoreCase))
+                return Delete(cpm, oldName) && Set(cpm, newName, v.Raw, v.Type);
             if (!Set(cpm, newName, v.Raw, v.Type)) return false;
             return Delete(cpm, oldName);
         }
