@@ -40,8 +40,7 @@ namespace Sofa.ProjectHub
 
         public static PhSettings Load(PhVaultSettings store)
         {
-            string json = null;
-            try { json = store.Read(StoreName); } catch { }
+            string json = store.Read(StoreName);
             return Normalize(string.IsNullOrWhiteSpace(json) ? new PhSettings() : Json.Deserialize<PhSettings>(json));
         }
 
