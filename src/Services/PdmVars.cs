@@ -25,7 +25,7 @@ namespace Sofa.Pdm
                     foreach (var cn in configs)
                     {
                         object v;
-                        if (mgr.GetVar(variable, cn, out v) && v != null)
+                        if (mgr.GetVar(variable, cn, out v) && v != null && System.Convert.ToString(v) != "")
                         {
                             var s = System.Convert.ToString(v);
                             if (found == null) found = s;
