@@ -164,6 +164,7 @@ namespace NorroBex.Modules.PropertyStudio
                 case ComboBox cb:
                     cb.Text = value;
                     if (!cb.IsEditable) cb.SelectedItem = value;
+                    cb.Tag = value;
                     break;
                 case CheckBox chk: chk.IsChecked = IsYes(value); break;
                 case DatePicker dp:
@@ -179,7 +180,7 @@ namespace NorroBex.Modules.PropertyStudio
         {
             switch (c)
             {
-                case ComboBox cb: return cb.IsEditable ? cb.Text : (cb.SelectedItem as string ?? "");
+                case ComboBox cb: return cb.IsEditable ? cb.Text : (cb.SelectedItem as string ?? cb.Tag as string ?? "");
                 case CheckBox chk: return chk.IsChecked == true ? L.T("Common.Yes") : L.T("Common.No");
                 case DatePicker dp: return dp.SelectedDate?.ToString("d", L.Culture) ?? dp.Text ?? "";
                 case TextBox tb: return tb.Text;
