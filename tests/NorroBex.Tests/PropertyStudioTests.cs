@@ -118,6 +118,9 @@ namespace NorroBex.Tests
             Assert.Equal(("a-", "a-Default"), (OnDisk(P("a.sldprt"), "Code"), OnDisk(P("a.sldprt"), "Code", "Default")));
             Assert.Equal(("Painted", "Galvanised"), (OnDisk(P("a.sldprt"), "Finish"), OnDisk(P("b.sldprt"), "Finish")));
             Assert.Equal(("B1", null), (OnDisk(P("b.sldprt"), "PartNo"), OnDisk(P("b.sldprt"), "Stock Code")));
+
+            PsTools.RunBatch(files, PsTools.ParseOps("RENAME PartNo>PARTNO", out _), "File", _p, ctx);
+            Assert.Equal("B1", OnDisk(P("b.sldprt"), "PARTNO"));                         // a rename in letter case keeps the value
         }
 
         [Fact]

@@ -369,7 +369,9 @@ namespace NorroBex.Modules.PropertyStudio
                                 else // RENAME
                                 {
                                     string value;
-                                    if (vals.TryGetValue(op.Name, out value) && doc.Set(scope, op.Arg, value) && doc.Delete(scope, op.Name))
+                                    if (vals.TryGetValue(op.Name, out value) && (string.Equals(op.Name, op.Arg, StringComparison.OrdinalIgnoreCase)
+                                            ? doc.Delete(scope, op.Name) && doc.Set(scope, op.Arg, value)
+                                            : doc.Set(scope, op.Arg, value) && doc.Delete(scope, op.Name)))
                                     { vals.Remove(op.Name); vals[op.Arg] = value; changed++; }
                                 }
                             }
