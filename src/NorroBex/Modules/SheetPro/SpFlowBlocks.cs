@@ -10,7 +10,7 @@ using NorroBex.Modules.SheetPro.Engine;
 
 namespace NorroBex.Modules.SheetPro
 {
-    /// <summary>Δέσμη DXF — επαναχρησιμοποιεί τον εξαγωγέα με το δικό της φάκελο (§7.A).</summary>
+    /// <summary>Δέσμη DXF — επαναχρησιμοποιεί τον εξαγωγέα με το δικό της φάκελο.</summary>
     internal sealed class SpDxfBlock : SpBlockBase<SpDxfBlockOptions>
     {
         public override string Id => "sheetpro.dxf";
@@ -139,7 +139,7 @@ namespace NorroBex.Modules.SheetPro
         }
     }
 
-    /// <summary>Περιβάλλον μέλους — property bar φορέα ή γεωμετρικί feature (§7.E).</summary>
+    /// <summary>Περιβάλλον μέλους — property bar φορέα ή γεωμετρικί feature.</summary>
     internal sealed class SpBBoxBlock : SpBlockBase<SpBBoxBlockOptions>
     {
         public override string Id => "sheetpro.boundingbox";
@@ -173,7 +173,7 @@ namespace NorroBex.Modules.SheetPro
         }
     }
 
-    /// <summary>Nesting φύλλων (PREMIUM, §7.C-6) — επαναχρησιμοποιεί όλη τη μηχανή.</summary>
+    /// <summary>Nesting φύλλων (PREMIUM) — επαναχρησιμοποιεί όλη τη μηχανή.</summary>
     internal sealed class SpNestBlock : SpBlockBase<SpNestBlockOptions>
     {
         public override string Id => "sheetpro.nesting";

@@ -12,7 +12,7 @@ using swconst = SolidWorks.Interop.swconst;
 
 namespace NorroBex.Modules.WorkTools
 {
-    /// <summary>TASK-012: 좌트리가 읽은 한 모델 — 수집 옵션 + 한 번 뽑은 캐시</summary>
+    /// <summary>좌트리가 읽은 한 모델 — 수집 옵션 + 한 번 뽑은 캐시</summary>
     internal sealed class CloneSource
     {
         public SolidWorks.Interop.sldworks.IModelDoc2 Model;
@@ -22,13 +22,13 @@ namespace NorroBex.Modules.WorkTools
     }
 
     /// <summary>
-    /// TASK-012: 복제/이름 바꾸기/이동 — SW PackAndGo.
+    /// 복제/이름 바꾸기/이동 — SW PackAndGo.
     /// 트리 수집은 여기서 한 번만 하고 좌(표)·우(계획)가 그대로 나눠 쓴다.
-    /// PDM은 손대지 않는다 — 결과 패키지를 Vault에 넣는 일은 Sofa(role 3)가 한다.
+    /// PDM은 손대지 않는다 — 결과 패키지를 Vault에 넣는 일은 Sofa가 한다.
     /// </summary>
     internal static class CloneEngine
     {
-        // ---------- 수집 (SOT: 읽는 곳 1개) ----------
+        // ---------- 수집 ----------
         public static CloneSource Collect(SolidWorks.Interop.sldworks.IModelDoc2 model, CloneOptions opt)
         {
             var src = new CloneSource
@@ -106,7 +106,6 @@ namespace NorroBex.Modules.WorkTools
             ctx.StepName = L.T("WT.Clone.Copying");
             ctx.SetCurrent(Path.GetFileName(src.TopPath));
             // 출력 이름 — 미리보기와 SAME(한 번만 채점한 계획). SAME은 트리 원본 이름 그대로
-            // (SOT: RenamePlan)
             var pg = Create(model, new CloneOptions
             {
                 IncludeDrawings = src.IncludeDrawings, IncludeSuppressed = src.IncludeSuppressed,
@@ -162,7 +161,7 @@ namespace NorroBex.Modules.WorkTools
                 else ctx.Error(list[i], L.F("WT.Clone.SaveStatus", (swconst.swPackAndGoSaveStatus_e)s));
             }
 
-            // 라벨 갱신 — 만들어진 파일 쪽만 INTERMEDIATE로 열어 쓰고(SetSaveAs 금지 11.17)
+            // 라벨 갱신 — 만들어진 파일 쪽만 INTERMEDIATE로 열어 쓰고(SetSaveAs 금지)
             if (opt.PropertyUpdates.Any(p => p.Enabled && !string.IsNullOrWhiteSpace(p.Name)))
                 UpdateProperties(made, src, opt, dmKey, ctx);
 
@@ -170,9 +169,8 @@ namespace NorroBex.Modules.WorkTools
         }
 
         /// <summary>
-        /// 복제된 파일에 속성 라벨을 채운다(사양 §6.3) — 한 문서 INTERMEDIATE
-        /// (대량 수정인데 일반 모드는 쓸 때마다 재계산/재빌드 = 매우 느림, 컨벤션 5.5).
-        /// 속성 출처/토큰/타입은 RenameSpec.PropertyUpdate와 같은 형태
+        /// 복제된 파일에 속성 라벨을 채운다 — 한 문서 INTERMEDIATE
+        /// (대량 수정인데 일반 모드는 쓸 때마다 재계산/재빌드 = 매우 느림).
         /// </summary>
         static void UpdateProperties(List<string> files, CloneSource src, CloneOptions opt,
             string dmKey, JobContext ctx)
@@ -191,7 +189,7 @@ namespace NorroBex.Modules.WorkTools
                 long seq = item?.Seq ?? 0;
                 try
                 {
-                    if (SwDocs.IsDrawing(f)) { ctx.Step(null); continue; }   // 도면 라벨은 시트 속성 = 1차 범위 밖(사양 §6.1)
+                    if (SwDocs.IsDrawing(f)) { ctx.Step(null); continue; }   // 도면 라벨은 시트 속성
                     Sofa.Sw.IPropDocument doc;
                     if (!string.IsNullOrWhiteSpace(dmKey))
                     {
@@ -199,7 +197,7 @@ namespace NorroBex.Modules.WorkTools
                     }
                     else
                     {
-                        // 열린 버전 보호(LOCALIZATION/컨벤션 5.1)
+                        // 열린 버전 보호
                         if (WtSw.OpenDocWithSameName(f) != null) { ctx.Warn(f, L.T("WT.Clone.PropsNeedDm")); ctx.Step(null); continue; }
                         doc = new SwPropDocument(f, false);
                     }
@@ -213,7 +211,7 @@ namespace NorroBex.Modules.WorkTools
                         int done = 0;
                         foreach (var p in ups)
                         {
-                            // TASK-002: SOT — 치환 한 벌(Sofa.Core.Text.TokenTemplate). TASK-008: 출처별로 새 이름(PRODUCT NAME 등)
+                            // 치환 한 벌(Sofa.Core.Text.TokenTemplate). 출처별로 새 이름(PRODUCT NAME 등)
                             string val = TokenTemplate.Render(p.Template, (name, arg) =>
                             {
                                 switch ((name ?? "").ToLowerInvariant())
