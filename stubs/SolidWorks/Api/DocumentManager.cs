@@ -1,5 +1,5 @@
 // Stand-in for the SolidWorks Document Manager API (SolidWorks.Interop.swdocumentmgr): the types the
-// add-in's own interop file (src/NorroBex/Interop/SolidWorks.Interop.sldworks.cs) does not declare.
+// add-in's own interop file (src/NorroBex/Interop/SolidWorks.Interop.swdocumentmgr.cs) does not declare.
 // Document Manager is found by COM ProgID; off Windows that look-up fails and the add-in falls back.
 // The enums SwDmDocumentType, SwDmDocumentOpenError, SwDmCustomInfoType and SwDmDocumentSaveError are
 // declared in src/, which this assembly cannot see: members taking them are generic over the enum type
