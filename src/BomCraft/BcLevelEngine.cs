@@ -65,14 +65,14 @@ namespace NorroBex.Modules.BomCraft
                 ctx.Check();
                 IModelDoc2 m;
                 plan.Models.TryGetValue(Sofa.Sw.SwDocs.Key(a.Path), out m);
-                string conf = string.IsNullOrEmpty(a.Config) ? "File" : "Config";
+                string scope = string.IsNullOrEmpty(a.Config) ? "File" : "Config";
                 string oldLevel = "", oldQty = "";
                 try
                 {
                     if (m != null)
                     {
-                        if (o.WriteLevel) oldLevel = BcBomEngine.ReadProp(m, a.Config, o.LevelProperty, conf);
-                        if (o.WriteQty) oldQty = BcBomEngine.ReadProp(m, a.Config, o.QtyProperty, conf);
+                        if (o.WriteLevel) oldLevel = BcBomEngine.ReadProp(m, a.Config, o.LevelProperty, scope);
+                        if (o.WriteQty) oldQty = BcBomEngine.ReadProp(m, a.Config, o.QtyProperty, scope);
                     }
                 }
                 catch { /* segue */ }

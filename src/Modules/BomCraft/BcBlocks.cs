@@ -133,8 +133,7 @@ namespace NorroBex.Modules.BomCraft
             if (!o.UseSavedSettings)
             {
                 if (o.Level == null) o.Level = BcSettings.Load().Level.Clone();
-                bool da;
-                BcLevelEngine.EditOptions(o.Level, false, out da);
+                BcLevelEngine.EditOptions(o.Level, false, out _);
             }
             return true;
         }

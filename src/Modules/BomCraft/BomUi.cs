@@ -101,8 +101,7 @@ namespace NorroBex.Modules.BomCraft
             panel.Children.Add(_levelSummary);
             var edit = UiKit.Plain(L.T("BC.Set.EditLevel"), delegate
             {
-                bool changed;
-                if (BcLevelEngine.EditOptions(_s.Level, false, out changed)) UpdateLevelSummary();
+                if (BcLevelEngine.EditOptions(_s.Level, false, out _)) UpdateLevelSummary();
             });
             edit.HorizontalAlignment = HorizontalAlignment.Left;
             panel.Children.Add(edit);
@@ -281,10 +280,10 @@ namespace NorroBex.Modules.BomCraft
 
         private void ExportExcel()
         {
-            var sfd = FormDialog.PickSave(TokenTemplate.SafeFileName(Title.Replace(" — SW+", "")) + ".xlsx", "Excel (*.xlsx)|*.xlsx");
-            if (sfd == null) return;
-            BcFilter.ExportTable(_table, sfd, L.T("BC.Report"));
-            UiKit.OpenFile(sfd);
+            var path = FormDialog.PickSave(TokenTemplate.SafeFileName(Title.Replace(" — SW+", "")) + ".xlsx", "Excel (*.xlsx)|*.xlsx");
+            if (path == null) return;
+            BcFilter.ExportTable(_table, path, L.T("BC.Report"));
+            UiKit.OpenFile(path);
         }
     }
 

@@ -122,7 +122,7 @@ namespace NorroBex.Modules.PropertyStudio
                 return new NonDisposingDoc(new SwPropDocument(f.InMemoryModel));
             if (!File.Exists(f.Path)) return null;
 
-            var open = app_GetOpen(f.Path);
+            var open = FindOpenDocument(f.Path);
             if (open != null) return new NonDisposingDoc(new SwPropDocument(open));
 
             if (req.UseDocumentManager && !string.IsNullOrWhiteSpace(req.DmKey) && !req.IncludeCutLists)
@@ -132,7 +132,7 @@ namespace NorroBex.Modules.PropertyStudio
             }
             return new SwPropDocument(f.Path, true);
         }
-        private static IModelDoc2 app_GetOpen(string path) { return SwDocs.App.GetOpenDocumentByName(path) as IModelDoc2; }
+        private static IModelDoc2 FindOpenDocument(string path) { return SwDocs.App.GetOpenDocumentByName(path) as IModelDoc2; }
 
         /// <summary>Kaynağa göre dosya listesi.</summary>
         private static List<PsFile> CollectFiles(ISldWorks app, PsLoadRequest req, JobContext ctx)

@@ -71,7 +71,7 @@ namespace NorroBex.Modules.PropertyStudio
 
             var files = ctx.AllFiles().Where(f => !SwDocs.IsDrawing(f)).ToList();
             SwNode tree = ctx.Tree;
-            var models = tree == null
+            var nodes = tree == null
                 ? new System.Collections.Generic.Dictionary<string, SwNode>()
                 : tree.Descendants().GroupBy(n => SwDocs.Key(n.Path)).ToDictionary(g => g.Key, g => g.First());
 
@@ -85,7 +85,7 @@ namespace NorroBex.Modules.PropertyStudio
                 jc.SetCurrent(System.IO.Path.GetFileName(path));
                 IModelDoc2 model = SwDocs.Key(path) == SwDocs.Key(ctx.Model.GetPathName())
                     ? ctx.Model
-                    : (models.TryGetValue(SwDocs.Key(path), out SwNode n) ? n.Model() : null);
+                    : (nodes.TryGetValue(SwDocs.Key(path), out SwNode n) ? n.Model() : null);
                 if (model == null) { jc.Step(null); continue; }
 
                 foreach (var scope in SwProps.Scopes(model, o.IncludeConfigs, false))
@@ -110,13 +110,13 @@ namespace NorroBex.Modules.PropertyStudio
                 jc.Warn(u.Key, L.F("PS.Map.Unmatched", u.Value));
 
             if (o.PreviewOnly || changes.Count == 0) return;
-            var mdict = files.ToDictionary(f => f,
+            var filesByPath = files.ToDictionary(f => f,
                 f => { bool isActive = SwDocs.Key(f) == SwDocs.Key(ctx.Model.GetPathName());
                        SwNode nd; return new PsFile { Path = f,
-                           InMemoryModel = isActive ? ctx.Model : (models.TryGetValue(SwDocs.Key(f), out nd) ? nd.Model() : null),
-                           IsVirtual = models.TryGetValue(SwDocs.Key(f), out SwNode nd2) && nd2.IsVirtual }; },
+                           InMemoryModel = isActive ? ctx.Model : (nodes.TryGetValue(SwDocs.Key(f), out nd) ? nd.Model() : null),
+                           IsVirtual = nodes.TryGetValue(SwDocs.Key(f), out SwNode nd2) && nd2.IsVirtual }; },
                 StringComparer.OrdinalIgnoreCase);
-            PsEngine.Apply(changes, mdict, profile, jc);
+            PsEngine.Apply(changes, filesByPath, profile, jc);
             ctx.InvalidateTree();
         }
     }

@@ -118,8 +118,8 @@ namespace NorroBex.Modules.BomCraft
             if (o.MatchBy == "Property")
             {
                 var wanted = new HashSet<string>(merged.Select(l => l.Code), StringComparer.OrdinalIgnoreCase);
-                bool slow = !string.IsNullOrWhiteSpace(s.DmLicenseKey) && DmPropDocument.IsAvailable(s.DmLicenseKey, out _);
-                if (!slow) ctx.Warn("", L.T("BC.Add.SlowNoDm"));
+                bool useDm = !string.IsNullOrWhiteSpace(s.DmLicenseKey) && DmPropDocument.IsAvailable(s.DmLicenseKey, out _);
+                if (!useDm) ctx.Warn("", L.T("BC.Add.SlowNoDm"));
                 ctx.Total = files.Count;
                 foreach (var path in files)
                 {
@@ -127,7 +127,7 @@ namespace NorroBex.Modules.BomCraft
                     ctx.SetCurrent(Path.GetFileName(path));
                     try
                     {
-                        foreach (var v in ReadPropertyValues(path, o.MatchProperty, slow, s.DmLicenseKey))
+                        foreach (var v in ReadPropertyValues(path, o.MatchProperty, useDm, s.DmLicenseKey))
                             if (wanted.Contains(v.Trim())) Add(v, path);
                     }
                     catch (Exception ex) { ctx.Warn(path, ex.GetBaseException().Message); }

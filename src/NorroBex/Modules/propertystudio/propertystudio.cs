@@ -709,7 +709,7 @@ namespace NorroBex.Modules.PropertyStudio
 
         private List<PsChange> CollectChanges(out List<string> missingRequired)
         {
-            var outp = new List<PsChange>();
+            var changes = new List<PsChange>();
             missingRequired = new List<string>();
             var requiredFields = _profile.Columns.Where(f => f.Required).ToList();
             foreach (DataRow dr in _table.Rows)
@@ -722,7 +722,7 @@ namespace NorroBex.Modules.PropertyStudio
                     if (!string.IsNullOrEmpty(st))
                     {
                         PsField fd = _profile.Columns.FirstOrDefault(f => f.Name == prop);
-                        outp.Add(new PsChange { Path = row.File.Path, Scope = row.Scope, Property = prop,
+                        changes.Add(new PsChange { Path = row.File.Path, Scope = row.Scope, Property = prop,
                                                 Value = (dr[col] as string) ?? "", Kind = st == "2" ? PsChangeKind.Delete : PsChangeKind.Set,
                                                 Type = row.Values.TryGetValue(prop, out _) || fd == null ? (int?)null
                                                        : (int?)SwProps.TypeFromName(fd.Type == "List" ? "Text" : fd.Type) });
@@ -732,7 +732,7 @@ namespace NorroBex.Modules.PropertyStudio
                     if (ScopeMatches(f.Scope, row.Scope) && _propToCol.ContainsKey(f.Name) && string.IsNullOrWhiteSpace(CellValue(dr, f.Name)))
                         missingRequired.Add(row.File.FileName + " / " + row.ScopeLabel + " → " + f.Display);
             }
-            return outp;
+            return changes;
         }
 
         private void OnApply(object sender, RoutedEventArgs e)
@@ -743,8 +743,8 @@ namespace NorroBex.Modules.PropertyStudio
             if (missing.Count > 0 && !Msg.Confirm(L.F("PS.RequiredMissing", missing.Count, string.Join("\n", missing.Take(12))) + "\n\n" + L.T("PS.ContinueAnyway"))) return;
             int files = changes.Select(c => c.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             if (!Msg.Confirm(L.F("PS.ConfirmApply", changes.Count, files))) return;
-            var files2 = _rows.Select(r => r.File).GroupBy(f => f.Path, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-            JobRunner.Run(L.T("PS.Applying"), ctx => PsEngine.Apply(changes, files2, _profile, ctx), false);
+            var filesByPath = _rows.Select(r => r.File).GroupBy(f => f.Path, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            JobRunner.Run(L.T("PS.Applying"), ctx => PsEngine.Apply(changes, filesByPath, _profile, ctx), false);
             if (_lastRequest != null)
                 Load(_lastRequest); // reload so nothing looks stuck-edited
         }
