@@ -105,7 +105,7 @@ namespace NorroBex.Modules.DrawPress
             var (sw, sh) = sheet == null ? (0.420, 0.297) : DpSw.SheetSize(sheet);
 
             var sp = sheet?.GetProperties2() as double[];
-            var landscape = sp != null && sp.Length >= 5 && sp[4] != 0;
+            var firstAngle = sp != null && sp.Length >= 5 && sp[4] != 0;
             var oldScale = (sp != null && sp.Length >= 4 && sp[2] > 0 && sp[3] > 0) ? (sp[2], sp[3]) : (1.0, 1.0);
 
             IView front = null, top = null, side = null, iso = null;
@@ -115,7 +115,7 @@ namespace NorroBex.Modules.DrawPress
                 if (front == null) job.Warn(modelPath, L.F("DP.Auto.ViewFailed", a.FrontViewName));
                 else SetConfig(front, cfg);
             }
-            if (front != null && a.TopView) top = Projected(dm, drw, front, sw * 0.3, landscape ? sh * 0.2 : sh * 0.85);
+            if (front != null && a.TopView) top = Projected(dm, drw, front, sw * 0.3, firstAngle ? sh * 0.2 : sh * 0.85);
             if (front != null && a.SideView) side = Projected(dm, drw, front, sw * 0.6, sh * 0.55);
             if (a.IsoView)
             {
@@ -134,18 +134,18 @@ namespace NorroBex.Modules.DrawPress
             try { dm.ForceRebuild3(false); } catch { }
 
             // View outlines are measured at the current sheet scale; divide it out to get the model size.
-            var feed = oldScale.Item1 / oldScale.Item2;
-            var df = front == null ? (((double, double)?)null) : Outline(front, feed);
-            var dt = top == null ? (((double, double)?)null) : Outline(top, feed);
-            var ds = side == null ? (((double, double)?)null) : Outline(side, feed);
-            var di = iso == null ? (((double, double)?)null) : Outline(iso, feed);
+            var sheetScale = oldScale.Item1 / oldScale.Item2;
+            var df = front == null ? (((double, double)?)null) : Outline(front, sheetScale);
+            var dt = top == null ? (((double, double)?)null) : Outline(top, sheetScale);
+            var ds = side == null ? (((double, double)?)null) : Outline(side, sheetScale);
+            var di = iso == null ? (((double, double)?)null) : Outline(iso, sheetScale);
 
             var m = a.MarginMm / 1000.0;
             var reserveBottom = a.ReserveBottomMm / 1000.0;
             var reserveRight = a.ReserveRightMm / 1000.0;
             var gap = a.GapMm / 1000.0;
             var lay = DpViewLayout.Compute(sw, sh, m, reserveBottom, reserveRight, gap,
-                df ?? (0, 0), dt, ds, di, landscape, scales, a.AutoScale, oldScale);
+                df ?? (0, 0), dt, ds, di, firstAngle, scales, a.AutoScale, oldScale);
 
             // Scale is decided by the geometry, so it is set before anything is placed.
             if (a.AutoScale && sheet != null)
@@ -224,13 +224,13 @@ namespace NorroBex.Modules.DrawPress
             catch { return null; }
         }
 
-        static (double w, double h)? Outline(IView v, double feed)
+        static (double w, double h)? Outline(IView v, double sheetScale)
         {
             try
             {
                 var o = v.GetOutline() as double[];
                 if (o == null || o.Length < 4) return null;
-                return (Math.Abs(o[2] - o[0]) / feed, Math.Abs(o[3] - o[1]) / feed);
+                return (Math.Abs(o[2] - o[0]) / sheetScale, Math.Abs(o[3] - o[1]) / sheetScale);
             }
             catch { return null; }
         }

@@ -89,7 +89,7 @@ namespace NorroBex.Modules.DrawPress
             var modelType = (swDocumentTypes_e)model.GetType();
             var ext = SwExport.Extension(fmt, modelType);
 
-            string Path_(DpNameContext ctx, string suffix = "")
+            string TargetPath(DpNameContext ctx, string suffix = "")
             {
                 var folder = DpNaming.OutputFolder(rule.FolderMode, rule.Folder, ctx, req.FixedRoot, req.OverrideRoot);
                 var p = System.IO.Path.Combine(folder, DpNaming.FileName(rule.NameTemplate, ctx) + suffix + ext);
@@ -129,12 +129,12 @@ namespace NorroBex.Modules.DrawPress
                     Emit(SwExport.ExportSheets(model, fmt, (sheet, no) =>
                     {
                         var c = baseCtx.Copy(); c.Sheet = sheet; c.SheetNo = no;
-                        return Path_(c, !hasSheetToken && no > 1 ? "_" + no : "");
+                        return TargetPath(c, !hasSheetToken && no > 1 ? "_" + no : "");
                     }, opt));
                 }
                 else
                 {
-                    var p = Path_(baseCtx);
+                    var p = TargetPath(baseCtx);
                     if (p != null) Emit(SwExport.Export(model, p, fmt, opt));
                 }
                 return files;
@@ -148,7 +148,7 @@ namespace NorroBex.Modules.DrawPress
                 var ctx = DpSw.Context(model, item.Path, cfg, req.PropFromModel);
                 ctx.Format = fmt.ToString();
                 ctx.LevelNo = item.LevelNo;
-                var p = Path_(ctx, addSuffix ? "_" + TokenTemplate.SafeFileName(cfg) : "");
+                var p = TargetPath(ctx, addSuffix ? "_" + TokenTemplate.SafeFileName(cfg) : "");
                 if (p != null) Emit(SwExport.Export(model, p, fmt, opt, cfg));
             }
             return files;
@@ -207,12 +207,12 @@ namespace NorroBex.Modules.DrawPress
             var opts = new WrapPanel { Margin = new Thickness(f.LabelWidth, 0, 0, 0) };
             f.Add(opts);
 
-            var yx = new DpForm();
-            yx.Check(_c, "IncludeModels", "DP.Conv.IncludeModels");
-            yx.Check(_c, "IncludeDrawings", "Sw.Source.IncludeDrawings");
-            yx.Check(_c, "Recursive", "Sw.Source.IncludeSubfolders");
-            yx.Check(_c, "SkipToolbox", "DP.Opt.SkipToolbox");
-            foreach (var cb in yx.Panel.Children.OfType<CheckBox>().ToList()) { yx.Panel.Children.Remove(cb); cb.Margin = new Thickness(0, 3, 18, 3); opts.Children.Add(cb); }
+            var checks = new DpForm();
+            checks.Check(_c, "IncludeModels", "DP.Conv.IncludeModels");
+            checks.Check(_c, "IncludeDrawings", "Sw.Source.IncludeDrawings");
+            checks.Check(_c, "Recursive", "Sw.Source.IncludeSubfolders");
+            checks.Check(_c, "SkipToolbox", "DP.Opt.SkipToolbox");
+            foreach (var cb in checks.Panel.Children.OfType<CheckBox>().ToList()) { checks.Panel.Children.Remove(cb); cb.Margin = new Thickness(0, 3, 18, 3); opts.Children.Add(cb); }
 
             f.Header("DP.Conv.Outputs");
             f.Add(DpForm.RulesGrid(_rules, 210));

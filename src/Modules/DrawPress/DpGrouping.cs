@@ -145,18 +145,18 @@ namespace NorroBex.Modules.DrawPress
             switch ((s.Order ?? "Level").ToLowerInvariant())
             {
                 case "filename":
-                    cmp = (_, __) => Chain(DpNaming.CompareNatural(_.FileName, __.FileName),
-                                           _.Sequence.CompareTo(__.Sequence));
+                    cmp = (a, b) => Chain(DpNaming.CompareNatural(a.FileName, b.FileName),
+                                           a.Sequence.CompareTo(b.Sequence));
                     break;
                 case "property":
-                    cmp = (_, __) => Chain(
-                        DpNaming.CompareNatural(_.OrderValue, __.OrderValue),
-                        DpNaming.CompareNatural(_.LevelNo, __.LevelNo),
-                        _.Sequence.CompareTo(__.Sequence));
+                    cmp = (a, b) => Chain(
+                        DpNaming.CompareNatural(a.OrderValue, b.OrderValue),
+                        DpNaming.CompareNatural(a.LevelNo, b.LevelNo),
+                        a.Sequence.CompareTo(b.Sequence));
                     break;
                 default: // level
-                    cmp = (_, __) => Chain(DpNaming.CompareNatural(_.LevelNo, __.LevelNo),
-                                           _.Sequence.CompareTo(__.Sequence));
+                    cmp = (a, b) => Chain(DpNaming.CompareNatural(a.LevelNo, b.LevelNo),
+                                           a.Sequence.CompareTo(b.Sequence));
                     break;
             }
             var indexed = docs.Select((d, i) => (d, i)).ToList();

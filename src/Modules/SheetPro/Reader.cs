@@ -304,10 +304,10 @@ namespace NorroBex.Modules.SheetPro
 
             // Cut list groups: this is where actual sheets live.
             UpdateCutLists(model);
-            var rigidFolders = CutListFolders(model, 2);
-            if (rigidFolders.Count > 0)
+            var sheetMetalFolders = CutListFolders(model, 2);
+            if (sheetMetalFolders.Count > 0)
             {
-                foreach (var pair in rigidFolders)
+                foreach (var pair in sheetMetalFolders)
                 {
                     var e = new SmBody { CutList = pair.Feature, CutListName = pair.Feature.Name };
                     try { e.Bodies.AddRange(SwDocs.ToObjects(pair.Folder.GetBodies()).OfType<IBody2>()); } catch { }

@@ -85,9 +85,9 @@ namespace NorroBex.Modules.DrawPress
                         var title = string.IsNullOrWhiteSpace(e.Title) ? Path.GetFileNameWithoutExtension(e.Pdf) : e.Title;
                         if (!string.IsNullOrWhiteSpace(e.Section))
                         {
-                            if (!sectionMap.TryGetValue(e.Section, out var dyn))
-                                sectionMap[e.Section] = dyn = outDoc.Outlines.Add(e.Section, firstOut, true);
-                            dyn.Outlines.Add(title, firstOut, false);
+                            if (!sectionMap.TryGetValue(e.Section, out var sectionOutline))
+                                sectionMap[e.Section] = sectionOutline = outDoc.Outlines.Add(e.Section, firstOut, true);
+                            sectionOutline.Outlines.Add(title, firstOut, false);
                         }
                         else outDoc.Outlines.Add(title, firstOut, false);
                     }
@@ -110,7 +110,7 @@ namespace NorroBex.Modules.DrawPress
         /// </summary>
         private static List<(string, int, bool)> BuildTocLines(List<DpPdfEntry> entries)
         {
-            var lines = new List<(string text, int sayfa, bool grup)>();
+            var lines = new List<(string text, int entryIndex, bool isSection)>();
             string last = null;
             for (int i = 0; i < entries.Count; i++)
             {
@@ -139,7 +139,7 @@ namespace NorroBex.Modules.DrawPress
             }
         }
 
-        private static void DrawToc(List<PdfPage> pages, List<(string text, int sayfa, bool grup)> lines, List<DpPdfEntry> entries, Dictionary<DpPdfEntry, int> starts, int linesPerPage, DpPdfMergeOptions o)
+        private static void DrawToc(List<PdfPage> pages, List<(string text, int entryIndex, bool isSection)> lines, List<DpPdfEntry> entries, Dictionary<DpPdfEntry, int> starts, int linesPerPage, DpPdfMergeOptions o)
         {
             var titleF = new XFont(o.FontName, 18, XFontStyle.Bold, Unicode);
             var grF = new XFont(o.FontName, 11, XFontStyle.Bold, Unicode);
@@ -159,18 +159,18 @@ namespace NorroBex.Modules.DrawPress
                         if (grp) { g.DrawString(text, grF, XBrushes.Black, 50, y); }
                         else
                         {
-                            int page_ = starts.TryGetValue(entries[src], out var v) ? v : 0;
+                            int startPage = starts.TryGetValue(entries[src], out var v) ? v : 0;
                             string shown = Fit(g, text, rowF, w - 190);
                             g.DrawString(shown, rowF, XBrushes.Black, 64, y);
-                            g.DrawString(page_ > 0 ? page_.ToString(CultureInfo.InvariantCulture) : "-", rowF,
+                            g.DrawString(startPage > 0 ? startPage.ToString(CultureInfo.InvariantCulture) : "-", rowF,
                                 XBrushes.Black, new XRect(w - 110, y - 10, 60, 14), XStringFormats.TopRight);
                             g.DrawLine(new XPen(XColors.LightGray, 0.5) { DashStyle = XDashStyle.Dot },
                                 64 + g.MeasureString(shown, rowF).Width + 4, y + 1, w - 110, y + 1);
-                            if (page_ > 0)
+                            if (startPage > 0)
                             {
                                 // Tıklama alanı — tüm satır
                                 var rect = new PdfRectangle(new XPoint(60, h - (y + 4)), new XPoint(w - 50, h - (y - 11)));
-                                page.AddDocumentLink(rect, page_);
+                                page.AddDocumentLink(rect, startPage);
                             }
                         }
                         y += 16;

@@ -403,14 +403,14 @@ namespace NorroBex.Modules.SheetPro.Engine
             foreach (var b in r.Bars)
             {
                 var usable = b.Usable(opt.Trim);
-                var peso = b.PiecesLength;
+                var piecesLength = b.PiecesLength;
                 var n = b.Items.Count;
-                var rest = Math.Max(0.0, usable - peso - opt.Kerf * n);
+                var rest = Math.Max(0.0, usable - piecesLength - opt.Kerf * n);
                 b.Remnant = rest;
                 b.TrimLoss = Math.Min(opt.Trim, b.Stock.Length);
-                b.KerfLoss = Math.Max(0.0, usable - peso - rest);
+                b.KerfLoss = Math.Max(0.0, usable - piecesLength - rest);
                 b.UsableRemnant = opt.MinRemnant > 0 && rest >= opt.MinRemnant - Eps ? rest : 0;
-                b.Waste = b.Stock.Length - peso - b.UsableRemnant;
+                b.Waste = b.Stock.Length - piecesLength - b.UsableRemnant;
             }
             var ordered = r.Bars
                 .OrderByDescending(b => b.Stock.Length)

@@ -35,7 +35,7 @@ namespace NorroBex.Modules.SheetPro
             double maxLen = _group.Bars.Max(b => b.Stock.Length);
             double scale = System.Math.Max(50, ActualWidth - LabelW - 2 * Pad - 70) / maxLen;
             var border = new Pen(Brushes.DimGray, 0.6);
-            Brush offcut = Brushes.Black;
+            Brush kerfFill = Brushes.Black;
             Brush remFill = SpUi.Freeze(new SolidColorBrush(Color.FromRgb(187, 247, 208)));
             Brush trimFill = SpUi.Freeze(new SolidColorBrush(Color.FromRgb(226, 232, 240)));
             double kerf = Options != null ? Options.Kerf : 0;
@@ -72,7 +72,7 @@ namespace NorroBex.Modules.SheetPro
                     cx += it.Length * scale;
                     if (kerf > 0)
                     {
-                        dc.DrawRectangle(offcut, null, new Rect(cx, y + 4, System.Math.Max(0.6, kerf * scale), 20));
+                        dc.DrawRectangle(kerfFill, null, new Rect(cx, y + 4, System.Math.Max(0.6, kerf * scale), 20));
                         cx += kerf * scale;
                     }
                 }

@@ -116,13 +116,13 @@ namespace NorroBex.Modules.SheetPro
 
         protected override void Run(FlowContext ctx, SpCutListBlockOptions o, SpSettings s)
         {
-            var props = new List<CutRow>();
-            List<CutRow> rows = WeldCutList.Collect(Targets(ctx, s), s, ctx.Job, props);
+            var detail = new List<CutRow>();
+            List<CutRow> rows = WeldCutList.Collect(Targets(ctx, s), s, ctx.Job, detail);
             ctx.Bag["sheetpro.cutlist"] = rows;
             if (rows.Count == 0) { ctx.Job.Warn("", L.T("SP.Cut.Empty")); return; }
             string folder = Folder(ctx, o.Subfolder);
             string path = Path.Combine(folder, FileOr(o.FileName, ModelName(ctx) + "_" + L.T("SP.Cut.File") + ".xlsx"));
-            WeldCutList.Write(rows, props, path, L.T("SP.Cut.Title") + " — " + ModelName(ctx));
+            WeldCutList.Write(rows, detail, path, L.T("SP.Cut.Title") + " — " + ModelName(ctx));
             ctx.ProducedFiles.Add(path);
 
             if (!o.Optimize) return;
