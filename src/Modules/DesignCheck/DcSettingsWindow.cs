@@ -66,7 +66,7 @@ namespace NorroBex.Modules.DesignCheck
         private T Reg<T>(string key, T control) where T : FrameworkElement { _c[key] = control; return control; }
 
         /// <summary>규칙 종류 ID를 번역한 라벨로 보여준다.</summary>
-        private sealed class TypeConverter : IValueConverter
+        private sealed class RuleTypeLabelConverter : IValueConverter
         {
             public object Convert(object value, Type t, object p, CultureInfo c) => L.T("DC.Type." + value);
             public object ConvertBack(object value, Type t, object p, CultureInfo c) => Binding.DoNothing;
@@ -94,7 +94,7 @@ namespace NorroBex.Modules.DesignCheck
             _rulesGrid.Columns.Add(new DataGridCheckBoxColumn { Header = L.T("Common.Enabled"), Binding = new Binding("Enabled") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }, Width = 60 });
             _rulesGrid.Columns.Add(new DataGridTextColumn { Header = L.T("Common.Name"), Binding = new Binding("Name"), Width = 200 });
             // 종류 — 번역한 라벨로 보여주는 읽기 전용 컬럼.
-            _rulesGrid.Columns.Add(new DataGridTextColumn { Header = L.T("Common.Type"), Binding = new Binding("Type") { Converter = new TypeConverter() }, IsReadOnly = true, Width = 190 });
+            _rulesGrid.Columns.Add(new DataGridTextColumn { Header = L.T("Common.Type"), Binding = new Binding("Type") { Converter = new RuleTypeLabelConverter() }, IsReadOnly = true, Width = 190 });
             _rulesGrid.Columns.Add(new DataGridComboBoxColumn { Header = L.T("DC.Col.Severity"), ItemsSource = UiKit.Pairs("DC.Severity.", "Error", "Warning"), SelectedValuePath = "Key", DisplayMemberPath = "Value", SelectedValueBinding = new Binding("Severity"), Width = 90 });
             _rulesGrid.Columns.Add(new DataGridCheckBoxColumn { Header = L.T("DC.Kind.Part"),     Binding = new Binding("Part"),     Width = 55 });
             _rulesGrid.Columns.Add(new DataGridCheckBoxColumn { Header = L.T("DC.Kind.Assembly"), Binding = new Binding("Assembly"), Width = 60 });

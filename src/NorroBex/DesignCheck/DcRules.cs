@@ -249,12 +249,12 @@ namespace NorroBex.Modules.DesignCheck
         private static void RebuildErrors(DcRule r, DcDoc d, Action<string> add)
         {
             bool includeWarnings = r.PBool("IncludeWarnings", false);
-            var xExt = d.Model.Extension;
+            var ext = d.Model.Extension;
             bool viaWhatsWrong = false;
             try
             {
-                int count = xExt.GetWhatsWrongCount();
-                if (count > 0 && xExt.GetWhatsWrong(out object names, out object codes, out object isWarning))
+                int count = ext.GetWhatsWrongCount();
+                if (count > 0 && ext.GetWhatsWrong(out object names, out object codes, out object isWarning))
                 {
                     object[] inames = SwDocs.ToObjects(names);
                     int[] icodes = codes as int[] ?? SwDocs.ToObjects(codes).Select(Convert.ToInt32).ToArray();
@@ -274,10 +274,10 @@ namespace NorroBex.Modules.DesignCheck
 
             for (var f = d.Model.FirstFeature() as IFeature; f != null; f = f.GetNextFeature() as IFeature)
             {
-                var xErr = f.GetErrorCode2(out bool isWarning);
-                if (xErr != 0 && (!isWarning || includeWarnings))
+                var errorCode = f.GetErrorCode2(out bool isWarning);
+                if (errorCode != 0 && (!isWarning || includeWarnings))
                 {
-                    add(L.F(isWarning ? "DC.Msg.RebuildWarning" : "DC.Msg.RebuildError", f.Name, ErrorName(xErr)));
+                    add(L.F(isWarning ? "DC.Msg.RebuildWarning" : "DC.Msg.RebuildError", f.Name, ErrorName(errorCode)));
                 }
             }
         }
@@ -413,8 +413,8 @@ namespace NorroBex.Modules.DesignCheck
 
         private static void Units(DcRule r, DcDoc d, Action<string> add)
         {
-            var xExt = d.Model.Extension;
-            int system = xExt.GetUserPreferenceInteger((int)swUserPreferenceIntegerValue_e.swUnitSystem, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified);
+            var ext = d.Model.Extension;
+            int system = ext.GetUserPreferenceInteger((int)swUserPreferenceIntegerValue_e.swUnitSystem, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified);
             string current = Enum.IsDefined(typeof(swUnitSystem_e), system) ? ((swUnitSystem_e)system).ToString().Replace("swUnitSystem_", "") : system.ToString();
             string wanted = r.P("UnitSystem", "MMGS");
             if (!string.Equals(current, wanted, StringComparison.OrdinalIgnoreCase))
@@ -425,11 +425,11 @@ namespace NorroBex.Modules.DesignCheck
 
         private static void Standard(DcRule r, DcDoc d, Action<string> add)
         {
-            var xExt = d.Model.Extension;
-            int get = xExt.GetUserPreferenceInteger(DetailingStandardPreference, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified);
-            string enumName = Enum.IsDefined(typeof(swDetailingStandard_e), get) ? ((swDetailingStandard_e)get).ToString().Replace("swDetailingStandard", "") : get.ToString();
+            var ext = d.Model.Extension;
+            int standardId = ext.GetUserPreferenceInteger(DetailingStandardPreference, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified);
+            string enumName = Enum.IsDefined(typeof(swDetailingStandard_e), standardId) ? ((swDetailingStandard_e)standardId).ToString().Replace("swDetailingStandard", "") : standardId.ToString();
             string shown = "";
-            try { shown = xExt.GetUserPreferenceString(DetailingStandardNamePreference, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified) ?? ""; } catch { }
+            try { shown = ext.GetUserPreferenceString(DetailingStandardNamePreference, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified) ?? ""; } catch { }
 
             string wanted = r.P("Standard", "ISO").Trim();
             bool ok = string.Equals(enumName, wanted, StringComparison.OrdinalIgnoreCase)

@@ -363,12 +363,12 @@ namespace NorroBex.Modules.WorkTools
                             Code = f[0], Name = L >= 5 ? f[1] : "", R = r, G = g, B = b
                         };
                 }
-                else if (f.Length >= 2 && TryParseHex(f[f.Length - 1], out int hx, out int gy, out int bz))
+                else if (f.Length >= 2 && TryParseHex(f[f.Length - 1], out int hr, out int hg, out int hb))
                 {
                     // 2-3 alan: kod;HEX veya kod;ad;HEX.
                     e = new ColorEntry
                     {
-                        Code = f[0], Name = f.Length >= 3 ? f[1] : "", R = hx, G = gy, B = bz
+                        Code = f[0], Name = f.Length >= 3 ? f[1] : "", R = hr, G = hg, B = hb
                     };
                 }
                 if (e == null)
