@@ -106,14 +106,14 @@ namespace Sofa.Pdm
             int parentWnd = 0, bool checkInAfter = true)
         {
             var errors = new List<string>();
-            bool wasLocked = false;
+            bool lockedHere = false;
             try
             {
                 file.Refresh();
                 if (!file.IsLocked)
                 {
                     file.LockFile(folderId, parentWnd, 0);
-                    wasLocked = true;
+                    lockedHere = true;
                     checkInAfter = true;
                 }
                 var mgr = file.GetEnumeratorVariable("");
@@ -131,13 +131,13 @@ namespace Sofa.Pdm
                 if (checkInAfter)
                 {
                     file.UnlockFile(parentWnd, comment ?? "", 0, null);
-                    wasLocked = false;
+                    lockedHere = false;
                 }
             }
             catch (System.Exception ex)
             {
                 errors.Add(PdmVault.Describe(ex));
-                if (wasLocked) { try { file.UndoLockFile(parentWnd, false); } catch { } }
+                if (lockedHere) { try { file.UndoLockFile(parentWnd, false); } catch { } }
             }
             return errors;
         }

@@ -291,17 +291,17 @@ namespace NorroBex.Modules.ProjectHub
 
 		private TreeViewItem FolderNode(IEdmFolder5 folder)
 		{
-			var header = new TreeViewItem { Header = new TextBlock { Text = folder.Name, FontWeight = FontWeights.SemiBold }, Tag = new PhVaultItem { Id = folder.ID, FolderId = folder.ID, Path = (folder.LocalPath ?? "").TrimEnd('\\'), IsFolder = true } };
+			var node = new TreeViewItem { Header = new TextBlock { Text = folder.Name, FontWeight = FontWeights.SemiBold }, Tag = new PhVaultItem { Id = folder.ID, FolderId = folder.ID, Path = (folder.LocalPath ?? "").TrimEnd('\\'), IsFolder = true } };
 			var dummy = new TreeViewItem { Header = L.T("Common.Loading") };
-			header.Items.Add(dummy);
-			header.Expanded += (s, e) =>
+			node.Items.Add(dummy);
+			node.Expanded += (s, e) =>
 			{
 				// bubbled events from descendant nodes must not re-fill their parents
-				if (!ReferenceEquals(e.OriginalSource, header)) return;
-				if (header.Items.Count == 1 && ((TreeViewItem)header.Items[0]).Tag == null)
-					Msg.Guard(() => FillFolder(header, folder.ID));
+				if (!ReferenceEquals(e.OriginalSource, node)) return;
+				if (node.Items.Count == 1 && ((TreeViewItem)node.Items[0]).Tag == null)
+					Msg.Guard(() => FillFolder(node, folder.ID));
 			};
-			return header;
+			return node;
 		}
 
 		private void FillFolder(TreeViewItem item, int folderId)

@@ -120,17 +120,16 @@ namespace NorroBex.Host
 
         private void BuildCommands()
         {
-            const int Start = 1, AfterStart = 2, AfterOpen = 3;
-            var tabSets = new[] { Start, AfterStart, AfterOpen };
+            var docTypes = new[] { (int)swDocumentTypes_e.swDocPART, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swDocumentTypes_e.swDocDRAWING };
 
             var groupCmds = new Dictionary<SwModule, List<(int Item, SwCommand Cmd)>>();
 
             foreach (var m in _modules)
             {
                 _cmdMgr.RemoveCommandGroup2(m.GroupId, false);
-                int ignored = 0;
-                var group = _cmdMgr.CreateCommandGroup2(m.GroupId, "SW+\\" + m.Title, m.Title, m.Title, -1, true, ref ignored);
-                if (group == null) { Log.Warn("Komut grubu oluşturulamadı: " + m.Title + " (" + ignored + ")"); continue; }
+                int errors = 0;
+                var group = _cmdMgr.CreateCommandGroup2(m.GroupId, "SW+\\" + m.Title, m.Title, m.Title, -1, true, ref errors);
+                if (group == null) { Log.Warn("Komut grubu oluşturulamadı: " + m.Title + " (" + errors + ")"); continue; }
 
                 var abbrevs = m.Commands.Select(c => c.Abbrev).ToList();
                 var icons = IconFactory.Strip("g" + m.GroupId, m.Color, abbrevs, Version);
@@ -142,13 +141,13 @@ namespace NorroBex.Host
                 for (int i = 0; i < m.Commands.Count; i++)
                 {
                     var c = m.Commands[i];
-                    int bit = m.GroupId * 100 + c.Id;
-                    _commands[bit] = (m, c);
+                    int userId = m.GroupId * 100 + c.Id;
+                    _commands[userId] = (m, c);
                     var title = L.T(c.TitleKey);
                     var hint = L.Has(c.HintKey) ? L.T(c.HintKey) : title;
                     int item = group.AddCommandItem2(
                         title, -1, hint, title, i,
-                        "OnCmd(" + bit + ")", "OnCmdEnable(" + bit + ")", bit,
+                        "OnCmd(" + userId + ")", "OnCmdEnable(" + userId + ")", userId,
                         (int)(swCommandItemType_e.swMenuItem | swCommandItemType_e.swToolbarItem));
                     list.Add((item, c));
                 }
@@ -158,16 +157,16 @@ namespace NorroBex.Host
                 groupCmds[m] = list.Select(x => (group.CommandID[x.Item], x.Cmd)).ToList();
             }
 
-            foreach (int set in tabSets)
+            foreach (int docType in docTypes)
             {
-                var tab = _cmdMgr.GetCommandTab(set, TabName);
+                var tab = _cmdMgr.GetCommandTab(docType, TabName);
                 if (tab != null) _cmdMgr.RemoveCommandTab(tab);
-                tab = _cmdMgr.AddCommandTab(set, TabName);
+                tab = _cmdMgr.AddCommandTab(docType, TabName);
                 if (tab == null) continue;
 
                 foreach (var kv in groupCmds)
                 {
-                    var items = kv.Value.Where(x => x.Cmd.ShowInTab && Applies(x.Cmd.Docs, set)).Select(x => x.Item).ToArray();
+                    var items = kv.Value.Where(x => x.Cmd.ShowInTab && Applies(x.Cmd.Docs, docType)).Select(x => x.Item).ToArray();
                     if (items.Length == 0) continue;
                     var box = tab.AddCommandTabBox();
                     box.AddCommands(items, items.Select(_ => 2).ToArray());
@@ -178,8 +177,8 @@ namespace NorroBex.Host
         private void RemoveCommands()
         {
             if (_cmdMgr == null) return;
-            foreach (int set in new[] { 1, 2, 3 })
-                try { var tab = _cmdMgr.GetCommandTab(set, TabName); if (tab != null) _cmdMgr.RemoveCommandTab(tab); } catch { }
+            foreach (int docType in new[] { (int)swDocumentTypes_e.swDocPART, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swDocumentTypes_e.swDocDRAWING })
+                try { var tab = _cmdMgr.GetCommandTab(docType, TabName); if (tab != null) _cmdMgr.RemoveCommandTab(tab); } catch { }
             foreach (var m in _modules) try { _cmdMgr.RemoveCommandGroup2(m.GroupId, true); } catch { }
         }
 
@@ -198,7 +197,7 @@ namespace NorroBex.Host
 
         public void Execute(string id)
         {
-            if (!int.TryParse(id, out var bit) || !_commands.TryGetValue(bit, out var t)) return;
+            if (!int.TryParse(id, out var userId) || !_commands.TryGetValue(userId, out var t)) return;
             var (module, cmd) = t;
             if (module.ProductCode != null && !LicenseGate.Require(License, module.ProductCode, cmd.Feature)) return;
             Log.Info("Komut: " + module.Title + " / " + cmd.TitleKey);
@@ -207,8 +206,8 @@ namespace NorroBex.Host
 
         public int CanExecute(string id)
         {
-            if (!int.TryParse(id, out var bit) || !_commands.TryGetValue(bit, out var t)) return 0;
-            return Applies(t.Cmd.Docs, ActiveDoc?.GetType() ?? 0) ? 1 : 0;
+            if (!int.TryParse(id, out var userId) || !_commands.TryGetValue(userId, out var t)) return 0;
+            return Applies(t.Cmd.Docs, ActiveDoc?.GetType() ?? (int)swDocumentTypes_e.swDocNONE) ? 1 : 0;
         }
 
         public void ShowLicense() => new LicenseWindow(License).ShowDialogOwned();

@@ -83,9 +83,9 @@ namespace NorroBex.Host
             root.Resources.MergedDictionaries.Add(SofaWindow.Theme);
             root.Children.Add(_tabs);
 
-            var host2 = new ElementHost { Dock = WF.DockStyle.Fill, Child = root };
+            var elementHost = new ElementHost { Dock = WF.DockStyle.Fill, Child = root };
             _container = new WF.UserControl();
-            _container.Controls.Add(host2);
+            _container.Controls.Add(elementHost);
             _container.CreateControl();
             _view.DisplayWindowFromHandlex64(_container.Handle.ToInt64());
 

@@ -66,10 +66,10 @@ namespace Sofa.ProjectHub
             if (!_children.TryGetValue(node.FileId, out children))
             {
                 children = new List<PhBomNode>();
-                string pathUser = "";
+                string projectName = "";
                 IEdmPos5 pos;
-                try { pos = ((IEdmReference10)reference).GetFirstChildPosition2(ref pathUser, isTop, true, 1, 0); }
-                catch { pos = reference.GetFirstChildPosition(ref pathUser, isTop, true, 0); }
+                try { pos = ((IEdmReference10)reference).GetFirstChildPosition2(ref projectName, isTop, true, 1, 0); }
+                catch { pos = reference.GetFirstChildPosition(ref projectName, isTop, true, 0); }
 
                 while (!pos.IsNull)
                 {
@@ -247,8 +247,8 @@ namespace Sofa.ProjectHub
             try
             {
                 IEdmReference5 tree = output.GetReferenceTree(folderId, 0);
-                string user = "";
-                IEdmPos5 pos = tree.GetFirstChildPosition(ref user, true, false, 0);
+                string projectName = "";
+                IEdmPos5 pos = tree.GetFirstChildPosition(ref projectName, true, false, 0);
                 while (!pos.IsNull)
                 {
                     IEdmReference5 child = tree.GetNextChild(pos);

@@ -109,12 +109,12 @@ namespace Sofa.ProjectHub
         {
             if (string.IsNullOrWhiteSpace(s)) return null;
             s = s.Trim();
-            const System.Globalization.DateTimeStyles AM_PM = System.Globalization.DateTimeStyles.AllowWhiteSpaces;
+            const System.Globalization.DateTimeStyles Styles = System.Globalization.DateTimeStyles.AllowWhiteSpaces;
             if (DateTime.TryParseExact(s, new[] { StorageFormat, "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-dd HH:mm:ss" },
-                System.Globalization.CultureInfo.InvariantCulture, AM_PM, out DateTime d)) return d.Date;
+                System.Globalization.CultureInfo.InvariantCulture, Styles, out DateTime d)) return d.Date;
             foreach (var ci in new[] { System.Globalization.CultureInfo.CurrentCulture,
                 new System.Globalization.CultureInfo("tr-TR"), new System.Globalization.CultureInfo("en-US") })
-                if (DateTime.TryParse(s, ci, AM_PM, out d)) return d.Date;
+                if (DateTime.TryParse(s, ci, Styles, out d)) return d.Date;
             return null;
         }
     }
