@@ -13,7 +13,7 @@ namespace NorroBex.Tests
     {
         protected readonly string _dir = Path.Combine(Path.GetTempPath(), "nbx-" + Guid.NewGuid().ToString("N"));
         protected readonly SwApp _app = new SwApp();
-        private readonly string _root = SettingsLocation.LocalRoot;
+        private readonly string _previousLocalRoot = SettingsLocation.LocalRoot;
 
         protected InMemorySolidWorksTest()
         {
@@ -25,7 +25,7 @@ namespace NorroBex.Tests
         public void Dispose()
         {
             SwDocs.App = null;
-            SettingsLocation.LocalRoot = _root;
+            SettingsLocation.LocalRoot = _previousLocalRoot;
             try { Directory.Delete(_dir, true); } catch { }
         }
 
