@@ -59,7 +59,7 @@ namespace Sofa.ProjectHub
                 IEdmUser5 u = mgr.GetNextUser(up);
                 var owner = new KeyValuePair<int, EdmObjectType>(u.ID, EdmObjectType.EdmObject_User);
                 owners[u.Name] = owner;
-                if ((u as IEdmUser8) is IEdmUser8 u8 && !string.IsNullOrWhiteSpace(u8.FullName))
+                if (u is IEdmUser8 u8 && !string.IsNullOrWhiteSpace(u8.FullName))
                     usersByFullName[u8.FullName.Trim()] = owner;
             }
             // Oturumdaki kullanıcı ve Admin kurallarla kısıtlanmaz.

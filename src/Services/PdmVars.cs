@@ -59,11 +59,9 @@ namespace Sofa.Pdm
             var list = new List<string>();
             try
             {
-                EPDM.Interop.epdm.IEdmStrLst5 strList = null;
-                EPDM.Interop.epdm.IEdmPos5 pos = null;
                 object refName = "";
-                strList = file.GetConfigurations(ref refName);
-                pos = strList?.GetHeadPosition();
+                EPDM.Interop.epdm.IEdmStrLst5 strList = file.GetConfigurations(ref refName);
+                EPDM.Interop.epdm.IEdmPos5 pos = strList?.GetHeadPosition();
                 while (pos != null && !pos.IsNull) list.Add(strList.GetNext(pos));
             }
             catch { }

@@ -141,7 +141,7 @@ namespace NorroBex.Tests
             Assert.Contains("Sheet2: No sheet format for size A4", Errors());
             Assert.False(drw.Dirty);
 
-            Assembly((SwPartDoc)_app.Find(P("Plate.SLDPRT")));                          // active, without a drawing of its own
+            Assembly(_app.Find(P("Plate.SLDPRT")));                                      // active, without a drawing of its own
             Assert.Empty(DpSw.TargetDrawings("", null, false, _job));
         }
 

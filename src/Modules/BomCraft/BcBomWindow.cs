@@ -252,7 +252,7 @@ namespace NorroBex.Modules.BomCraft
                     }
                     try
                     {
-                        dr[i] = dc.DataType == typeof(string) ? (object)Convert.ToString(val, CultureInfo.CurrentCulture) : Convert.ChangeType(val, dc.DataType, CultureInfo.InvariantCulture);
+                        dr[i] = dc.DataType == typeof(string) ? Convert.ToString(val, CultureInfo.CurrentCulture) : Convert.ChangeType(val, dc.DataType, CultureInfo.InvariantCulture);
                     }
                     catch { dr[i] = DBNull.Value; }
                     search.Append(Convert.ToString(val, CultureInfo.CurrentCulture)).Append(' ');

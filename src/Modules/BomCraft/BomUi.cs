@@ -308,7 +308,7 @@ namespace NorroBex.Modules.BomCraft
             var cols = table.Columns.Cast<DataColumn>().Where(c => !c.ColumnName.StartsWith("_") && !typeof(ImageSource).IsAssignableFrom(c.DataType)).ToList();
             sheet.Header(cols.Select(c => string.IsNullOrEmpty(c.Caption) ? c.ColumnName : c.Caption).ToArray());
             foreach (DataRowView rv in table.DefaultView)
-                sheet.AppendRow(cols.Select(c => rv.Row[c] == DBNull.Value ? (object)null : rv.Row[c]).ToArray());
+                sheet.AppendRow(cols.Select(c => rv.Row[c] == DBNull.Value ? null : rv.Row[c]).ToArray());
             sheet.AutoFit(60);
             xlsx.Save(path);
         }

@@ -45,7 +45,7 @@ namespace NorroBex.Modules.DesignCheck
             tabs.Items.Add(new TabItem { Header = L.T("DC.Set.Save"),    Content = SaveTab() });
             tabs.Items.Add(new TabItem { Header = L.T("Common.SettingsLocation"), Content = _location.Build(L.T("BC.Set.LocationHelp")) });
             var profile = UiKit.ProfileBar(this, "DesignCheck-profile.json",
-                () => (object)Collect(), Import,
+                () => Collect(), Import,
                 () => { _location.Save(); Collect().Save(); DialogResult = true; });
 
             var root = new DockPanel();

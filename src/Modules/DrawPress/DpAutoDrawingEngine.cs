@@ -135,10 +135,10 @@ namespace NorroBex.Modules.DrawPress
 
             // View outlines are measured at the current sheet scale; divide it out to get the model size.
             var sheetScale = oldScale.Item1 / oldScale.Item2;
-            var df = front == null ? (((double, double)?)null) : Outline(front, sheetScale);
-            var dt = top == null ? (((double, double)?)null) : Outline(top, sheetScale);
-            var ds = side == null ? (((double, double)?)null) : Outline(side, sheetScale);
-            var di = iso == null ? (((double, double)?)null) : Outline(iso, sheetScale);
+            var df = front == null ? null : Outline(front, sheetScale);
+            var dt = top == null ? null : Outline(top, sheetScale);
+            var ds = side == null ? null : Outline(side, sheetScale);
+            var di = iso == null ? null : Outline(iso, sheetScale);
 
             var m = a.MarginMm / 1000.0;
             var reserveBottom = a.ReserveBottomMm / 1000.0;

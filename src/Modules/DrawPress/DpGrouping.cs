@@ -102,7 +102,7 @@ namespace NorroBex.Modules.DrawPress
                 if (unmatched == "auto")
                 {
                     foreach (var u in unclaimed)
-                        parts.Add((name: u, order: autoOrder++, template: (string)null, other: false));
+                        parts.Add((name: u, order: autoOrder++, template: null, other: false));
                 }
 
                 if (parts.Count == 0 && unmatched != "skip")

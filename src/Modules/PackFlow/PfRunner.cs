@@ -140,7 +140,7 @@ namespace NorroBex.Modules.PackFlow
 		/// <summary>Working options: user-configured <see cref="PfStep.Options"/> (materialized to in-memory type) or block defaults.</summary>
 		public static object OptionsFor(IFlowBlock block, PfStep step)
 		{
-			object o = null;
+			object o;
 			try { o = PfJson.Materialize(step.Options, block.OptionsType); } catch { o = null; }
 			if (o == null) o = block.CreateDefaultOptions();
 			step.Options = o;

@@ -548,9 +548,8 @@ namespace NorroBex.Modules.ProjectHub
 						job.Check();
 						try
 						{
-							int fid;
 							var pos = f.GetFirstFolderPosition();
-							fid = pos != null && !pos.IsNull ? f.GetNextFolder(pos).ID : it.Id;
+							int fid = pos != null && !pos.IsNull ? f.GetNextFolder(pos).ID : it.Id;
 							if (f.IsLocked && PdmFiles.IsCheckedOutByMe(f.GetLocalPath(fid)))
 							{ job.Skip(f.Name, L.T("PH.Sw.Mine")); continue; }
 							PhVault.GetLatest(f, fid, false, Hwnd);

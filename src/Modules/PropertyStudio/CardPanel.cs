@@ -153,7 +153,7 @@ namespace NorroBex.Modules.PropertyStudio
             {
                 var v = SwProps.Get(SwProps.Manager(_model, ScopeFor(kv.Key)), kv.Key.Name);
                 SetEditor(kv.Value, v?.Raw ?? "");
-                kv.Value.ToolTip = v != null && v.Resolved != v.Raw ? (object)v.Resolved : null;
+                kv.Value.ToolTip = v != null && v.Resolved != v.Raw ? v.Resolved : null;
             }
         }
 

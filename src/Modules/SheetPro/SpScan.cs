@@ -155,7 +155,7 @@ namespace NorroBex.Modules.SheetPro
         /// </summary>
         public static bool IsWeldment(IModelDoc2 model)
         {
-            try { if (model as IPartDoc is IPartDoc p && p.IsWeldment()) return true; } catch { }
+            try { if (model is IPartDoc p && p.IsWeldment()) return true; } catch { }
             return SwSheet.CutListFolders(model, WeldmentCutListType).Count > 0;
         }
 

@@ -69,7 +69,7 @@ namespace NorroBex.Modules.WorkTools
 
             // 上色对象与选项
             root.Children.Add(WtUi.Header(L.T("WT.Color.ApplyTo"), 12));
-            foreach (ColorTarget t in Enum.GetValues(typeof(ColorTarget)).Cast<ColorTarget>())
+            foreach (ColorTarget t in Enum.GetValues(typeof(ColorTarget)))
                 _target.Items.Add(new ComboBoxItem { Content = L.T("WT.Color.Target." + t), Tag = t });
             _target.SelectedIndex = 0;
             root.Children.Add(_target);

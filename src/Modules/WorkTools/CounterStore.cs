@@ -38,9 +38,8 @@ namespace NorroBex.Modules.WorkTools
             key = NormalizeKey(key);
             return this.WithLock(delegate (Dictionary<string, long> data)
             {
-                long first, current;
-                first = data.TryGetValue(key, out current) ? current : start;
-                data[key] = first + (long)count * step;
+                long first = data.TryGetValue(key, out long current) ? current : start;
+                data[key] = first + count * step;
                 return Tuple.Create(first, true);
             });
         }

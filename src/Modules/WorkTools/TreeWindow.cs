@@ -407,8 +407,7 @@ namespace NorroBex.Modules.WorkTools
         {
             string path = FormDialog.PickSave(SafeName + "-tree.png", "PNG|*.png");
             if (path == null) return;
-            int w, h;
-            File.WriteAllBytes(path, RenderPng(2, out w, out h));
+            File.WriteAllBytes(path, RenderPng(2, out _, out _));
             OfferOpen(path);
         }
 

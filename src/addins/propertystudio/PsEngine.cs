@@ -278,7 +278,7 @@ namespace NorroBex.Modules.PropertyStudio
                     }
 
                     // 2) Aç (açık dokümansa onu kullanmaya çalış)
-                    IPropDocument doc = null;
+                    IPropDocument doc;
                     IModelDoc2 open = f != null ? f.InMemoryModel : null;
                     if (open == null) open = SwDocs.App.GetOpenDocumentByName(path) as IModelDoc2;
                     if (open != null)

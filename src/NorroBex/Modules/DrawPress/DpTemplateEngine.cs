@@ -42,7 +42,7 @@ static class DpTemplateEngine
             {
                 using var r = DpSw.OpenWritable(item.Path, s, job);
                 if (r == null) { job.Step(null); continue; }
-                var doc = (SolidWorks.Interop.sldworks.IModelDoc2)r.Model;
+                var doc = r.Model;
                 if (doc is not SolidWorks.Interop.sldworks.IDrawingDoc drw)
                 {
                     job.Skip(item.Path, L.T("Sw.NeedDrawing")); job.Step(null); continue;

@@ -55,7 +55,7 @@ namespace NorroBex.Modules.SheetPro
                         object body = null;
                         try
                         {
-                            body = SwDocs.ToObjects((object)bfo.GetBodies()).FirstOrDefault();
+                            body = SwDocs.ToObjects(bfo.GetBodies()).FirstOrDefault();
                         }
                         catch { }
                         mat = SwSheet.Material(item.Model, body as IBody2, item.Config, s, f);

@@ -178,10 +178,10 @@ namespace NorroBex.Modules.WorkTools
             if (_prt.IsChecked == true) types.Add("part");
             if (_asm.IsChecked == true) types.Add("asm");
             if (_drw.IsChecked == true) types.Add("drw");
-            var q = SearchQuery.Parse(_query.Text, types.Count == 3 ? null : (types.Count == 0 ? (IEnumerable<string>)new[] { "none" } : types.ToArray()));
+            var q = SearchQuery.Parse(_query.Text, types.Count == 3 ? null : (types.Count == 0 ? new[] { "none" } : types.ToArray()));
             if (_prop.SelectedIndex > 0) q.WithProperty((string)_prop.SelectedItem, _propValue.Text);
             else if (!string.IsNullOrWhiteSpace(_propValue.Text)) q = SearchQuery.Parse(_query.Text + " \"" + _propValue.Text.Replace("\"", "") + "\"",
-                types.Count == 3 ? null : (types.Count == 0 ? (IEnumerable<string>)new[] { "none" } : types.ToArray()));
+                types.Count == 3 ? null : (types.Count == 0 ? new[] { "none" } : types.ToArray()));
 
             var hits = _index.Search(q, _s.SearchMaxResults);
             _grid.ItemsSource = hits.Select(e => new SearchRow

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -349,7 +348,7 @@ namespace NorroBex.Modules.PropertyStudio
             for (int i = batch.Count - 1; i >= 0; i--)
             {
                 var (row, col, oldV, oldS) = batch[i];
-                row[col] = oldV ?? (object)DBNull.Value;
+                row[col] = oldV ?? DBNull.Value;
                 if (!col.EndsWith("_s")) row[col + "_s"] = oldS ?? "";
             }
             _suspend = false;
@@ -470,7 +469,7 @@ namespace NorroBex.Modules.PropertyStudio
             if (dlg == null) return;
             List<(DataRow Row, string Prop)> cells = dlg.Checked("sel")
                 ? SelectedPropCells()
-                : ((IEnumerable)_table.DefaultView).Cast<DataRowView>().SelectMany(rv => _props.Select(p => (rv.Row, p))).ToList();
+                : _table.DefaultView.Cast<DataRowView>().SelectMany(rv => _props.Select(p => (rv.Row, p))).ToList();
             var opts = dlg.Checked("case") ? RegexOptions.None : RegexOptions.IgnoreCase;
             Regex rx;
             try { rx = new Regex(dlg.Checked("regex") ? dlg["f"] : Regex.Escape(dlg["f"]), opts); } catch (ArgumentException ex) { Msg.Warn(ex.Message); return; }
@@ -605,7 +604,7 @@ namespace NorroBex.Modules.PropertyStudio
                 Msg.Info(L.T("PS.SelectCells")); return;
             }
             // Anchor at current cell; expand rectangularly. Single value onto multi-selection = fill.
-            var visibleRows = ((IEnumerable)_table.DefaultView).Cast<DataRowView>().ToList();
+            var visibleRows = _table.DefaultView.Cast<DataRowView>().ToList();
             int rowIndex = visibleRows.IndexOf((DataRowView)Grid.CurrentCell.Item);
             var orderedCols = Grid.Columns.OrderBy(c => c.DisplayIndex).ToList();
             int colIndex = orderedCols.IndexOf(Grid.CurrentCell.Column);
@@ -682,7 +681,7 @@ namespace NorroBex.Modules.PropertyStudio
                 foreach (var rec in data)
                 {
                     string key = SwDocs.Key(rec["#Path"]) + "|" + (rec.TryGetValue("#Scope", out string s) ? s : "");
-                    var dr = ((IEnumerable)_table.Rows).Cast<DataRow>().FirstOrDefault(x => (string)x[ColKey] == key);
+                    var dr = _table.Rows.Cast<DataRow>().FirstOrDefault(x => (string)x[ColKey] == key);
                     if (dr == null) { unmatched++; continue; }
                     foreach (var kv in rec)
                     {
@@ -725,7 +724,7 @@ namespace NorroBex.Modules.PropertyStudio
                         changes.Add(new PsChange { Path = row.File.Path, Scope = row.Scope, Property = prop,
                                                 Value = (dr[col] as string) ?? "", Kind = st == "2" ? PsChangeKind.Delete : PsChangeKind.Set,
                                                 Type = row.Values.TryGetValue(prop, out _) || fd == null ? (int?)null
-                                                       : (int?)SwProps.TypeFromName(fd.Type == "List" ? "Text" : fd.Type) });
+                                                       : SwProps.TypeFromName(fd.Type == "List" ? "Text" : fd.Type) });
                     }
                 }
                 foreach (var f in requiredFields)

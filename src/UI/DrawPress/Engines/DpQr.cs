@@ -166,8 +166,7 @@ namespace NorroBex.Modules.DrawPress
                         if (depth < 4) walk(f.GetFirstSubFeature() as IFeature, depth + 1);
                     }
                     catch { }
-                    IFeature next = depth == 0 ? f.GetNextFeature() as IFeature : f.GetNextSubFeature() as IFeature;
-                    f = next;
+                    f = depth == 0 ? f.GetNextFeature() as IFeature : f.GetNextSubFeature() as IFeature;
                 }
             }
             walk(model.FirstFeature() as IFeature, 0);
