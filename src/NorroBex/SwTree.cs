@@ -49,7 +49,7 @@ namespace Sofa.Sw
             foreach (var c in list)
             {
                 int sup = c.GetSuppression2();
-                if (sup != 0 || opt.IncludeSuppressed)
+                if (sup != (int)swComponentSuppressionState_e.swComponentSuppressed || opt.IncludeSuppressed)
                 {
                     bool excl = SafeBool(() => c.ExcludeFromBOM),
                          env  = SafeBool(() => c.IsEnvelope()),
@@ -84,7 +84,7 @@ namespace Sofa.Sw
                                     IsVirtual   = vir,
                                     IsToolbox   = isTool,
                                     ExcludedFromBom = excl,
-                                    Suppressed  = sup == 0,
+                                    Suppressed  = sup == (int)swComponentSuppressionState_e.swComponentSuppressed,
                                     Envelope    = env,
                                     Parent      = parent,
                                     Component   = c

@@ -45,7 +45,7 @@ namespace NorroBex.Tests
         private static void Save(SwModelDoc doc)
         {
             int e = 0, w = 0;
-            Assert.True(doc.Save3(1, ref e, ref w));
+            Assert.True(doc.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref e, ref w));
         }
 
         // ------------------------------------------------------------ jobs
@@ -130,7 +130,7 @@ namespace NorroBex.Tests
             new DcSaveWatcher(() => _app).Attach(bolt);
 
             int e = 0, w = 0;
-            Assert.Equal(saved, bolt.Save3(1, ref e, ref w));
+            Assert.Equal(saved, bolt.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref e, ref w));
             Assert.Equal(saved, File.Exists(bolt.PathName));
         }
 

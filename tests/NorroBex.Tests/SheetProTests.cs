@@ -5,6 +5,7 @@ using System.Linq;
 using NorroBex.Modules.SheetPro;
 using NorroBex.Modules.SheetPro.Engine;
 using SolidWorks.InMemory;
+using SolidWorks.Interop.swconst;
 using Sofa.Core.Excel;
 using Sofa.Core.Settings;
 using Sofa.Core.UI;
@@ -304,7 +305,7 @@ namespace NorroBex.Tests
                 .Set("Cutting Length-Outer", "1000").Set("Cutting Length-Inner", "100");
             part.AddFeature("Flat-Pattern1", "FlatPattern");
             int e = 0, w = 0;
-            part.Save3(1, ref e, ref w);
+            part.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref e, ref w);
             return part;
         }
 

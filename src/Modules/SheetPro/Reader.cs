@@ -429,12 +429,12 @@ namespace NorroBex.Modules.SheetPro
         {
             switch (type)
             {
-                case 1: return "SP.Ba.Table";        // Bend table
-                case 2: return "SP.Ba.KFactor";      // K-factor
-                case 3: return "SP.Ba.Allowance";    // Allowance
-                case 4: return "SP.Ba.Deduction";    // Deduction
-                case 5: return "SP.Ba.Calc";         // Deduction calculation
-                case 6: return "SP.Ba.Gauge";        // Gauge table
+                case (int)swBendAllowanceTypes_e.swBendAllowanceBendTable: return "SP.Ba.Table";        // Bend table
+                case (int)swBendAllowanceTypes_e.swBendAllowanceKFactor: return "SP.Ba.KFactor";      // K-factor
+                case (int)swBendAllowanceTypes_e.swBendAllowanceDirect: return "SP.Ba.Allowance";    // Allowance
+                case (int)swBendAllowanceTypes_e.swBendAllowanceDeduction: return "SP.Ba.Deduction";    // Deduction
+                case (int)swBendAllowanceTypes_e.swBendAllowanceBendCalculationTable: return "SP.Ba.Calc";         // Deduction calculation
+                case (int)swBendAllowanceTypes_e.swBendAllowanceGaugeTable: return "SP.Ba.Gauge";        // Gauge table
                 default: return "SP.Ba.Unknown";
             }
         }

@@ -275,7 +275,7 @@ namespace NorroBex.Modules.DesignCheck
             for (var f = d.Model.FirstFeature() as IFeature; f != null; f = f.GetNextFeature() as IFeature)
             {
                 var errorCode = f.GetErrorCode2(out bool isWarning);
-                if (errorCode != 0 && (!isWarning || includeWarnings))
+                if (errorCode != (int)swFeatureError_e.swFeatureErrorNone && (!isWarning || includeWarnings))
                 {
                     add(L.F(isWarning ? "DC.Msg.RebuildWarning" : "DC.Msg.RebuildError", f.Name, ErrorName(errorCode)));
                 }

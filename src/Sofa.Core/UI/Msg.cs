@@ -10,28 +10,28 @@ namespace Sofa.Core.UI
     {
         private const string Caption = "SW+";
 
-        public static void Info(string text) => Show(text, 0, 64);
+        public static void Info(string text) => Show(text, (int)MessageBoxButton.OK, (int)MessageBoxImage.Information);
 
-        public static void Warn(string text) => Show(text, 0, 48);
+        public static void Warn(string text) => Show(text, (int)MessageBoxButton.OK, (int)MessageBoxImage.Warning);
 
         /// <summary>Shows the text and the cause of <paramref name="ex"/> (may be null) and logs the exception.</summary>
         public static void Error(string text, Exception ex)
         {
             if (ex != null) Log.Error(text, ex);
             string cause = ex?.GetBaseException().Message;
-            Show(string.IsNullOrEmpty(cause) ? text : text + Environment.NewLine + Environment.NewLine + cause, 0, 16);
+            Show(string.IsNullOrEmpty(cause) ? text : text + Environment.NewLine + Environment.NewLine + cause, (int)MessageBoxButton.OK, (int)MessageBoxImage.Error);
         }
 
         /// <summary>Yes/No.</summary>
-        public static bool Confirm(string text) => Show(text, 4, 32) == 6;
+        public static bool Confirm(string text) => Show(text, (int)MessageBoxButton.YesNo, (int)MessageBoxImage.Question) == (int)MessageBoxResult.Yes;
 
         /// <summary>Yes/No/Cancel; null is Cancel.</summary>
         public static bool? Ask(string text)
         {
-            switch (Show(text, 3, 32))
+            switch (Show(text, (int)MessageBoxButton.YesNoCancel, (int)MessageBoxImage.Question))
             {
-                case 6: return true;
-                case 7: return false;
+                case (int)MessageBoxResult.Yes: return true;
+                case (int)MessageBoxResult.No: return false;
                 default: return null;
             }
         }
@@ -53,7 +53,7 @@ namespace Sofa.Core.UI
             catch (Exception ex) when (ex is System.IO.FileNotFoundException || ex is TypeLoadException)
             {
                 Log.Warn(text);
-                return 0;
+                return (int)MessageBoxResult.None;
             }
         }
 

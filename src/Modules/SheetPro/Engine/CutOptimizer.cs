@@ -302,7 +302,7 @@ namespace NorroBex.Modules.SheetPro.Engine
                         foreach (var c in targets)
                         {
                             var rem = Left(c, item.Length, opt);
-                            if (rem >= -1e-6 && rem < bestRem - Eps) { bestRem = rem; t = c; }
+                            if (rem >= -Eps && rem < bestRem - Eps) { bestRem = rem; t = c; }
                         }
                         if (t == null) { ok = false; break; }
                         t.Items.Add(item);

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 using Sofa.Core.Excel;
 using Sofa.Core.Localization;
 using Sofa.Core.UI;
@@ -226,7 +227,7 @@ namespace NorroBex.Modules.BomCraft
                         {
                             double x = slot % perRow * pitch;
                             double z = -(slot / perRow) * pitch;
-                            if (asm.AddComponent5(line.Path, 0, "", false, cfg, x, 0, z) != null) added++;
+                            if (asm.AddComponent5(line.Path, (int)swAddComponentConfigOptions_e.swAddComponentConfigOptions_CurrentSelectedConfig, "", false, cfg, x, 0, z) != null) added++;
                             slot++;
                             if (i % 10 == 9) ctx.Check();
                         }

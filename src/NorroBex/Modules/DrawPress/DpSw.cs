@@ -20,8 +20,8 @@ static class DpSw
     public static SolidWorks.Interop.sldworks.IModelDoc2 ActiveDoc =>
         Sofa.Sw.SwDocs.App?.ActiveDoc as SolidWorks.Interop.sldworks.IModelDoc2;
 
-    public static bool IsAssembly(SolidWorks.Interop.sldworks.IModelDoc2 m) => m != null && m.GetType() == 2;
-    public static bool IsDrawing(SolidWorks.Interop.sldworks.IModelDoc2 m) => m != null && m.GetType() == 3;
+    public static bool IsAssembly(SolidWorks.Interop.sldworks.IModelDoc2 m) => m != null && m.GetType() == (int)SolidWorks.Interop.swconst.swDocumentTypes_e.swDocASSEMBLY;
+    public static bool IsDrawing(SolidWorks.Interop.sldworks.IModelDoc2 m) => m != null && m.GetType() == (int)SolidWorks.Interop.swconst.swDocumentTypes_e.swDocDRAWING;
 
     /// <summary>
     /// 把所有要处理的文件集中到一个列表（层级信息由 LevelNo 体现）。

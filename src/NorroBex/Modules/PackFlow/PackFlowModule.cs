@@ -17,11 +17,11 @@ namespace NorroBex.Modules.PackFlow
             L.Register(typeof(PackFlowModule).Assembly, "NorroBex.i18n.PackFlow");
 
             Cmd(1, "PF.Cmd.Designer", "AK", DocMask.Always, () =>
-                new PfDesignerWindow(Host.App, PfSettings.Load()).ShowDialogOwned((IntPtr)0));
+                new PfDesignerWindow(Host.App, PfSettings.Load()).ShowDialogOwned(IntPtr.Zero));
             Cmd(2, "PF.Cmd.Run", "▶", DocMask.AnyDoc, () =>
                 PfRunner.RunInteractive(Host.App, PfSettings.Load(), null, null));
             Cmd(3, "PF.Cmd.Settings", "⚙", DocMask.Always, () =>
-                new PfSettingsWindow(PfSettings.Load()).ShowDialogOwned((IntPtr)0));
+                new PfSettingsWindow(PfSettings.Load()).ShowDialogOwned(IntPtr.Zero));
 
         }
     }

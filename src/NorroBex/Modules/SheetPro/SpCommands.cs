@@ -27,7 +27,7 @@ namespace NorroBex.Modules.SheetPro
             }
         }
 
-        static bool IsModel(IModelDoc2 d) { return d != null && (d.GetType() == 1 || d.GetType() == 2); }
+        static bool IsModel(IModelDoc2 d) { return d != null && (d.GetType() == (int)swDocumentTypes_e.swDocPART || d.GetType() == (int)swDocumentTypes_e.swDocASSEMBLY); }
 
         /// <summary>First field when the target can be the active model.</summary>
         static FormField SourceField(IModelDoc2 doc)

@@ -152,8 +152,8 @@ namespace NorroBex.Modules.WorkTools
                         ctx.Skip(list[i], L.T("WT.Clone.KeptReference"));
                     continue;
                 }
-                int s = (st != null && i < st.Length) ? st[i] : (File.Exists(newNames[i]) ? 0 : -1);
-                if (s == 0 || (s == -1 && File.Exists(newNames[i])))
+                int s = (st != null && i < st.Length) ? st[i] : (File.Exists(newNames[i]) ? (int)swconst.swPackAndGoSaveStatus_e.swPackAndGoSaveStatus_Succeed : -1);
+                if (s == (int)swconst.swPackAndGoSaveStatus_e.swPackAndGoSaveStatus_Succeed || (s == -1 && File.Exists(newNames[i])))
                 {
                     made.Add(newNames[i]);
                     ctx.Ok(list[i], "→ " + newNames[i]);
