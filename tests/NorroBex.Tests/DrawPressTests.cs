@@ -302,8 +302,8 @@ namespace NorroBex.Tests
             Assert.Equal(3, DpPdf.PageCount(P("none.pdf")));
 
             Assert.Equal((10.0 + 5, 300 - 10 - 5), DpPdf.Anchor("BottomLeft", 200, 300, 10, 10, 10));
-            Assert.Equal(XColorArgb(64, 0x11, 0x22, 0x33), XColorArgb(DpPdf.ParseColor("#112233", 0.25)));
-            Assert.Equal(XColorArgb(255, 192, 0, 0), XColorArgb(DpPdf.ParseColor("red", 0)));
+            Assert.Equal((64, 0x11, 0x22, 0x33), XColorArgb(DpPdf.ParseColor("#112233", 0.25)));
+            Assert.Equal((255, 192, 0, 0), XColorArgb(DpPdf.ParseColor("red", 0)));
 
             st.OutputMode = "Subfolder"; st.Subfolder = "{FileName}/ok";
             Assert.Equal(P(Path.Combine("d", "ok", "d.pdf")), DpStampEngine.OutputPath(pdf, st));
@@ -312,7 +312,6 @@ namespace NorroBex.Tests
         }
 
         private static (int, int, int, int) XColorArgb(PdfSharp.Drawing.XColor c) => ((int)Math.Round(c.A * 255), c.R, c.G, c.B);
-        private static (int, int, int, int) XColorArgb(int a, int r, int g, int b) => (a, r, g, b);
 
         private static DpMergeDoc Doc(string name, string route, string level = "", string order = "")
             => new DpMergeDoc { FileName = name, GroupValue = route, LevelNo = level, OrderValue = order };

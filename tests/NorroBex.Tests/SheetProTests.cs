@@ -30,26 +30,20 @@ namespace NorroBex.Tests
             Assert.Equal(new[] { "sheetpro.boundingbox", "sheetpro.cutlist", "sheetpro.dxf", "sheetpro.nesting", "sheetpro.report" },
                 blocks.Select(b => b.Id).ToArray());
 
-            string root = SettingsLocation.LocalRoot;
-            SettingsLocation.LocalRoot = P("settings");                             // the blocks load the module's settings
-            try
-            {
-                var ctx = new NorroBex.Host.FlowContext { App = _app, Model = SheetPart("Bracket"), Job = new JobContext(), OutputFolder = P("flow") };
-                blocks.Single(b => b.Id == "sheetpro.dxf").Run(ctx, null);
-                string dxf = ((FlatResult)ctx.Bag["sheetpro.flat"]).Files.Single();
-                Assert.Equal(P("flow", "DXF", "2mm", "Bracket.dxf"), dxf);
-                Assert.Contains(dxf, ctx.ProducedFiles);
+            var ctx = new NorroBex.Host.FlowContext { App = _app, Model = SheetPart("Bracket"), Job = new JobContext(), OutputFolder = P("flow") };
+            blocks.Single(b => b.Id == "sheetpro.dxf").Run(ctx, null);
+            string dxf = ((FlatResult)ctx.Bag["sheetpro.flat"]).Files.Single();
+            Assert.Equal(P("flow", "DXF", "2mm", "Bracket.dxf"), dxf);
+            Assert.Contains(dxf, ctx.ProducedFiles);
 
-                // The stand-in exports no geometry: give the pattern its 300 x 200 outline, as SolidWorks would.
-                var d = new DxfDrawing { InsUnits = 4 };
-                d.Entities.Add(new DxfEntity { Kind = DxfKind.Polyline, Closed = true,
-                    Vertices = new List<DxfVertex> { new DxfVertex(0, 0), new DxfVertex(300, 0), new DxfVertex(300, 200), new DxfVertex(0, 200) } });
-                DxfWriter.Write(dxf, d, null);
-                blocks.Single(b => b.Id == "sheetpro.nesting").Run(ctx, null);
-                Assert.Contains(P("flow", "Nesting", "S235_2mm_01.dxf"), ctx.ProducedFiles);
-                Assert.Equal(0, ctx.Job.Count(ResultStatus.Error) + ctx.Job.Count(ResultStatus.Warning));
-            }
-            finally { SettingsLocation.LocalRoot = root; }
+            // The stand-in exports no geometry: give the pattern its 300 x 200 outline, as SolidWorks would.
+            var d = new DxfDrawing { InsUnits = 4 };
+            d.Entities.Add(new DxfEntity { Kind = DxfKind.Polyline, Closed = true,
+                Vertices = new List<DxfVertex> { new DxfVertex(0, 0), new DxfVertex(300, 0), new DxfVertex(300, 200), new DxfVertex(0, 200) } });
+            DxfWriter.Write(dxf, d, null);
+            blocks.Single(b => b.Id == "sheetpro.nesting").Run(ctx, null);
+            Assert.Contains(P("flow", "Nesting", "S235_2mm_01.dxf"), ctx.ProducedFiles);
+            Assert.Equal(0, ctx.Job.Count(ResultStatus.Error) + ctx.Job.Count(ResultStatus.Warning));
         }
 
         [Fact]
