@@ -52,14 +52,10 @@ namespace NorroBex.Modules.PropertyStudio
         {
             string err;
             if (doc.Save(out err)) ctx.Ok(path, okMessage); else ctx.Error(path, L.F("Sw.SaveFailed", err));
-            if (p.PdmCheckInAfter && CheckedOut.Remove(path))
-            {
-                string cerr;
-                if (!PdmFiles.CheckIn(path, p.PdmCheckInComment, out cerr)) ctx.Warn(path, L.F("PS.CheckInFailed", cerr));
-            }
+            Release(path, p, ctx);
         }
 
-        /// <summary>Checks a file back in to PDM when it was checked out here but never finished.</summary>
+        /// <summary>Checks a file back in to PDM when it was checked out here (and not yet checked in).</summary>
         private static void Release(string path, PsProfile p, JobContext ctx)
         {
             if (p.PdmCheckInAfter && CheckedOut.Remove(path))
