@@ -118,10 +118,11 @@ namespace NorroBex.Host
 
         // ---------------------------------------------------------------- komutlar
 
+        /// <summary>The document types that get the "SW+" tab.</summary>
+        private static readonly int[] TabDocTypes = { (int)swDocumentTypes_e.swDocPART, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swDocumentTypes_e.swDocDRAWING };
+
         private void BuildCommands()
         {
-            var docTypes = new[] { (int)swDocumentTypes_e.swDocPART, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swDocumentTypes_e.swDocDRAWING };
-
             var groupCmds = new Dictionary<SwModule, List<(int Item, SwCommand Cmd)>>();
 
             foreach (var m in _modules)
@@ -157,7 +158,7 @@ namespace NorroBex.Host
                 groupCmds[m] = list.Select(x => (group.CommandID[x.Item], x.Cmd)).ToList();
             }
 
-            foreach (int docType in docTypes)
+            foreach (int docType in TabDocTypes)
             {
                 var tab = _cmdMgr.GetCommandTab(docType, TabName);
                 if (tab != null) _cmdMgr.RemoveCommandTab(tab);
@@ -177,7 +178,7 @@ namespace NorroBex.Host
         private void RemoveCommands()
         {
             if (_cmdMgr == null) return;
-            foreach (int docType in new[] { (int)swDocumentTypes_e.swDocPART, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swDocumentTypes_e.swDocDRAWING })
+            foreach (int docType in TabDocTypes)
                 try { var tab = _cmdMgr.GetCommandTab(docType, TabName); if (tab != null) _cmdMgr.RemoveCommandTab(tab); } catch { }
             foreach (var m in _modules) try { _cmdMgr.RemoveCommandGroup2(m.GroupId, true); } catch { }
         }
