@@ -23,7 +23,7 @@ namespace NorroBex.Modules.DesignCheck
         private readonly ObservableCollection<DcFill> _fills;
         private readonly Dictionary<string, FrameworkElement> _c = new Dictionary<string, FrameworkElement>();
         private readonly UiKit.LocationEditor _location = new UiKit.LocationEditor("NorroBex", "DesignCheck");
-        private DataGrid _rulesGrid;
+        private DataGrid _rulesGrid, _fillsGrid;
         public DcSettingsWindow(DcSettings settings)
         {
             _s = DcSettings.Ensure(settings ?? new DcSettings());
@@ -239,7 +239,7 @@ namespace NorroBex.Modules.DesignCheck
             // ── 속성 채움 규칙 ───────────────────────────────────
             p.Children.Add(UiKit.Section(L.T("DC.Set.Fills")));
             p.Children.Add(UiKit.Hint(L.T("DC.Set.FillsHelp")));
-            var grid = new DataGrid { ItemsSource = _fills, AutoGenerateColumns = false, CanUserAddRows = true, MinHeight = 140 };
+            var grid = _fillsGrid = new DataGrid { ItemsSource = _fills, AutoGenerateColumns = false, CanUserAddRows = true, MinHeight = 140 };
             grid.Columns.Add(new DataGridCheckBoxColumn { Header = L.T("Common.Enabled"), Binding = new Binding("Enabled"), Width = 60 });
             grid.Columns.Add(new DataGridTextColumn { Header = L.T("DC.Col.Property"), Binding = new Binding("Name"), Width = 170 });
             grid.Columns.Add(new DataGridTextColumn { Header = L.T("DC.Col.Template"), Binding = new Binding("Template"), Width = 260 });
@@ -259,6 +259,7 @@ namespace NorroBex.Modules.DesignCheck
         {
             string T(string k) => (_c[k] as TextBox)?.Text ?? "";
             _rulesGrid?.CommitEdit(DataGridEditingUnit.Row, true);
+            _fillsGrid?.CommitEdit(DataGridEditingUnit.Row, true);
             var s = _s;
             s.Rules = _rules.ToList();
             s.SaveFills = _fills.Where(f => f != null && !string.IsNullOrWhiteSpace(f.Name)).ToList();
